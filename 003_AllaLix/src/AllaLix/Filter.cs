@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+
+namespace AllaLix
+{
+    class FilterContainer
+    {
+        public List<Filter> filters { get; set; }
+        public FilterContainer()
+        {
+            filters = new List<Filter>();
+        }
+    }
+    public class Filter
+    {
+        public int id { get; set; }
+        public string name { get; set; }
+        public string fileType { get; set; }
+        public string folder { get; set; }
+        public bool recursive { get; set; }
+        public string archive { get; set; }
+        public string wildcard { get; set; }
+        public bool matchDateFilter { get; set; }
+        public int analysisType { get; set; }
+        public string description { get; set; }
+        public int disposition { get; set; }
+        public List<Setting> settings { get; set; }
+        public int equipmentId { get; set; }
+        public bool active { get; set; }
+        public int daysBefore { get; set; }
+        public int daysAfter { get; set; }
+        public int dateMatchOption { get; set; }
+
+        public Filter()
+        {
+            settings = new List<Setting>();
+        }
+    }
+    public class Setting
+    {
+        public string group { get; set; }
+        public string element { get; set; }
+        public string value { get; set; }
+        public string operation { get; set; }
+    }
+}
