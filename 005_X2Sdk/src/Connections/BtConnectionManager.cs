@@ -159,7 +159,7 @@ namespace X2Sdk.Connections
 			{
 				return;
 			}
-			dispatcher.BeginInvoke(handler);
+			dispatcher.BeginInvoke(DispatcherPriority.Normal, handler);
 		}
 
 		private void BtDeviceManagerConnectionFailed(object sender, EventArgsConnectFailure e)
@@ -212,7 +212,7 @@ namespace X2Sdk.Connections
 				return;
 			}
 			OnConnectionStateChanged(this, null);
-			dispatcher.BeginInvoke(handler, message, exception);
+			dispatcher.BeginInvoke(DispatcherPriority.Normal, handler, message, exception);
 		}
 
 		private void BtDeviceManagerCapabilityChanged(object sender, EventArgs e)
@@ -223,7 +223,7 @@ namespace X2Sdk.Connections
 				return;
 			}
 			OnConnectionStateChanged(this, null);
-			dispatcher.BeginInvoke(handler, btDeviceManager.Capable);
+			dispatcher.BeginInvoke(DispatcherPriority.Normal, handler, btDeviceManager.Capable);
 		}
 
 		private void BtDeviceManagerBaseunitsChanged(object sender, EventArgs e)
@@ -259,7 +259,7 @@ namespace X2Sdk.Connections
 			{
 				return;
 			}
-			dispatcher.BeginInvoke(handler);
+			dispatcher.BeginInvoke(DispatcherPriority.Normal, handler);
 		}
 
 
@@ -270,7 +270,7 @@ namespace X2Sdk.Connections
 			{
 				return;
 			}
-			dispatcher.BeginInvoke(handler, btSdkConnection);
+			dispatcher.BeginInvoke(DispatcherPriority.Normal, handler, btSdkConnection);
 		}
 
 		private void OnBaseUnitsChanged()
@@ -280,7 +280,7 @@ namespace X2Sdk.Connections
 			{
 				return;
 			}
-			dispatcher.BeginInvoke(handler);
+			dispatcher.BeginInvoke(DispatcherPriority.Normal, handler);
 		}
 
 		public void StartBt()

@@ -59,30 +59,27 @@ namespace X2Sdk.Connections
         /// </summary>
         private void AsyncThreadMain()
         {
+            // The poll has a client of its own, so ReadFile and WriteFile need not wait for it.
+            var client = new TimeoutWebClient { BaseAddress = uri.ToString() };
             while (IsOpen)
             {
                 try
                 {
                     byte[] fileData;
                     string fileName;
-                    // Holding the lock across the request makes ReadFile and WriteFile wait for
-                    // the current poll to finish.
-                    lock(lockObject)
                     {
                         fileData = client.DownloadData("/events");
                         if (fileData.Length <= 0)
                         {
                             continue;
                         }
-                        // ResponseHeaders belong to the last request on the shared client, so they
-                        // are read before the lock is released.
                         fileName = client.ResponseHeaders[HttpResponseHeader.Location];
                         log.Debug("Received file {0}.", fileName);
 
                         // Raise event if there is any listeners
                         if (FileReceived != null)
                         {
-                            dispatcher.BeginInvoke(FileReceived, fileName, fileData);
+                            dispatcher.BeginInvoke(DispatcherPriority.Normal, FileReceived, fileName, fileData);
                         }
                     }
                 }
@@ -91,7 +88,7 @@ namespace X2Sdk.Connections
                     log.Warn("Could not read from event file, closing connection to {0}.", uri);
                     // Close aborts and joins this thread, so it is queued to the dispatcher
                     // instead of being called from here.
-                    dispatcher.BeginInvoke(new Action(Close));
+                    dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Close));
                 }
             }
         }
@@ -128,8 +125,8 @@ namespace X2Sdk.Connections
                 // Reading the identity file confirms the unit answers before polling starts. The
                 // content is discarded.
                 ReadFile("/meta/BaseUnit/identity.xml");
-                asyncThread.Start();
                 IsOpen = true;
+                asyncThread.Start();
                 log.Info("Connected to {0}.", uri);
             }
             catch(Exception err)
@@ -143,7 +140,7 @@ namespace X2Sdk.Connections
 
             if (Opened != null)
             {
-                dispatcher.BeginInvoke(Opened, this);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, Opened, this);
             }
         }
 
@@ -163,7 +160,7 @@ namespace X2Sdk.Connections
             if (Closed != null)
             {
                 // Raised on every Close, whether or not the connection was open.
-                dispatcher.BeginInvoke(Closed, this);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, Closed, this);
             }
         }
 
@@ -180,7 +177,7 @@ namespace X2Sdk.Connections
             // upload and length of length after.
             if (progressCallback != null)
             {
-                dispatcher.BeginInvoke(progressCallback, fileName, 0, fileData.Length);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, 0, fileData.Length);
             }
             try
             {
@@ -199,7 +196,7 @@ namespace X2Sdk.Connections
             log.Debug("Wrote file {0}.", fileName);
             if (progressCallback != null)
             {
-                dispatcher.BeginInvoke(progressCallback, fileName, fileData.Length, fileData.Length);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, fileData.Length, fileData.Length);
             }
         }
 
@@ -216,7 +213,7 @@ namespace X2Sdk.Connections
             {
                 // Reads use a fixed 0 to 100 scale, since the size is unknown until the download
                 // ends.
-                dispatcher.BeginInvoke(progressCallback, fileName, 0, 100);
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, 0, 100);
             }
             try
             {
@@ -226,7 +223,7 @@ namespace X2Sdk.Connections
                     log.Debug("Read file {0}.", fileName);
                     if (progressCallback != null)
                     {
-                        dispatcher.BeginInvoke(progressCallback, fileName, 100, 100);
+                        dispatcher.BeginInvoke(DispatcherPriority.Normal, progressCallback, fileName, 100, 100);
                     }
                     return fileData;
                 }

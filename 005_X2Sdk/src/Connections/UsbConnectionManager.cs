@@ -121,7 +121,7 @@ namespace X2Sdk.Connections
             {
                 // BeginInvoke only queues the call. The handler runs later on the dispatcher
                 // thread, possibly after the dictionary has changed again.
-                this.dispatcher.BeginInvoke(this.connectionUnavailable, c);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.connectionUnavailable, c);
             }
         }
 
@@ -147,7 +147,7 @@ namespace X2Sdk.Connections
 
             if (this.connectionAvailable != null)
             {
-                this.dispatcher.BeginInvoke(this.connectionAvailable, c);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, this.connectionAvailable, c);
             }
         }
     }

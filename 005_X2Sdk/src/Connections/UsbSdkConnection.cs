@@ -151,7 +151,7 @@ namespace X2Sdk.Connections
                 {
                     // Opened is queued on the dispatcher, not run inline, so handlers run after
                     // this call has been dispatched.
-                    dispatcher.BeginInvoke(Opened, this);
+                    dispatcher.BeginInvoke(DispatcherPriority.Normal, Opened, this);
                 }
             }
         }
@@ -206,8 +206,20 @@ namespace X2Sdk.Connections
             {
                 if (_isOpen)
                 {
-                    // Invoke rather than BeginInvoke: Closed handlers finish before Close returns.
-                    myDispatcher.Invoke(Closed, this);
+                    // Closed handlers finish before Close returns: run here on the dispatcher's
+                    // own thread, otherwise queued and waited for (as Dispatcher.Invoke does).
+                    if (myDispatcher.CheckAccess())
+                    {
+                        Closed(this);
+                    }
+                    else
+                    {
+                        var closedOperation = myDispatcher.BeginInvoke(DispatcherPriority.Normal, Closed, this);
+                        while (closedOperation.Status == DispatcherOperationStatus.Pending || closedOperation.Status == DispatcherOperationStatus.Executing)
+                        {
+                            Thread.Sleep(1);
+                        }
+                    }
                 }
             }
 
@@ -218,7 +230,7 @@ namespace X2Sdk.Connections
             // connection closed first.
             if (alreadyConnected && BackgroundException != null)
             {
-                myDispatcher.BeginInvoke(BackgroundException, new ConnectionException(this, string.Format("Base unit was connected to other PC", DeviceTypeName), ConnectionError.AlreadyConnected));
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, BackgroundException, new ConnectionException(this, string.Format("Base unit was connected to other PC", DeviceTypeName), ConnectionError.AlreadyConnected));
             }
         }
         
@@ -322,7 +334,7 @@ namespace X2Sdk.Connections
         {
             if (myReadProgressCallback != null)
             {
-                myDispatcher.BeginInvoke(myReadProgressCallback, args.UserState, args.CurrentProgress, args.MaxProgress);
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, myReadProgressCallback, args.UserState, args.CurrentProgress, args.MaxProgress);
             }
         }
 
@@ -330,7 +342,7 @@ namespace X2Sdk.Connections
         {
             if (myWriteProgressCallback != null)
             {
-                myDispatcher.BeginInvoke(myWriteProgressCallback, args.UserState, args.CurrentProgress, args.MaxProgress);
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, myWriteProgressCallback, args.UserState, args.CurrentProgress, args.MaxProgress);
             }
         }
 
@@ -342,7 +354,7 @@ namespace X2Sdk.Connections
         {
             if (FileReceived != null)
             {
-                myDispatcher.BeginInvoke(FileReceived, e.FileName, e.FileData);
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, FileReceived, e.FileName, e.FileData);
             }
         }
 
@@ -412,7 +424,7 @@ namespace X2Sdk.Connections
                     try
                     {
                         // This sits inside the retry, so a timeout here also repeats SetAck.
-                        commands.SetAccessMode(new SetAccessModeParameters(SetAccessModeParameters.Mode.Offline));
+                        commands.SetAccessMode(new SetAccessModeParameters(SetAccessModeParameters.Offline));
                     }
                     catch (KirbyResponseErrorException)
                     {    
@@ -454,7 +466,7 @@ namespace X2Sdk.Connections
             // initiating a method call)
             if (BackgroundException != null)
             {
-                myDispatcher.BeginInvoke(BackgroundException, e.Exception);
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, BackgroundException, e.Exception);
             }
             Close();
         }
@@ -474,7 +486,7 @@ namespace X2Sdk.Connections
             // does not close the connection.
             if (e.Exception != null && BackgroundException != null)
             {
-                myDispatcher.BeginInvoke(BackgroundException, new FileException("A background exception was thrown during an asynchronous operation.", FileError.Unknown, e.Exception));
+                myDispatcher.BeginInvoke(DispatcherPriority.Normal, BackgroundException, new FileException("A background exception was thrown during an asynchronous operation.", FileError.Unknown, e.Exception));
                 log.Debug("Inner BackgroundException: " + e.Exception.Message);
             }
         }

@@ -33,6 +33,11 @@ namespace X2Sdk.Discovery
         private readonly object lockObject = new object();
         private readonly Collection<IDiscoveredBaseUnit> baseUnits = new Collection<IDiscoveredBaseUnit>();
 
+        /// <summary>
+        /// The host whose addresses are searched from; null means this machine.
+        /// </summary>
+        private static string hostName;
+
         private int clientCount;
         private Thread thread;
         private SearchFinishedHandler searchFinished;
@@ -152,7 +157,7 @@ namespace X2Sdk.Discovery
             {
                 // The handler gets a read-only wrapper over the live list, not a copy. A callback
                 // that arrives after this point could still change what the handler sees.
-                dispatcher.BeginInvoke(this.searchFinished, new ReadOnlyCollection<IDiscoveredBaseUnit>(this.baseUnits));
+                dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, this.searchFinished, new ReadOnlyCollection<IDiscoveredBaseUnit>(this.baseUnits));
             }
 
             this.thread = null;
@@ -185,6 +190,7 @@ namespace X2Sdk.Discovery
                 // Binding to the adapter's own address makes the probe leave through that adapter.
                 // Port 0 lets the OS pick the local port.
                 var broadcaster = new UdpClient(new IPEndPoint(hostAdr, 0));
+                broadcaster.EnableBroadcast = true;
 
                 udpClients.Add(broadcaster);
 
@@ -257,7 +263,7 @@ namespace X2Sdk.Discovery
         /// </summary>
         private static Collection<uint> GetHostAddresses()
         {
-            IPAddress[] hostAddresses = Dns.GetHostAddresses(Dns.GetHostName());
+            IPAddress[] hostAddresses = Dns.GetHostAddresses(hostName ?? Dns.GetHostName());
             var addresses = new Collection<uint>();
 
             foreach (IPAddress hostAddress in hostAddresses)

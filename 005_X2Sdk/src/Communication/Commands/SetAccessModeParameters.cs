@@ -16,6 +16,11 @@ namespace X2Sdk.Communication.Commands
 
         public sbyte Mode { get; set; }
 
+        /// <summary>
+        /// The mode that UsbSdkConnection.Open sets.
+        /// </summary>
+        public const sbyte Offline = 1;
+
         #region ICommandParameters Members
 
         /// <summary>

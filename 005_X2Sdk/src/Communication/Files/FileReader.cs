@@ -113,7 +113,7 @@ namespace X2Sdk.Communication.Files
                 var progressEvent = new ProgressEventArgs(e.BytesTranceived, e.TotalBytes, userState);
                 // The callback runs asynchronously on the dispatcher, so it may run after ReadFile
                 // has returned.
-                buCommands.EventDispatcher.BeginInvoke(progressCallback, progressEvent);
+                buCommands.EventDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, progressCallback, progressEvent);
             }
         }
     }

@@ -120,7 +120,7 @@ namespace X2Sdk.Communication.Files
             if (progressCallback != null)
             {
                 var progressEvent = new ProgressEventArgs(numBytesWritten, totalBytes, userState);
-                buCommands.EventDispatcher.BeginInvoke(progressCallback, progressEvent);
+                buCommands.EventDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, progressCallback, progressEvent);
             }
         }
     }

@@ -1,0 +1,10 @@
+namespace X2Sdk.Exceptions
+{
+    /// <summary>
+    /// Why a communication failed.
+    /// </summary>
+    public enum ComError
+    {
+        ScanTimeOut
+    }
+}

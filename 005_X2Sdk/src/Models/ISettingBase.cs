@@ -1,0 +1,9 @@
+namespace X2Sdk.Models
+{
+    /// <summary>
+    /// Common to all settings, whatever their value type.
+    /// </summary>
+    public interface ISettingBase
+    {
+    }
+}
