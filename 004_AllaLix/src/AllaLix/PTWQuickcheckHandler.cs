@@ -13,9 +13,6 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using X2SDK;
-using X2SDK.Client;
-using X2SDK.Client.Operation;
 
 
 namespace AllaLix

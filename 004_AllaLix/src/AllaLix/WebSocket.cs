@@ -50,6 +50,8 @@ namespace AllaLix
             {
                 Transport = transport
             });
+            // Handlers emit JTokens and field-only classes, which only a Newtonsoft serializer writes out
+            socket.JsonSerializer = new SocketIOClient.Newtonsoft.Json.NewtonsoftJsonSerializer();
             Console.WriteLine("HERE");
             SocketConsoleLog.WebSocket = socket;
             socket.On("hi", (data) =>

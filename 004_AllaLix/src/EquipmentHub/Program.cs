@@ -8,12 +8,18 @@ namespace EquipmentHub
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
-        static void Main()
+        static void Main(string[] args)
         {
             // log any unhandled exception before the service stops
             AppDomain.CurrentDomain.UnhandledException += (sender, e) => {
                 LocalLog.Append("[" + System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] Unhandled exception, the service is stopping: " + e.ExceptionObject + Environment.NewLine);
             };
+            // "console": run the service logic in this process (mono has no service host for ServiceBase.Run)
+            if (args.Length > 0 && args[0] == "console")
+            {
+                new Service1().OnDebug();
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
             {

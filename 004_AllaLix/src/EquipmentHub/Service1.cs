@@ -64,7 +64,7 @@ namespace EquipmentHub
 
             if (!writeError)
             {
-                WriteToLog("Websocket service stopped", "");
+                WriteToLog("Websocket service started", "");
             }
           
         }

@@ -357,7 +357,7 @@ namespace AllaLix.DailyQA3
 
                                 Limits Limits = new Limits();
                                 Baseline baseline = new Baseline();
-                                Models.Action action = new Models.Action();
+                                Action action = new Action();
                                 Warning warning = new Warning();
 
                                 baseline.dose = ConvertValueToDoubleOrNull(reader[20].ToString());
@@ -621,7 +621,7 @@ namespace AllaLix.DailyQA3
 
                                 Limits Limits = new Limits();
                                 Baseline baseline = new Baseline();
-                                Models.Action action = new Models.Action();
+                                Action action = new Action();
                                 Warning warning = new Warning();
 
                                 baseline.dose = ConvertValueToDoubleOrNull(reader[20].ToString());

@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.Remoting.Messaging;
 using System.Text;
 using SocketIOClient;
-using EquipmentHub.SocketIo;
 
 namespace EquipmentHub.FaultCapture
 {

@@ -16,7 +16,6 @@ using System.Data.OleDb;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using EquipmentHub.SocketIo;
 
 namespace EquipmentHub.MachineListener
 {
