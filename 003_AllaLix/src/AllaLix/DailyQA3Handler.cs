@@ -308,7 +308,7 @@ namespace AllaLix
 
                             Limits limits = new Limits();
                             Baseline bl = new Baseline();
-                            Action ac = new Action();
+                            DailyQA3.Action ac = new DailyQA3.Action();
                             Warning warning = new Warning();
 
                             bl.dose = ConvertValueToDoubleOrNull(reader_output1.GetString(20));
@@ -619,7 +619,7 @@ namespace AllaLix
 
                             Limits limits = new Limits();
                             Baseline bl = new Baseline();
-                            Action ac = new Action();
+                            DailyQA3.Action ac = new DailyQA3.Action();
                             Warning warning = new Warning();
 
                             bl.dose = ConvertValueToDoubleOrNull(reader_output1.GetString(20));

@@ -12,7 +12,6 @@ using SocketIOClient;
 using SocketIOClient.Transport;
 using AllaLix.DailyQA3;
 using AllaLix.PIPSpro;
-using AllaLix.Model;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using System.IO;
 
@@ -37,6 +36,8 @@ namespace AllaLix
             {
                 Transport = transport
             });
+            // Handlers emit JTokens and field-only classes, which only a Newtonsoft serializer writes out
+            socket.JsonSerializer = new SocketIOClient.Newtonsoft.Json.NewtonsoftJsonSerializer();
             Console.WriteLine("HERE");
 
             SocketConsoleLog.WebSocket = socket;

@@ -4,8 +4,14 @@ namespace EquipmentHub
 {
     static class Program
     {
-        static void Main()
+        static void Main(string[] args)
         {
+            // "console": run the service logic in this process (mono has no service host for ServiceBase.Run)
+            if (args.Length > 0 && args[0] == "console")
+            {
+                new Service1().OnDebug();
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
             {

@@ -44,7 +44,7 @@ namespace EquipmentHub
                 // WebSocket.
                 if (jObj["transport"]?.ToString() == "1")// "Polling"
                 {
-                    transport = TransportProtocol.LongPolling;
+                    transport = TransportProtocol.Polling;
                 }
                 // Set before the socket starts so every log line sent after this carries the uid.
                 SocketConsoleLog.UID = uid;
@@ -68,7 +68,7 @@ namespace EquipmentHub
 
             if (!hasError)
             { 
-            WriteToLog("Websocket service stopped", "");
+            WriteToLog("Websocket service started", "");
             }
         }
 

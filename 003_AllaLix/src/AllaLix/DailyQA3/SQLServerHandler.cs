@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Timers;
 using SocketIOClient;
-using AllaLix.CVH;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
 
@@ -309,7 +308,7 @@ namespace AllaLix.DailyQA3
 
                                 Limits lim = new Limits();
                                 Baseline b = new Baseline();
-                                Models.Action a = new Models.Action();
+                                Action a = new Action();
                                 Warning w = new Warning();
 
                                 b.dose = this.ConvertValueToDoubleOrNull(reader[20].ToString());
@@ -550,7 +549,7 @@ namespace AllaLix.DailyQA3
 
                                 Limits lim = new Limits();
                                 Baseline b = new Baseline();
-                                Models.Action a = new Models.Action();
+                                Action a = new Action();
                                 Warning w = new Warning();
 
                                 b.dose = this.ConvertValueToDoubleOrNull(reader[20].ToString());
