@@ -125,6 +125,12 @@ namespace EquipmentHub.Tests
             }
         }
 
+        /// <summary>The printed lines (events and HTTP requests) so far that match accepts.</summary>
+        public List<JObject> Lines(Func<JObject, bool> match)
+        {
+            lock (lines) return lines.Where(match).ToList();
+        }
+
         static void Wait(Func<bool> done, int seconds, string what)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);

@@ -435,7 +435,7 @@ namespace AllaLix
                             string year = date.Year.ToString();
                             values.value = year + month + day;
                         }
-                        if (el.VR == VR.DateTime)
+                        if (el.VR == VR.Time)
                         {
                             string dicomDateTime = el.DData.ToString();
                             DateTime date = DateTime.Parse(dicomDateTime);
