@@ -36,8 +36,10 @@ namespace EquipmentHub.Tests
             return port;
         }
 
-        /// <summary>Starts a program with its three streams redirected; stdout lines go to onLine, stderr is kept.</summary>
-        public static Process Start(string file, string args, string workDir, Action<string> onLine, StringBuilder errors)
+        /// <summary>Starts a program with its three streams redirected; stdout lines go to onLine, stderr is kept.
+        /// environment adds variables to the ones the test runs with.</summary>
+        public static Process Start(string file, string args, string workDir, Action<string> onLine, StringBuilder errors,
+            IDictionary<string, string> environment = null)
         {
             var process = new Process
             {
@@ -50,6 +52,7 @@ namespace EquipmentHub.Tests
                     RedirectStandardError = true
                 }
             };
+            foreach (var pair in environment ?? new Dictionary<string, string>()) process.StartInfo.EnvironmentVariables[pair.Key] = pair.Value;
             process.OutputDataReceived += (s, e) => { if (e.Data != null) onLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (errors) errors.AppendLine(e.Data); };
             process.Start();
@@ -159,7 +162,7 @@ namespace EquipmentHub.Tests
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "hub-" + Guid.NewGuid().ToString("N"));
         public string Uid { get; } = "hub-test-" + Guid.NewGuid().ToString("N");
 
-        public Hub(string program, Platform platform, IDictionary<string, object> extraSettings = null)
+        public Hub(string program, Platform platform, IDictionary<string, object> extraSettings = null, IDictionary<string, string> environment = null)
         {
             var source = Path.Combine(Repo.Root, "out", program);
             if (!File.Exists(Path.Combine(source, "EquipmentHub.exe")))
@@ -173,7 +176,7 @@ namespace EquipmentHub.Tests
             var settings = new Dictionary<string, object> { ["uid"] = Uid, ["url"] = platform.Url, ["transport"] = "0" };
             foreach (var pair in extraSettings ?? new Dictionary<string, object>()) settings[pair.Key] = pair.Value;
             File.WriteAllText(Path.Combine(Folder, "settings.json"), JsonConvert.SerializeObject(settings));
-            process = Repo.Start("mono", "EquipmentHub.exe console", Folder, line => { lock (output) output.AppendLine(line); }, output);
+            process = Repo.Start("mono", "EquipmentHub.exe console", Folder, line => { lock (output) output.AppendLine(line); }, output, environment);
         }
 
         /// <summary>What the hub printed so far (stdout and stderr).</summary>

@@ -154,9 +154,8 @@ namespace AllaLix.BeamChecker
                 bool firstMeasurement = true;
                 while (reader.Read())
                 {
-                    // The change test reads ROOM_ID (column 4), but the value stored for the next
-                    // comparison comes from Room.ID (column 3). The two are compared against each
-                    // other on the next row.
+                    // The change test reads ROOM_ID (column 4), the value stored for the next
+                    // comparison.
                     int machineIdLoop = ConvertValueToInt(reader.GetValue(4).ToString());
                     // A room that shows up again after other rooms becomes a second, separate
                     // Machine entry.
@@ -169,7 +168,7 @@ namespace AllaLix.BeamChecker
                         machine.serial = reader.GetValue(6).ToString();
                         machine.vendor = reader.GetValue(8).ToString();
                         machine.model = reader.GetValue(9).ToString();
-                        machineId = ConvertValueToInt(reader.GetValue(3).ToString());
+                        machineId = ConvertValueToInt(reader.GetValue(4).ToString());
                         firstMeasurement = true;
                     }
 
@@ -253,7 +252,7 @@ namespace AllaLix.BeamChecker
                 }
 
                 // The error message is set only when the reader produced no rows at all. Since
-                // every row creates a Machine, the two checks agree.
+                // every row lands in a Machine, the two checks agree.
                 if (multiMachines.Any() == false && reader.HasRows == false)
                 {
                     Error = "No data found for given device in selected period";
@@ -359,7 +358,7 @@ namespace AllaLix.BeamChecker
                         machine.serial = reader.GetValue(6).ToString();
                         machine.vendor = reader.GetValue(8).ToString();
                         machine.model = reader.GetValue(9).ToString();
-                        machineId = ConvertValueToInt(reader.GetValue(3).ToString());
+                        machineId = ConvertValueToInt(reader.GetValue(4).ToString());
                         firstMeasurement = true;
                     }
 
@@ -375,9 +374,8 @@ namespace AllaLix.BeamChecker
                     meas.topDetector = new TopDetector { units = "", value = ConvertValueToDoubleDivided(reader.GetValue(40).ToString(), 100) };
                     meas.rightDetector = new RightDetector { units = "", value = ConvertValueToDoubleDivided(reader.GetValue(41).ToString(), 100) };
                     meas.bottomDetector = new BottomDetector { units = "", value = ConvertValueToDoubleDivided(reader.GetValue(42).ToString(), 100) };
-                    // The description is read from index 25, which is ACTION_LVL_1 in this column
-                    // list, not DESCRIPTION (24).
-                    meas.baseline = new Baseline { dateTime = convertAccessDateTimeToUTC(reader.GetValue(13).ToString()), description = reader.GetValue(25).ToString() };
+                    // The description is read from index 24, DESCRIPTION in this column list.
+                    meas.baseline = new Baseline { dateTime = convertAccessDateTimeToUTC(reader.GetValue(13).ToString()), description = reader.GetValue(24).ToString() };
                     meas.baseline.pressure = new Pressure { units = "mmHg", value = ConvertValueToDoubleDivided(reader.GetValue(14).ToString(), 10) };
                     meas.baseline.temperature = new Temperature { units = "C", value = ConvertValueToDoubleDivided(reader.GetValue(15).ToString(), 10) };
                     meas.baseline.centerDetector = new CenterDetector { units = "", value = ConvertValueToDoubleDivided(reader.GetValue(16).ToString(), 100) };

@@ -528,9 +528,8 @@ namespace AllaLix.BeamChecker
 
                     measurement.baseline = new Baseline();
                     measurement.baseline.dateTime = convertAccessDateTimeToUTC(reader.GetValue(13).ToString());
-                    // Column 25 in this layout is ACTION_LVL_1, not DESCRIPTION (which is column
-                    // 24).
-                    measurement.baseline.description = reader.GetValue(25).ToString();
+                    // Column 24 is DESCRIPTION in this layout.
+                    measurement.baseline.description = reader.GetValue(24).ToString();
 
                     measurement.baseline.pressure = new Pressure();
                     measurement.baseline.pressure.units = "mmHg";
