@@ -6,7 +6,8 @@ using System.Threading;
 /// </summary>
 public static class GlobalQueue
 {
-    public static ConcurrentQueue<string> Queue = new ConcurrentQueue<string>();
+    // Each file goes with the handler that queued it, so it is processed with that machine's settings
+    public static ConcurrentQueue<(EquipmentHub.MachineListener.FileCreatedHandler handler, string path)> Queue = new ConcurrentQueue<(EquipmentHub.MachineListener.FileCreatedHandler handler, string path)>();
     /// <summary>
     /// One permit, so only one drain loop runs at a time across all machines.
     /// </summary>

@@ -3,6 +3,7 @@ using System.Threading;
 
 public static class GlobalQueue
 {
-    public static ConcurrentQueue<string> Queue = new ConcurrentQueue<string>();
+    // Each file goes with the handler that queued it, so it is processed with that machine's settings
+    public static ConcurrentQueue<(EquipmentHub.MachineListener.FileCreatedHandler handler, string path)> Queue = new ConcurrentQueue<(EquipmentHub.MachineListener.FileCreatedHandler handler, string path)>();
     public static SemaphoreSlim Semaphore = new SemaphoreSlim(1, 1);
 }

@@ -124,7 +124,7 @@ private static DateTime ParseDirectoryNameForDate(string parentFolderName)
     if (m_Date.Success)
     {
         string dateInNameString = m_Date.Value.Substring(1, m_Date.Value.Length - 1);
-        bool result = DateTime.TryParseExact(dateInNameString, "yyyy-MM-dd-HH-mm-ss", null, DateTimeStyles.None, out DateTime dateInNameValue);
+        bool result = DateTime.TryParseExact(dateInNameString.Replace("-", ""), "yyyyMMddHHmmss", null, DateTimeStyles.None, out DateTime dateInNameValue);
         if (result)
         { return dateInNameValue; }
         else { return new DateTime(1, 1, 1); }

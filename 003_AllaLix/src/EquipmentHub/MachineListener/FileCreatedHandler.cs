@@ -45,9 +45,9 @@ namespace EquipmentHub.MachineListener
             
             try
             {
-                while (GlobalQueue.Queue.TryDequeue(out var filePath))
+                while (GlobalQueue.Queue.TryDequeue(out var queued))
                 {
-                    processFile(filePath);
+                    queued.handler.processFile(queued.path);
                 }
             }
             finally
@@ -120,7 +120,7 @@ namespace EquipmentHub.MachineListener
         /// </summary>
         public void addFileToQueue(string filepath)
         {
-            GlobalQueue.Queue.Enqueue(filepath);
+            GlobalQueue.Queue.Enqueue((this, filepath));
 
             SocketConsoleLog.Log("machineId: " + machineId.ToString(), ("File created: " + filepath + " added to queue."));
             _ = Task.Run(() => ProcessQueue());

@@ -70,11 +70,12 @@ namespace EquipmentHub.MachineListener
             {
                 // A re-enqueued locked file goes to the back, so files behind it get their turn
                 // before it is retried.
-                while (GlobalQueue.Queue.TryDequeue(out var filePath))
+                while (GlobalQueue.Queue.TryDequeue(out var queued))
                 {
+                    var (handler, filePath) = queued;
                     try
                     {
-                        if (processFile(filePath))
+                        if (handler.processFile(filePath))
                         {
                             _attempts.TryRemove(filePath, out _); // success or permanent failure, don't retry
                         }
@@ -86,12 +87,12 @@ namespace EquipmentHub.MachineListener
                             var tries = _attempts.AddOrUpdate(filePath, 1, (k, v) => v + 1);
                             if (tries < MaxFileAttempts)
                             {
-                                GlobalQueue.Queue.Enqueue(filePath); // still locked by the device, try again later
+                                GlobalQueue.Queue.Enqueue(queued); // still locked by the device, try again later
                             }
                             else
                             {
                                 _attempts.TryRemove(filePath, out _);
-                                SocketConsoleLog.Log("machineId: " + this.machineId, "Gave up on fault image after " + MaxFileAttempts + " attempts, file stayed locked: " + filePath);
+                                SocketConsoleLog.Log("machineId: " + handler.machineId, "Gave up on fault image after " + MaxFileAttempts + " attempts, file stayed locked: " + filePath);
                             }
                         }
                     }
@@ -100,7 +101,7 @@ namespace EquipmentHub.MachineListener
                         // Any exception drops the file at once with no retry, and clears its
                         // counter so a later file with the same path starts fresh.
                         _attempts.TryRemove(filePath, out _);
-                        SocketConsoleLog.Log("machineId: " + this.machineId, "Failed to process fault image " + filePath + ": " + ex.Message);
+                        SocketConsoleLog.Log("machineId: " + handler.machineId, "Failed to process fault image " + filePath + ": " + ex.Message);
                     }
                 }
             }
@@ -185,7 +186,7 @@ namespace EquipmentHub.MachineListener
         /// </summary>
         public void addFileToQueue(string filepath)
         {
-            GlobalQueue.Queue.Enqueue(filepath);
+            GlobalQueue.Queue.Enqueue((this, filepath));
             SocketConsoleLog.Log("machineId: " + this.machineId, "File created: " + filepath + " added to queue.");
 
             // Drain without awaiting (fire-and-forget) so the caller is not blocked by a long drain.
