@@ -19,7 +19,8 @@ namespace X2Sdk.Utils
             {
                 dispatcher = Dispatcher.CurrentDispatcher;
                 created.Set();
-                Dispatcher.Run();
+                // A frame of its own: Mono's Dispatcher.Run shares one frame across the process
+                Dispatcher.PushFrame(new DispatcherFrame());
             })
             {
                 IsBackground = true,
