@@ -6,16 +6,17 @@ namespace HidLib
 
     /// <summary>
     /// A hidden window whose handle receives WM_DEVICECHANGE. Every message it gets is passed to
-    /// OnWinProc; messages arrive only while the creating thread pumps messages.
+    /// OnWinProc; messages arrive only while the creating thread pumps messages. A Form, not a bare
+    /// NativeWindow: Mono cannot destroy the handle of a NativeWindow that belongs to no control.
     /// </summary>
-    internal sealed class HidWindow : NativeWindow
+    internal sealed class HidWindow : Form
     {
         public event WinProcEventHandler OnWinProc;
 
         public HidWindow()
         {
-            // Default CreateParams give a window without WS_VISIBLE, so it is never shown.
-            CreateHandle(new CreateParams());
+            // The form is never shown; its handle is created at once so that Handle can be registered.
+            CreateHandle();
         }
 
         protected override void WndProc(ref Message m)
@@ -26,11 +27,6 @@ namespace HidLib
                 handler(ref m);
             }
             base.WndProc(ref m);
-        }
-
-        public void Close()
-        {
-            DestroyHandle();
         }
     }
 }

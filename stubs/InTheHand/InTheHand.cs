@@ -1,6 +1,11 @@
 // Stand-in for the InTheHand 32feet Bluetooth library (InTheHand.Net.Personal), which is not served:
-// only the types and members HidLib.Bth calls. This machine has no Bluetooth radio: GetAllRadios and
-// DiscoverDevices find nothing, and a connect fails on its callback as with the radio off.
+// only the types and members HidLib.Bth calls, over a simulated radio. The setting (environment
+// variable) INSTRUMENT_FRAME_PORT names the instrument stand-in's frame socket on 127.0.0.1: with it
+// the machine has one radio and, while that socket accepts, one device in range, the base unit named
+// "X2 Base Unit – <port>" at address 02:00:00:00:<port as two bytes>. An RFCOMM connection to it is a TCP
+// connection to that socket carrying records (2-byte big-endian length, then the bytes): each
+// 1024-byte frame the host writes, and each device frame, padded to 1024 bytes on the way in.
+// Without the setting there is no radio: nothing is found and a connect fails as with the radio off.
 using System;
 using System.Globalization;
 using System.IO;
@@ -16,7 +21,7 @@ namespace InTheHand.Net
     {
         private readonly long value;
 
-        private BluetoothAddress(long value)
+        internal BluetoothAddress(long value)
         {
             this.value = value;
         }
@@ -88,17 +93,39 @@ namespace InTheHand.Net.Bluetooth
         }
 
         /// <summary>
-        /// The radios of this machine: none.
+        /// The instrument's frame port from INSTRUMENT_FRAME_PORT, 0 when it is not set (no radio).
+        /// </summary>
+        internal static int FramePort
+        {
+            get
+            {
+                int port;
+                return int.TryParse(Environment.GetEnvironmentVariable("INSTRUMENT_FRAME_PORT"), out port) ? port : 0;
+            }
+        }
+
+        /// <summary>
+        /// The base unit's address: 02:00:00:00 (a locally administered range), then the frame port.
+        /// </summary>
+        internal static BluetoothAddress BaseUnitAddress
+        {
+            get { return new BluetoothAddress(0x020000000000L + FramePort); }
+        }
+
+        /// <summary>
+        /// The radios of this machine: one while the frame port is set, else none.
         /// </summary>
         public static BluetoothRadio[] GetAllRadios()
         {
-            return new BluetoothRadio[0];
+            return FramePort == 0 ? new BluetoothRadio[0] : new[] { new BluetoothRadio() };
         }
     }
 }
 
 namespace InTheHand.Net.Sockets
 {
+    using InTheHand.Net.Bluetooth;
+
     public class BluetoothDeviceInfo
     {
         public BluetoothAddress DeviceAddress { get; private set; }
@@ -143,11 +170,25 @@ namespace InTheHand.Net.Sockets
         }
 
         /// <summary>
-        /// Devices in range that answered an inquiry, at most maxDevices: none without a radio.
+        /// Devices in range that answered an inquiry, at most maxDevices: the base unit while its
+        /// frame socket accepts, none without a radio.
         /// </summary>
         public BluetoothDeviceInfo[] DiscoverDevices(int maxDevices)
         {
-            return new BluetoothDeviceInfo[0];
+            int port = BluetoothRadio.FramePort;
+            if (port == 0 || maxDevices < 1)
+            {
+                return new BluetoothDeviceInfo[0];
+            }
+            try
+            {
+                new TcpClient("127.0.0.1", port).Close();
+            }
+            catch (SocketException)
+            {
+                return new BluetoothDeviceInfo[0];
+            }
+            return new[] { new BluetoothDeviceInfo(BluetoothRadio.BaseUnitAddress) { DeviceName = "X2 Base Unit – " + port } };
         }
 
         /// <summary>
@@ -178,12 +219,17 @@ namespace InTheHand.Net.Sockets
             return stream;
         }
 
+        /// <summary>
+        /// Connected turns false before the stream closes, so a Read blocked on it ends in an
+        /// exception that its caller sees as a closed link.
+        /// </summary>
         public void Close()
         {
-            if (stream != null)
+            var open = stream;
+            stream = null;
+            if (open != null)
             {
-                stream.Dispose();
-                stream = null;
+                open.Dispose();
             }
         }
 
@@ -194,11 +240,101 @@ namespace InTheHand.Net.Sockets
 
         /// <summary>
         /// Opens the RFCOMM channel to the remote service. Without a radio the network is down
-        /// (WSAENETDOWN).
+        /// (WSAENETDOWN); a device not in range does not answer (WSAETIMEDOUT).
         /// </summary>
         private static Stream Open(BluetoothEndPoint remoteEP)
         {
-            throw new SocketException(10050);
+            if (BluetoothRadio.FramePort == 0)
+            {
+                throw new SocketException(10050);
+            }
+            if (!remoteEP.Address.Equals(BluetoothRadio.BaseUnitAddress))
+            {
+                throw new SocketException(10060);
+            }
+            return new RecordStream(new TcpClient("127.0.0.1", BluetoothRadio.FramePort));
+        }
+
+        /// <summary>
+        /// The RFCOMM channel over the frame socket: a Write goes out as one record; the records
+        /// that come in are read as 1024-byte frames.
+        /// </summary>
+        private sealed class RecordStream : Stream
+        {
+            private const int frameLength = 1024;
+            private readonly TcpClient tcp;
+            private readonly NetworkStream net;
+            private byte[] frame = new byte[0];
+            private int position;
+
+            public RecordStream(TcpClient tcp)
+            {
+                this.tcp = tcp;
+                net = tcp.GetStream();
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                var record = new byte[count + 2];
+                record[0] = (byte)(count >> 8);
+                record[1] = (byte)count;
+                Array.Copy(buffer, offset, record, 2, count);
+                net.Write(record, 0, record.Length);
+            }
+
+            /// <summary>
+            /// Returns 0 once the device has closed the link.
+            /// </summary>
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (position == frame.Length)
+                {
+                    var header = new byte[2];
+                    if (!Fill(header, 2))
+                    {
+                        return 0;
+                    }
+                    int length = header[0] << 8 | header[1];
+                    frame = new byte[Math.Max(length, frameLength)];
+                    position = 0;
+                    if (!Fill(frame, length))
+                    {
+                        return 0;
+                    }
+                }
+                int n = Math.Min(count, frame.Length - position);
+                Array.Copy(frame, position, buffer, offset, n);
+                position += n;
+                return n;
+            }
+
+            private bool Fill(byte[] buffer, int count)
+            {
+                for (int done = 0, n; done < count; done += n)
+                {
+                    n = net.Read(buffer, done, count - done);
+                    if (n == 0)
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                tcp.Close();
+                base.Dispose(disposing);
+            }
+
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
         }
     }
 }

@@ -11,6 +11,8 @@ HTTP (127.0.0.1, port from --port or INSTRUMENT_HTTP_PORT, default 8080):
   POST /_control/measure?Dose=1.25%20mGy     the probe measures these values; pushes the measurement
 Discovery (UDP, port from --udp-port or INSTRUMENT_UDP_PORT, default 2014, 0 = off): answers "*" sent
 to the loopback broadcast address with the unit's name from identity.xml.
+Frames (TCP, port from --frame-port or INSTRUMENT_FRAME_PORT, default 0 = off): the USB/Bluetooth frame
+protocol of frame_front.py from the same store.
 --files DIR serves that folder in place; without it a temporary copy of files/ is served.
 Prints "ready" once listening.
 """
@@ -21,6 +23,7 @@ import threading
 import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
+from frame_front import FrameFront
 from store import Store
 
 
@@ -72,6 +75,7 @@ def main():
     p = argparse.ArgumentParser()
     p.add_argument("--port", type=int, default=int(os.environ.get("INSTRUMENT_HTTP_PORT", 8080)))
     p.add_argument("--udp-port", type=int, default=int(os.environ.get("INSTRUMENT_UDP_PORT", 2014)))
+    p.add_argument("--frame-port", type=int, default=int(os.environ.get("INSTRUMENT_FRAME_PORT", 0)))
     p.add_argument("--files")
     a = p.parse_args()
     Handler.store = Store(a.files)
@@ -80,6 +84,8 @@ def main():
         sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         sock.bind(("127.255.255.255", a.udp_port))
         threading.Thread(target=discovery, args=(Handler.store, sock), daemon=True).start()
+    if a.frame_port:
+        FrameFront(Handler.store, a.frame_port)
     print("ready", flush=True)
     server.serve_forever()
 
