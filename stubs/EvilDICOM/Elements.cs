@@ -1,3 +1,4 @@
+// Part of the stand-in for the EvilDICOM library (not served): see DICOMObject.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;

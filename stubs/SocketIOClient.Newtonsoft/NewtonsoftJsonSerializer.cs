@@ -1,3 +1,4 @@
+// Stands in for the SocketIOClient.Newtonsoft.Json package (not served): a Newtonsoft-based IJsonSerializer for SocketIOClient 3.0.6.
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using SocketIOClient.JsonSerializer;
