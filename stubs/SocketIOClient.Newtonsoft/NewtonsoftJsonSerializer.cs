@@ -5,9 +5,8 @@ using SocketIOClient.JsonSerializer;
 
 namespace SocketIOClient.Newtonsoft.Json
 {
-    // Stand-in for the SocketIOClient.Newtonsoft.Json package (not served): serializes emitted
-    // arguments and deserializes received ones with Newtonsoft.Json, so JTokens and classes with
-    // public fields go out as their JSON. Binary attachments are not used by the callers: byte[]
+    // Serializes emitted arguments and deserializes received ones with Newtonsoft.Json, so JTokens
+    // and classes with public fields go out as their JSON. Binary attachments are not used by the callers: byte[]
     // goes out as a base64 string and no bytes are attached.
     public class NewtonsoftJsonSerializer : IJsonSerializer
     {

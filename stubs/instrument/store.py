@@ -2,8 +2,8 @@
 
 Holds the base unit's files (identity, firmware, probe state, probe settings, sessions,
 measurements, layouts, icons) in a folder and reports every file that the unit pushes to its
-host (probe state, probe settings, live measurement). The transports (http_front.py; later the
-USB/Bluetooth frame protocol) serve this store and add no behaviour of their own.
+host (probe state, probe settings, live measurement). The transports (http_front.py and the
+USB/Bluetooth frame protocol, frame_front.py) serve this store and add no behaviour of their own.
 """
 import datetime
 import os

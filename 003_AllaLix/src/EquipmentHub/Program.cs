@@ -6,7 +6,7 @@ namespace EquipmentHub
     {
         static void Main(string[] args)
         {
-            // "console": run the service logic in this process (mono has no service host for ServiceBase.Run)
+            // "console": run the service logic in this process
             if (args.Length > 0 && args[0] == "console")
             {
                 new Service1().OnDebug();

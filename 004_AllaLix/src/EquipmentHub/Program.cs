@@ -14,7 +14,7 @@ namespace EquipmentHub
             AppDomain.CurrentDomain.UnhandledException += (sender, e) => {
                 LocalLog.Append("[" + System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] Unhandled exception, the service is stopping: " + e.ExceptionObject + Environment.NewLine);
             };
-            // "console": run the service logic in this process (mono has no service host for ServiceBase.Run)
+            // "console": run the service logic in this process
             if (args.Length > 0 && args[0] == "console")
             {
                 new Service1().OnDebug();

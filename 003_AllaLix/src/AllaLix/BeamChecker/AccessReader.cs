@@ -386,8 +386,8 @@ namespace AllaLix.BeamChecker
                     meas.baseline.ssd = new Ssd { units = "cm", value = ConvertValueToInt(reader.GetValue(21).ToString()) };
                     meas.baseline.doserate = new Doserate { units = "MU/MIN", value = ConvertValueToInt(reader.GetValue(22).ToString()) };
                     meas.baseline.dose = new Dose { units = "MU", value = ConvertValueToInt(reader.GetValue(23).ToString()) };
-                    // Index 25 feeds both the description and level one, and 26 feeds level two,
-                    // so levels one to ten take indexes 25–34.
+                    // Index 25 feeds level one and 26 level two, so levels one to ten take
+                    // indexes 25–34.
                     meas.baseline.actionLevels = new ActionLevels
                     {
                         one = ConvertValueToInt(reader.GetValue(25).ToString()),

@@ -5,16 +5,10 @@ namespace X2Sdk.Communication.Commands
     /// </summary>
     internal enum BuCommandIds : ushort
     {
-        GetVersion = 513,
-        ReadFile = 514,
         OpenWrite = 518,
         WriteNext = 519,
         CloseFile = 520,
         HostReady = 521,
-        ProbeMode = 530,
-        SetAck = 538,
-        Ack = 541,
-        SetAccessMode = 756,
 
         // Events sent by the base unit.
         StartOfFile = 769,
