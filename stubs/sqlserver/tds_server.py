@@ -81,15 +81,8 @@ def done(token=0xFD, status=0, command=0xC1, count=0):
     return struct.pack('<BHHQ', token, status, command, count)
 
 
-def plp(data):
-    if data is None:
-        return b'\xff' * 8
-    return struct.pack('<QI', len(data), len(data)) + data + b'\x00\x00\x00\x00' if data else b'\x00' * 12
-
-
 TYPE_INFO = {'int4': b'\x26\x04', 'int8': b'\x26\x08', 'flt': b'\x6d\x08', 'bit': b'\x68\x01',
-             'dt2': b'\x2a\x07', 'guid': b'\x24\x10', 'str': b'\xe7\x40\x1f' + COLLATION,
-             'strmax': b'\xe7\xff\xff' + COLLATION, 'bin': b'\xa5\x40\x1f', 'binmax': b'\xa5\xff\xff'}
+             'dt2': b'\x2a\x07', 'guid': b'\x24\x10', 'str': b'\xe7\x40\x1f' + COLLATION}
 
 
 def column_kind(values):
@@ -109,16 +102,12 @@ def column_kind(values):
         return 'dt2'
     if isinstance(first, uuid.UUID):
         return 'guid'
-    if isinstance(first, bytes):
-        return 'binmax' if any(len(v) > 8000 for v in values) else 'bin'
-    return 'strmax' if any(len(str(v)) > 4000 for v in values) else 'str'
+    return 'str'
 
 
 def encode_value(kind, value):
-    if kind in ('str', 'strmax', 'bin', 'binmax'):
-        data = None if value is None else bytes(value) if kind.startswith('bin') else str(value).encode('utf-16-le')
-        if kind.endswith('max'):
-            return plp(data)
+    if kind == 'str':
+        data = None if value is None else str(value).encode('utf-16-le')
         return b'\xff\xff' if data is None else struct.pack('<H', len(data)) + data
     if value is None:
         return b'\x00'
@@ -145,31 +134,10 @@ def result_set(names, rows):
 
 # ---- parameter decoding (RPC) ----------------------------------------------------------------------
 
-def read_plp(p, pos):
-    total = struct.unpack_from('<Q', p, pos)[0]
-    pos += 8
-    if total == 0xFFFFFFFFFFFFFFFF:
-        return None, pos
-    chunks = []
-    while True:
-        size = struct.unpack_from('<I', p, pos)[0]
-        pos += 4
-        if size == 0:
-            return b''.join(chunks), pos
-        chunks.append(p[pos:pos + size])
-        pos += size
-
-
-def time_date(raw, scale, time_len):
-    seconds = int.from_bytes(raw[:time_len], 'little') / 10 ** scale
-    days = int.from_bytes(raw[time_len:time_len + 3], 'little')
-    return datetime.datetime(1, 1, 1) + datetime.timedelta(days=days, seconds=seconds)
-
-
 def read_value(p, pos):
     """Reads TYPE_INFO and value of one RPC parameter; returns a value sqlite can bind and the new pos."""
     kind = p[pos]
-    if kind in (0x26, 0x68, 0x6D, 0x6F, 0x24, 0x6E):  # INTN BITN FLTN DATETIMN GUID MONEYN
+    if kind in (0x26, 0x68, 0x6D, 0x6F, 0x24):  # INTN BITN FLTN DATETIMN GUID
         size = p[pos + 2]
         raw, pos = p[pos + 3:pos + 3 + size], pos + 3 + size
         if size == 0:
@@ -182,9 +150,6 @@ def read_value(p, pos):
             return struct.unpack('<d' if size == 8 else '<f', raw)[0], pos
         if kind == 0x24:
             return str(uuid.UUID(bytes_le=raw)), pos
-        if kind == 0x6E:
-            high, low = struct.unpack('<iI', raw) if size == 8 else (0, struct.unpack('<i', raw)[0])
-            return ((high << 32) + low) / 10000, pos
         if size == 8:
             days, ticks = struct.unpack('<iI', raw)
             moment = datetime.timedelta(days=days, milliseconds=round(ticks * 10 / 3))
@@ -197,40 +162,19 @@ def read_value(p, pos):
         raw, pos = p[pos + 2:pos + 2 + size], pos + 2 + size
         days = datetime.timedelta(days=int.from_bytes(raw, 'little'))
         return (datetime.date(1, 1, 1) + days).isoformat() if size else None, pos
-    if kind in (0x2A, 0x2B):  # DATETIME2N DATETIMEOFFSETN
-        scale, size = p[pos + 1], p[pos + 2]
-        raw, pos = p[pos + 3:pos + 3 + size], pos + 3 + size
-        if size == 0:
-            return None, pos
-        time_len = size - (3 if kind == 0x2A else 5)
-        value = time_date(raw, scale, time_len)
-        if kind == 0x2B:
-            value += datetime.timedelta(minutes=struct.unpack('<h', raw[-2:])[0])
-        return str(value), pos
-    if kind in (0x6A, 0x6C):  # DECIMALN NUMERICN
-        scale, size = p[pos + 3], p[pos + 4]
-        raw, pos = p[pos + 5:pos + 5 + size], pos + 5 + size
-        if size == 0:
-            return None, pos
-        magnitude = int.from_bytes(raw[1:], 'little') / 10 ** scale
-        return magnitude if raw[0] else -magnitude, pos
-    if kind in (0x63, 0x23, 0x22):  # NTEXT TEXT IMAGE (SqlClient sends a long statement as NTEXT)
-        pos += 5 if kind == 0x22 else 10
+    if kind == 0x63:  # NTEXT (SqlClient sends a long statement as NTEXT)
+        pos += 10
         size = struct.unpack_from('<i', p, pos)[0]
         raw, pos = (None, pos + 4) if size < 0 else (p[pos + 4:pos + 4 + size], pos + 4 + size)
-    elif kind in (0xE7, 0xEF, 0xA7, 0xAF, 0xA5, 0xAD):  # N/VAR/CHAR, VAR/BINARY
-        max_len = struct.unpack_from('<H', p, pos + 1)[0]
-        pos += 3 if kind in (0xA5, 0xAD) else 8
-        if max_len == 0xFFFF:
-            raw, pos = read_plp(p, pos)
-        else:
-            size = struct.unpack_from('<H', p, pos)[0]
-            raw, pos = (None, pos + 2) if size == 0xFFFF else (p[pos + 2:pos + 2 + size], pos + 2 + size)
+    elif kind == 0xE7:  # NVARCHAR
+        pos += 8
+        size = struct.unpack_from('<H', p, pos)[0]
+        raw, pos = (None, pos + 2) if size == 0xFFFF else (p[pos + 2:pos + 2 + size], pos + 2 + size)
     else:
         raise SqlError(8016, 'tds_server: parameter type 0x%02X is not supported' % kind)
-    if raw is None or kind in (0xA5, 0xAD, 0x22):
+    if raw is None:
         return raw, pos
-    return raw.decode('utf-16-le' if kind in (0xE7, 0xEF, 0x63) else 'cp1252'), pos
+    return raw.decode('utf-16-le'), pos
 
 
 # ---- T-SQL to SQLite ---------------------------------------------------------------------------------
@@ -239,13 +183,6 @@ def to_sqlite(sql, database):
     sql = re.sub(r'\[([^\]]*)\]', r'"\1"', sql)
     # three-part names of the current database and the dbo schema both mean SQLite's main database
     sql = re.sub(r'(?:"?%s"?\s*\.\s*)?"?\bdbo\b"?\s*\.\s*' % re.escape(database), '', sql, flags=re.I)
-    sql = re.sub(r'\bGETDATE\s*\(\s*\)', "datetime('now', 'localtime')", sql, flags=re.I)
-    sql = re.sub(r'\bISNULL\s*\(', 'IFNULL(', sql, flags=re.I)
-    sql = re.sub(r"(?<![\w'])N'", "'", sql)
-    sql = re.sub(r'\(\s*MAX\s*\)', '', sql, flags=re.I)  # NVARCHAR(MAX) in CREATE TABLE
-    top = re.match(r'(\s*SELECT\s+(?:DISTINCT\s+)?)TOP\s*\(?\s*(\d+|@\w+)\s*\)?', sql, re.I)
-    if top:
-        sql = top.group(1) + sql[top.end():].rstrip().rstrip(';') + ' LIMIT ' + top.group(2)
     return sql
 
 
@@ -264,8 +201,6 @@ class Session(socketserver.BaseRequestHandler):
                 self.send(reply)
                 if not ok:
                     break
-            elif kind == 0x06:
-                self.send(done(0xFD, 0x20, 0))
             elif kind in (0x01, 0x03):
                 self.send(self.answer(kind, data[struct.unpack_from('<I', data)[0]:]))
         if self.db is not None:
@@ -366,8 +301,6 @@ class Session(socketserver.BaseRequestHandler):
 
     def execute(self, sql, params, done_token):
         more = 0x01 if done_token == 0xFF else 0
-        if re.match(r'\s*SET\s', sql, re.I):  # session options SqlClient or a caller may send
-            return done(done_token, more, 0)
         cursor = self.db.execute(to_sqlite(sql, self.database), params)
         if cursor.description is None:
             count = max(cursor.rowcount, 0)
