@@ -32,6 +32,17 @@ namespace EquipmentHub.Tests
             }.SelectMany(p => p).ToArray();
         }
 
+        // The same in implicit VR little endian (the DICOM default): tag, 4-byte length, value; with a patient and Rows.
+        static byte[] Im(ushort g, ushort e, byte[] v) =>
+            BitConverter.GetBytes(g).Concat(BitConverter.GetBytes(e)).Concat(BitConverter.GetBytes((uint)v.Length)).Concat(v).ToArray();
+        static byte[] ImplicitDicom(string modality, string seriesUid, string sopUid, string patientId) => new[]
+        {
+            new byte[128], Encoding.ASCII.GetBytes("DICM"), El(2, 0x10, "UI", Txt("1.2.840.10008.1.2", '\0')),
+            Im(8, 0x18, Txt(sopUid, '\0')), Im(8, 0x20, Txt("20240310")), Im(8, 0x30, Txt("101530")), Im(8, 0x60, Txt(modality)),
+            Im(0x10, 0x10, Txt("QA^Beta")), Im(0x10, 0x20, Txt(patientId)), Im(0x20, 0x0E, Txt(seriesUid, '\0')),
+            Im(0x28, 0x10, BitConverter.GetBytes((ushort)512)), Im(0x7FE0, 0x10, new byte[64])
+        }.SelectMany(p => p).ToArray();
+
         static string NewDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "upload-" + Guid.NewGuid().ToString("N"));
@@ -81,6 +92,7 @@ namespace EquipmentHub.Tests
             Write(dir, "ct2", Dicom("CT", "1.2.826.9.1", null), QaDay, sent); // no SOP instance UID, no extension
             Write(dir, "mr1.dcm", Dicom("MR", "1.2.826.9.2", "1.2.826.9.2.1"), QaDay, sent);
             Write(dir, "rt1.dcm", Dicom("RTIMAGE", "1.2.826.9.3", "1.2.826.9.3.1"), QaDay); // modality filtered out
+            Write(dir, "rt2.dcm", ImplicitDicom("RTIMAGE", "1.2.826.9.4", "1.2.826.9.4.1", "PID-002"), QaDay, sent); // kept by patient ID
             Write(dir, "old.dcm", Dicom("CT", "1.2.826.9.1", "1.2.826.9.1.9"), QaDay.AddDays(-30)); // outside the date range
             Write(dir, "report.pdf", Encoding.ASCII.GetBytes("%PDF-1.4 QA report"), QaDay.AddDays(-30), sent);
             Write(dir, "notes.txt", Encoding.ASCII.GetBytes("no filter takes text"), QaDay);
@@ -88,7 +100,8 @@ namespace EquipmentHub.Tests
             var filters = new object[]
             {
                 Filter(dir, 7, 1, new { archive, matchDateFilter = true, daysBefore = 1, daysAfter = 1, dateMatchOption = 1, settings = modality }),
-                Filter(dir, 8, 2, new { fileType = "pdf" })
+                Filter(dir, 8, 2, new { fileType = "pdf" }),
+                Filter(dir, 9, 0, new { settings = new[] { new { group = "0010", element = "0020", value = "PID-002", operation = "0" } } })
             };
             try
             {
@@ -100,28 +113,31 @@ namespace EquipmentHub.Tests
                     var start = platform.WaitFor("EhImageFileUploadStartProcessing", null, 60);
 
                     var message = platform.WaitFor("EhImageFileUploadMessage");
-                    Assert.Equal(new[] { "ui-1", "btn-3", "4" }, new[] { (string)message["socket"], (string)message["uploadButtonId"], (string)message["countedFiles"] });
+                    Assert.Equal(new[] { "ui-1", "btn-3", "5" }, new[] { (string)message["socket"], (string)message["uploadButtonId"], (string)message["countedFiles"] });
                     var files = platform.WaitFor("EhImageFileUploadSendTagsForAllFiles")["file"].ToDictionary(f => (string)f["fileName"]);
                     Assert.Equal(sent.Keys.OrderBy(n => n), files.Keys.OrderBy(n => n));
                     var ct1 = files["ct1.dcm"]["tags"];
                     Assert.Equal(new[] { "CT", "1.2.826.9.1", "20240310", "101530" },
                         new[] { "x00080060", "x0020000e", "x00080020", "x00080030" }.Select(t => (string)ct1[t]["value"]));
                     Assert.Equal("MR", (string)files["mr1.dcm"]["tags"]["x00080060"]["value"]);
+                    var rt2 = files["rt2.dcm"]["tags"];
+                    Assert.Equal(new[] { "QA^Beta", "PID-002", "20240310", "101530", "512" },
+                        new[] { "x00100010", "x00100020", "x00080020", "x00080030", "x00280010" }.Select(t => (string)rt2[t]["value"]));
                     Assert.Empty(files["report.pdf"]["tags"]);
                     string Series(string name) => (string)files[name]["seriesGuid"];
                     Assert.Equal(Series("ct1.dcm"), Series("ct2"));
-                    Assert.Equal(3, files.Values.Select(f => (string)f["seriesGuid"]).Distinct().Count());
+                    Assert.Equal(4, files.Values.Select(f => (string)f["seriesGuid"]).Distinct().Count());
 
                     // presign POST with the lambda key, then the PUT of the very bytes to the URL it answered
                     Assert.All(Lines(platform, "POST /presign"), l => Assert.Equal(LambdaKey, (string)l["authorization"]));
-                    Assert.Equal(4, Lines(platform, "POST /presign").Count);
+                    Assert.Equal(5, Lines(platform, "POST /presign").Count);
                     foreach (var name in sent.Keys)
                         Assert.Equal(sent[name], File.ReadAllBytes(Path.Combine(platform.UploadDir, Bucket, Series(name), name)));
-                    Assert.Equal(new[] { 0, 1, 2, 3 }, Lines(platform, "EhImageFileUploadSendUploaded").Select(l => (int)l["data"][0]["fileUploadNo"]).OrderBy(n => n));
+                    Assert.Equal(new[] { 0, 1, 2, 3, 4 }, Lines(platform, "EhImageFileUploadSendUploaded").Select(l => (int)l["data"][0]["fileUploadNo"]).OrderBy(n => n));
 
                     Assert.Equal(42, (int)start["reportId"]);
                     Assert.Equal(files.Values.Select(f => (string)f["seriesGuid"]).Distinct().OrderBy(g => g), start["seriesGuids"].Values<string>().OrderBy(g => g));
-                    Assert.Equal(new[] { 7, 7, 8 }, start["equipmentIds"].Values<int>().OrderBy(n => n));
+                    Assert.Equal(new[] { 7, 7, 8, 9 }, start["equipmentIds"].Values<int>().OrderBy(n => n));
                     Assert.Empty(Lines(platform, "POST /start-processing"));
 
                     // DICOM filter archives (series guid + name), the pdf filter deletes; the rest stays
@@ -130,7 +146,7 @@ namespace EquipmentHub.Tests
                     while ((Directory.GetFiles(archive).Length < 3 || File.Exists(Path.Combine(dir, "report.pdf"))) && DateTime.UtcNow < deadline)
                         System.Threading.Thread.Sleep(100);
                     Assert.Equal(archived, Directory.GetFiles(archive).Select(Path.GetFileName).OrderBy(n => n));
-                    Assert.Equal(new[] { "notes.txt", "old.dcm", "rt1.dcm" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
+                    Assert.Equal(new[] { "notes.txt", "old.dcm", "rt1.dcm", "rt2.dcm" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
                 }
             }
             finally
