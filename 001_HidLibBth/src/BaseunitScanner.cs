@@ -282,9 +282,9 @@ namespace HidLib.Bth
                 return;
             }
 
-            Stop();
-
             NotifyScanningTimedOut();
+
+            Stop();
         }
 
         #endregion timeout timer

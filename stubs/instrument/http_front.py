@@ -5,12 +5,12 @@ HTTP (127.0.0.1, port from --port or INSTRUMENT_HTTP_PORT, default 8080):
   GET /any/file          the stored file, 404 when missing
   POST /any/file         stores the body (e.g. /keepalive.xml, /settings/probesettings.xml);
                          POST /measurement/store stores the live measurement into the current session
-  GET /events            long poll: a pushed file (body, Location header = its path), or an empty
-                         body when nothing was pushed within 3 s
+  GET /events            poll: a pushed file (body, Location header = its path), or an empty
+                         body when nothing was pushed within 10 ms
   POST /_control/probe?status=Ready          changes the probe state (any attribute) and pushes it
   POST /_control/measure?Dose=1.25%20mGy     the probe measures these values; pushes the measurement
 Discovery (UDP, port from --udp-port or INSTRUMENT_UDP_PORT, default 2014, 0 = off): answers "*" sent
-to the loopback broadcast address with the unit's name from identity.xml.
+to any of this machine's addresses (broadcast included) with the unit's name from identity.xml.
 Frames (TCP, port from --frame-port or INSTRUMENT_FRAME_PORT, default 0 = off): the USB/Bluetooth frame
 protocol of frame_front.py from the same store.
 --files DIR serves that folder in place; without it a temporary copy of files/ is served.
@@ -40,7 +40,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         if self.path == "/events":
-            pushed = self.store.next_push(3)
+            pushed = self.store.next_push(0.01)
             return self.answer(200, pushed[1], pushed[0]) if pushed else self.answer(200)
         data = self.store.read(self.path)
         self.answer(404) if data is None else self.answer(200, data)
@@ -82,7 +82,7 @@ def main():
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     if a.udp_port:
         sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-        sock.bind(("127.255.255.255", a.udp_port))
+        sock.bind(("0.0.0.0", a.udp_port))
         threading.Thread(target=discovery, args=(Handler.store, sock), daemon=True).start()
     if a.frame_port:
         FrameFront(Handler.store, a.frame_port)

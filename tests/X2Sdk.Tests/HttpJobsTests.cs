@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using X2Sdk.Connections;
@@ -191,10 +190,8 @@ namespace X2Sdk.Tests
         }
 
         [Fact]
-        public void DiscoveryFindsUnitOnLoopback()
+        public void DiscoveryFindsUnitOnThisMachine()
         {
-            // Search from this machine's loopback address only, so the probe stays on 127.255.255.255.
-            typeof(HttpBaseUnitDiscovery).GetField("hostName", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "localhost");
             var discovery = new HttpBaseUnitDiscovery();
             var finished = new TaskCompletionSource<ReadOnlyCollection<IDiscoveredBaseUnit>>();
             discovery.SearchFinished += units => finished.TrySetResult(units);
@@ -202,7 +199,7 @@ namespace X2Sdk.Tests
 
             var unit = (HttpDiscoveredBaseUnit)Assert.Single(Instrument.Wait(finished));
             Assert.Equal("Base Unit 1042", unit.Name);
-            Assert.Equal(IPAddress.Loopback, unit.Address);
+            Assert.Contains(unit.Address, Dns.GetHostAddresses(Dns.GetHostName()));
         }
     }
 }

@@ -130,6 +130,20 @@ namespace X2Sdk.Tests
         }
 
         [Fact]
+        public void ReadsFileWithProgress()
+        {
+            UsbSdkConnection connection = Open();
+            var progress = new BlockingCollection<string>();
+            int length = connection.ReadFile("/sessions/1/a17c03e2.xml", (name, done, max) => progress.Add($"{name} {done}/{max}")).Length;
+
+            string seen;
+            do
+                Assert.True(progress.TryTake(out seen, 5000), "no progress");
+            while (seen != $"/sessions/1/a17c03e2.xml {length}/{length}");
+            connection.Close();
+        }
+
+        [Fact]
         public void WritesFileWithProgress()
         {
             UsbSdkConnection connection = Open();

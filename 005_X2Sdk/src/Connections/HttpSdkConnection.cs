@@ -59,20 +59,23 @@ namespace X2Sdk.Connections
         /// </summary>
         private void AsyncThreadMain()
         {
-            // The poll has a client of its own, so ReadFile and WriteFile need not wait for it.
-            var client = new TimeoutWebClient { BaseAddress = uri.ToString() };
             while (IsOpen)
             {
                 try
                 {
                     byte[] fileData;
                     string fileName;
+                    // Holding the lock across the request makes ReadFile and WriteFile wait for
+                    // the current poll to finish.
+                    lock(lockObject)
                     {
                         fileData = client.DownloadData("/events");
                         if (fileData.Length <= 0)
                         {
                             continue;
                         }
+                        // ResponseHeaders belong to the last request on the shared client, so they
+                        // are read before the lock is released.
                         fileName = client.ResponseHeaders[HttpResponseHeader.Location];
                         log.Debug("Received file {0}.", fileName);
 

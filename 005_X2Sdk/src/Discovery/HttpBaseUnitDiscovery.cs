@@ -33,11 +33,6 @@ namespace X2Sdk.Discovery
         private readonly object lockObject = new object();
         private readonly Collection<IDiscoveredBaseUnit> baseUnits = new Collection<IDiscoveredBaseUnit>();
 
-        /// <summary>
-        /// The host whose addresses are searched from; null means this machine.
-        /// </summary>
-        private static string hostName;
-
         private int clientCount;
         private Thread thread;
         private SearchFinishedHandler searchFinished;
@@ -263,7 +258,7 @@ namespace X2Sdk.Discovery
         /// </summary>
         private static Collection<uint> GetHostAddresses()
         {
-            IPAddress[] hostAddresses = Dns.GetHostAddresses(hostName ?? Dns.GetHostName());
+            IPAddress[] hostAddresses = Dns.GetHostAddresses(Dns.GetHostName());
             var addresses = new Collection<uint>();
 
             foreach (IPAddress hostAddress in hostAddresses)

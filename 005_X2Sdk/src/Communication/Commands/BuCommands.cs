@@ -150,14 +150,11 @@ namespace X2Sdk.Communication.Commands
                 WriteFileProgress(this, e);
         }
 
-        /// <summary>
-        /// The progress callback and user state are not passed to the reader here.
-        /// </summary>
         public byte[] ReadFile(string fileName, Action<ProgressEventArgs> progressCallback = null, object userState = null)
         {
             try
             {
-                return fileReader.ReadFile(fileName);
+                return fileReader.ReadFile(fileName, progressCallback, userState);
             }
             catch (Exception exception)
             {

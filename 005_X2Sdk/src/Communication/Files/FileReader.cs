@@ -19,8 +19,8 @@ namespace X2Sdk.Communication.Files
         private Exception fileException;
         private DateTime timeoutTime;
 
-        private readonly Action<ProgressEventArgs> progressCallback;
-        private readonly object userState;
+        private Action<ProgressEventArgs> progressCallback;
+        private object userState;
 
         public FileReader(BuEventHandler buEventHandler, BuCommands buCommands, Action<ProgressEventArgs> progressCallback = null, object userState = null)
         {
@@ -31,10 +31,12 @@ namespace X2Sdk.Communication.Files
             this.userState = userState;
         }
 
-        public byte[] ReadFile(string fileName)
+        public byte[] ReadFile(string fileName, Action<ProgressEventArgs> progressCallback, object userState)
         {
             lock (lockObject)
             {
+                this.progressCallback = progressCallback;
+                this.userState = userState;
                 // The 10 second window restarts on every progress event, so it bounds the silence
                 // between chunks, not the whole transfer.
                 timeoutTime = DateTime.Now.AddMilliseconds(10000);

@@ -30,6 +30,11 @@ namespace X2Sdk.Communication.Files
             get { return (int) fileMemoryStream.Position; }
         }
 
+        public int FileLength
+        {
+            get { return (int) fileLength; }
+        }
+
         public ReadFileBuilder()
         {
             id = Guid.NewGuid();

@@ -55,8 +55,7 @@ namespace X2Sdk.Communication.Files
                 OnFileException(ex);
             }
 
-            // Progress is raised even after an error; it carries no total bytes, so TotalBytes
-            // stays at its default.
+            // Progress is raised even after an error.
             OnFileProgress(readFileBuilder);
         }
 
@@ -86,7 +85,7 @@ namespace X2Sdk.Communication.Files
         {
             if (ReadFileProgress != null)
             {
-                ReadFileProgress(this, new FileProgressEventArgs { BytesTranceived = readFileBuilder.BytesReceived, Exception = null });
+                ReadFileProgress(this, new FileProgressEventArgs { BytesTranceived = readFileBuilder.BytesReceived, TotalBytes = readFileBuilder.FileLength, Exception = null });
             }
         }
 
