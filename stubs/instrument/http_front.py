@@ -1,7 +1,7 @@
 """Stand-in for the measuring instrument's base unit over the network: its HTTP API and its UDP
 discovery answer, serving the file store of store.py.
 
-HTTP (127.0.0.1, port from --port or INSTRUMENT_HTTP_PORT, default 8080):
+HTTP (all of this machine's addresses, port from --port or INSTRUMENT_HTTP_PORT, default 8080):
   GET /any/file          the stored file, 404 when missing
   POST /any/file         stores the body (e.g. /keepalive.xml, /settings/probesettings.xml);
                          POST /measurement/store stores the live measurement into the current session
@@ -79,7 +79,7 @@ def main():
     p.add_argument("--files")
     a = p.parse_args()
     Handler.store = Store(a.files)
-    server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
+    server = ThreadingHTTPServer(("0.0.0.0", a.port), Handler)
     if a.udp_port:
         sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         sock.bind(("0.0.0.0", a.udp_port))
