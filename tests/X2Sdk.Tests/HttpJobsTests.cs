@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.IO.Packaging;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -8,6 +10,7 @@ using System.Threading.Tasks;
 using X2Sdk.Connections;
 using X2Sdk.Devices;
 using X2Sdk.Discovery;
+using X2Sdk.Exceptions;
 using X2Sdk.Interfaces;
 using X2Sdk.Models;
 using Xunit;
@@ -133,6 +136,8 @@ namespace X2Sdk.Tests
             Assert.Equal(0.001f, waveform.TimeInfo.Resolution);
             Assert.False(measurement["Kvp"].ScaledValue.HasValue);
             Assert.Equal("Too low signal", measurement["Kvp"].Error.Text);
+            Assert.Null(measurement.DebugMetadata);
+            Assert.True(measurement.Equals(unit.ReadMeasurement("1", session.Measurements[0])));
             unit.Disconnect();
         }
 
@@ -179,6 +184,19 @@ namespace X2Sdk.Tests
         }
 
         [Fact]
+        public void CloseWithoutOpenOrAfterFailedOpen()
+        {
+            var neverOpened = new HttpSdkConnection(instrument.Uri);
+            neverOpened.Closed += c => { };
+            neverOpened.Close();
+
+            var failed = new HttpSdkConnection(new Uri("http://127.0.0.1:1"));
+            Assert.Throws<ConnectionException>(() => failed.Open(instrument.Dispatcher));
+            failed.Close();
+            Assert.False(failed.IsOpen);
+        }
+
+        [Fact]
         public void DisconnectClosesConnection()
         {
             BaseUnit unit = Connect();
@@ -200,6 +218,17 @@ namespace X2Sdk.Tests
             var unit = (HttpDiscoveredBaseUnit)Assert.Single(Instrument.Wait(finished));
             Assert.Equal("Base Unit 1042", unit.Name);
             Assert.Contains(unit.Address, Dns.GetHostAddresses(Dns.GetHostName()));
+        }
+
+        [Fact]
+        public void ZipArchiveKeepsContentType()
+        {
+            Type zip = typeof(HttpSdkConnection).Assembly.GetType("X2Sdk.Communication.Utils.ZipArchive");
+            var stream = new MemoryStream();
+            using (var archive = (IDisposable)Activator.CreateInstance(zip, stream))
+                zip.GetMethod("AddFile", new[] { typeof(byte[]), typeof(string), typeof(string) }).Invoke(archive, new object[] { new byte[] { 1 }, "image/png", "icon.png" });
+            using (Package package = Package.Open(new MemoryStream(stream.ToArray())))
+                Assert.Equal("image/png", package.GetPart(new Uri("/icon.png", UriKind.Relative)).ContentType);
         }
     }
 }

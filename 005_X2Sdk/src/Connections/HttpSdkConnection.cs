@@ -157,12 +157,15 @@ namespace X2Sdk.Connections
             IsOpen = false;
             log.Info("Closing connection to {0}.", uri);
             // Abort interrupts a poll in progress. Join waits for the thread to end before Closed
-            // is raised.
+            // is raised; a thread that never started (Open not called or failed) is not joined.
             asyncThread.Abort();
-            asyncThread.Join();
-            if (Closed != null)
+            if (asyncThread.IsAlive)
             {
-                // Raised on every Close, whether or not the connection was open.
+                asyncThread.Join();
+            }
+            if (Closed != null && dispatcher != null)
+            {
+                // Raised on every Close after Open was called, whether or not the connection was open.
                 dispatcher.BeginInvoke(DispatcherPriority.Normal, Closed, this);
             }
         }

@@ -37,7 +37,8 @@ namespace X2Sdk.Connections
             default(CommunicationProtocolMode));
 
         /// <summary>
-        /// Keyed by HID path name, so there is at most one connection per device path.
+        /// Keyed by HID path name, so there is at most one connection per device path. Changes (on the
+        /// device manager's thread) and copies for callers are locked on the dictionary itself.
         /// </summary>
         private readonly Dictionary<string, UsbSdkConnection> connections = new Dictionary<string, UsbSdkConnection>();
 
@@ -88,7 +89,13 @@ namespace X2Sdk.Connections
         {
             // Returns a copy. Later connects and disconnects do not change a collection a caller
             // already holds.
-            get { return this.connections.Values.ToList().AsReadOnly(); }
+            get
+            {
+                lock (this.connections)
+                {
+                    return this.connections.Values.ToList().AsReadOnly();
+                }
+            }
         }
 
         private void DeviceManager_DeviceDisconnected(object sender, EventArgsLinkConnectivity e)
@@ -115,7 +122,10 @@ namespace X2Sdk.Connections
             // ConnectionUnavailable always delivers a closed connection.
             c.Close();
 
-            this.connections.Remove(hidDevice.PathName);
+            lock (this.connections)
+            {
+                this.connections.Remove(hidDevice.PathName);
+            }
 
             if (this.connectionUnavailable != null)
             {
@@ -143,7 +153,10 @@ namespace X2Sdk.Connections
             }
 
             var c = new UsbSdkConnection(hidDevice);
-            this.connections.Add(hidDevice.PathName, c);
+            lock (this.connections)
+            {
+                this.connections.Add(hidDevice.PathName, c);
+            }
 
             if (this.connectionAvailable != null)
             {

@@ -135,14 +135,16 @@ namespace X2Sdk.Connections
                 isOpening = false;
             }
 
-            IsOpen = status;
+            IsOpen = status && !alreadyConnected;
 
             // Raising any necessary events
             // Special treatment for already connected
             if (alreadyConnected)
             {
                 // An already-connected unit makes Open throw even if the handshake returned true,
-                // and Opened is then never raised.
+                // and Opened is then never raised. Close releases the socket and handlers first,
+                // as on the error path above.
+                Close();
                 throw new ConnectionException(this, string.Format("Base unit was already connected when trying to open {0} connection.", DeviceTypeName), ConnectionError.AlreadyConnected);
             }
             else if (Opened != null)
@@ -255,15 +257,17 @@ namespace X2Sdk.Connections
         /// <param name="messageTimeouts">Message timeout in milliseconds.</param>
         public void WriteFile(string fileName, byte[] fileData, FileProgressEventHandler progressCallback = null, long? messageTimeouts = null)
         {
-            // OnWriteProgress reads this field. It is cleared only when the write succeeds.
-            myWriteProgressCallback = progressCallback;
+            // OnWriteProgress reads this field. It is set and cleared under the write lock, so a
+            // concurrent write cannot replace it; it is cleared only when the write succeeds.
             try
             {
                 lock (lockObjectWrite)
                 {
+                    myWriteProgressCallback = progressCallback;
                     // The file name is passed as user state, so it comes back as the first
                     // argument of the progress callback.
                     commands.WriteFile(fileName, fileData, OnWriteProgress, fileName, messageTimeouts);
+                    myWriteProgressCallback = null;
                 }
             }
             catch (Exception e)
@@ -272,7 +276,6 @@ namespace X2Sdk.Connections
                 // exception.
                 throw new FileException(string.Format("An exception occured while writing file {0}.", fileName), FileError.WriteError, e);
             }
-            myWriteProgressCallback = null;
             log.Debug("Wrote file {0}.", fileName);
         }
 
@@ -287,13 +290,14 @@ namespace X2Sdk.Connections
             // The empty-file error is thrown after the try, because the generic catch would
             // otherwise rewrap it as FileError.Unknown and lose FileError.EmptyFile.
             Exception delayedException = null;
-            myReadProgressCallback = progressCallback;
             byte[] fileData;
             try
             {
                 lock (lockObjectRead)    
                 {
+                    myReadProgressCallback = progressCallback;
                     fileData = commands.ReadFile(fileName, OnReadProgress, fileName);
+                    myReadProgressCallback = null;
                     if (fileData.Length == 0)
                     {
                         delayedException = new FileException(string.Format("The file {0} is empty.", fileName), FileError.EmptyFile);
@@ -316,7 +320,6 @@ namespace X2Sdk.Connections
             {
                 throw new FileException(string.Format("An unknown exception occured while reading file {0}.", fileName), FileError.Unknown, e);
             }
-            myReadProgressCallback = null;
 
             if (delayedException != null)
             {

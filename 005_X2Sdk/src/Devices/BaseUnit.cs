@@ -463,6 +463,11 @@ namespace X2Sdk.Devices
                 return;
             }
 
+            // Attached again after a Close detached it, and removed first so that it is never
+            // attached twice.
+            this.Connection.FileReceived -= this.ConnectionFileReceived;
+            this.Connection.FileReceived += this.ConnectionFileReceived;
+
             // A background thread lets the Opened handler return at once; Initialized is then
             // raised on this thread.
             new System.Threading.Thread(this.Initialize) { Name = @"InitBaseUnit", IsBackground = true }.Start();
@@ -478,7 +483,7 @@ namespace X2Sdk.Devices
             if (this.Connection != null)
             {
                 // Only FileReceived is detached. Opened stays attached, so reopening the same
-                // connection runs Initialize again.
+                // connection attaches FileReceived and runs Initialize again.
                 this.Connection.FileReceived -= this.ConnectionFileReceived;
             }
         }
@@ -517,10 +522,11 @@ namespace X2Sdk.Devices
                 return;
             }
 
-            // Close is called only while open, so a repeated Dispose does nothing more.
+            // Disconnect (keep-alive stopped, handlers detached, connection closed) runs only while
+            // open, so a repeated Dispose does nothing more.
             if (this.Connection.IsOpen)
             {
-                this.Connection.Close();
+                this.Disconnect();
             }
         }
     }

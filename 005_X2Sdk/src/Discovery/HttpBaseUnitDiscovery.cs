@@ -182,22 +182,35 @@ namespace X2Sdk.Discovery
                 log.Debug("Discovering base units on network {0} (IP {1}).", subnetAdr, hostAdr);
 
                 var endpoint = new IPEndPoint(subnetAdr, port);
-                // Binding to the adapter's own address makes the probe leave through that adapter.
-                // Port 0 lets the OS pick the local port.
-                var broadcaster = new UdpClient(new IPEndPoint(hostAdr, 0));
-                broadcaster.EnableBroadcast = true;
+                // An adapter that cannot bind or send (e.g. network unreachable) is skipped, so the
+                // other adapters are still searched and the search still finishes.
+                try
+                {
+                    // Binding to the adapter's own address makes the probe leave through that adapter.
+                    // Port 0 lets the OS pick the local port.
+                    var broadcaster = new UdpClient(new IPEndPoint(hostAdr, 0));
+                    broadcaster.EnableBroadcast = true;
 
-                udpClients.Add(broadcaster);
+                    udpClients.Add(broadcaster);
 
-                broadcaster.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, HttpBaseUnitDiscovery.timeout);
-                broadcaster.Client.ReceiveTimeout = HttpBaseUnitDiscovery.timeout;
+                    broadcaster.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, HttpBaseUnitDiscovery.timeout);
+                    broadcaster.Client.ReceiveTimeout = HttpBaseUnitDiscovery.timeout;
 
-                byte[] probe = Encoding.ASCII.GetBytes("*");
+                    byte[] probe = Encoding.ASCII.GetBytes("*");
 
-                broadcaster.Send(probe, probe.Length, endpoint);
-                // Only one receive is posted per client, so each adapter takes at most one reply
-                // per attempt.
-                broadcaster.BeginReceive(ReceiveAsyncCallback, new Tuple<UdpClient, IPEndPoint>(broadcaster, endpoint));
+                    broadcaster.Send(probe, probe.Length, endpoint);
+                    // Only one receive is posted per client, so each adapter takes at most one reply
+                    // per attempt.
+                    broadcaster.BeginReceive(ReceiveAsyncCallback, new Tuple<UdpClient, IPEndPoint>(broadcaster, endpoint));
+                }
+                catch (SocketException ex)
+                {
+                    log.Warn("Could not send a discovery probe on network {0} (IP {1}): {2}", subnetAdr, hostAdr, ex.Message);
+                    lock (this.lockObject)
+                    {
+                        this.clientCount--;
+                    }
+                }
             }
 
             var start = DateTime.Now;
@@ -295,10 +308,8 @@ namespace X2Sdk.Discovery
                 }
             }
 
-            // If no adapter matches, this returns the address with its last byte set to 255
-            // instead of a mask. The caller ORs it with the address, so the result keeps the
-            // address unchanged.
-            return address & 0xffffff00U | 0xff;
+            // If no adapter matches, a 255.255.255.0 mask is assumed, in the same byte order.
+            return BitConverter.ToUInt32(new byte[] { 255, 255, 255, 0 }, 0);
         }
     }
 }

@@ -179,8 +179,8 @@ namespace X2Sdk.Models
             bool skey = meas.SensorKey == this.SensorKey;
             bool sName = meas.SensorName == this.SensorName;
             bool md = meas.Metadata.Equals(this.Metadata);
-            // DebugMetadata can be null, and this comparison calls Equals on it.
-            bool dmd = meas.DebugMetadata.Equals(this.DebugMetadata);
+            // DebugMetadata can be null; two null values are equal.
+            bool dmd = meas.DebugMetadata == null ? this.DebugMetadata == null : meas.DebugMetadata.Equals(this.DebugMetadata);
             // Settings and items compare in order, so the same entries in another order are not
             // equal.
             bool s = Enumerable.SequenceEqual<NamedString>(meas.Settings, this.Settings);

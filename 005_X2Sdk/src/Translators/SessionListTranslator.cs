@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Xml;
 
 using X2Sdk.Models;
@@ -40,9 +41,8 @@ namespace X2Sdk.Translators
                 // A missing attribute makes the indexer return null, so this throws
                 // NullReferenceException.
                 string id = node.Attributes["id"].Value;
-                // The date is parsed with the current culture, unlike
-                // MeasurementSessionTranslator, which parses with the invariant culture.
-                DateTime date = DateTime.Parse(node.Attributes["date"].Value);
+                // The date is parsed with the invariant culture, as in MeasurementSessionTranslator.
+                DateTime date = DateTime.Parse(node.Attributes["date"].Value, CultureInfo.InvariantCulture);
 
                 col.Add(new KeyValuePair<string, DateTime>(id, date));
             }

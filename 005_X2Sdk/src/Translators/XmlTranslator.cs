@@ -43,8 +43,8 @@ namespace X2Sdk.Translators
         public T ReadBytes(byte[] xml)
         {
             // Bytes are always decoded as UTF-8 without regard to any encoding declared in the
-            // XML. A byte order mark at the start is kept as a character.
-            return Read(utf8.GetString(xml));
+            // XML. A byte order mark at the start is dropped.
+            return Read(utf8.GetString(xml).TrimStart('\uFEFF'));
         }
 
         /// <summary>

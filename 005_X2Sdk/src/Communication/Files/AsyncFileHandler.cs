@@ -84,6 +84,7 @@ namespace X2Sdk.Communication.Files
                 AsyncFileProgress(this, new FileProgressEventArgs()
                 {
                     BytesTranceived = readFileBuilder.BytesReceived,
+                    TotalBytes = readFileBuilder.FileLength,
                     Exception = null
                 });
             }

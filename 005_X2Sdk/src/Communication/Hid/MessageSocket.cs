@@ -151,7 +151,7 @@ namespace X2Sdk.Communication.Hid {
 						rxFrameCounter = (byte)((rxFrameCounter + 1) % 16);
 						if (rxFrameCounter != (frameData[1] & 0x0F))
 						{
-							string.Format("********** FrameCounter mismatch. (framecounter) {0} != {1} (frameData[1] & 0x0F)",
+							log.Warn("********** FrameCounter mismatch. (framecounter) {0} != {1} (frameData[1] & 0x0F)",
 								rxFrameCounter, frameData[1] & 0x0F);
 						}
 					}

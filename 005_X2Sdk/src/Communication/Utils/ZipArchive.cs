@@ -20,7 +20,7 @@ namespace X2Sdk.Communication.Utils
 
         public void AddFile(Stream fileDataStream, string contentType, Uri fileUri)
         {
-            var part = package.CreatePart(fileUri, "text/xml", CompressionOption.Normal);
+            var part = package.CreatePart(fileUri, contentType, CompressionOption.Normal);
             fileDataStream.CopyTo(part.GetStream());
         }
 
