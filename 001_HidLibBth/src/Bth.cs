@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading;
 using NLog;
 
@@ -157,7 +158,10 @@ namespace HidLib.Bth
             }
             catch (Exception)
             {
+                // No callback comes for a connect that did not start, so nothing would end the
+                // wait below; Connect gets the exception instead.
                 connecting = false;
+                throw;
             }
 
             manualResetEvent.WaitOne();
@@ -269,7 +273,11 @@ namespace HidLib.Bth
             InputReportBuffer = new byte[InputReportByteLength];
             try
             {
-                Read(ref inputReportBuffer, ref success);
+                // A frame that has not begun within the timeout leaves the read unsuccessful.
+                if (bthClient.Client.Poll(timeout * 1000, SelectMode.SelectRead))
+                {
+                    Read(ref inputReportBuffer, ref success);
+                }
             }
             catch (Exception)
             {

@@ -48,6 +48,11 @@ namespace HidLib.Bth
         private static readonly object lockConn = new object();
         private static readonly object lockWait = new object();
         private static readonly object lockStartScan = new object();
+        /// <summary>
+        /// Held for every use of baseunitsSource: the scanner, connect threads and the host reach it
+        /// from different threads.
+        /// </summary>
+        private static readonly object lockSource = new object();
 
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
 
@@ -88,8 +93,12 @@ namespace HidLib.Bth
         {
             get
             {
-                IEnumerable<BthDevice> result = Baseunits != null ? Baseunits.Values : null;
-                return result;
+                // A copy, so callers can enumerate it while other threads add or remove units.
+                lock (lockSource)
+                {
+                    IEnumerable<BthDevice> result = Baseunits != null ? Baseunits.Values.ToList() : null;
+                    return result;
+                }
             }
         }
 
@@ -206,14 +215,17 @@ namespace HidLib.Bth
             if (units == null || !units.Any())
                 return;
 
-            foreach (var info in units)
+            lock (lockSource)
             {
-                UpdateNameInSource(info);
+                foreach (var info in units)
+                {
+                    UpdateNameInSource(info);
 
-                if (ExistsBaseunit(info))
-                    continue;
+                    if (ExistsBaseunit(info))
+                        continue;
 
-                AddBaseunit(CreateBthDevice(info));
+                    AddBaseunit(CreateBthDevice(info));
+                }
             }
         }
 
@@ -244,16 +256,19 @@ namespace HidLib.Bth
             // Same address with the same name keeps the existing device and drops the new one.
             // Otherwise the old entry is disconnected, unhooked and disposed first, so Add below
             // cannot hit a duplicate key.
-            if(baseunitsSource.ContainsKey(addr)) 
+            lock (lockSource)
             {
-                string currentName = baseunitsSource[addr].Info.DeviceName;
-                if (currentName.Equals(baseunit.Info.DeviceName)) return;//Same name
-                // A scan that only reports the address must not replace a known readable name.
-                if (IsMacAddress(baseunit.Info.DeviceName))
-                   baseunit.Info.DeviceName = currentName;
-                RemoveBaseunit(baseunitsSource[addr]);
+                if(baseunitsSource.ContainsKey(addr)) 
+                {
+                    string currentName = baseunitsSource[addr].Info.DeviceName;
+                    if (currentName.Equals(baseunit.Info.DeviceName)) return;//Same name
+                    // A scan that only reports the address must not replace a known readable name.
+                    if (IsMacAddress(baseunit.Info.DeviceName))
+                       baseunit.Info.DeviceName = currentName;
+                    RemoveBaseunit(baseunitsSource[addr]);
+                }
+                baseunitsSource.Add(addr, baseunit);
             }
-            baseunitsSource.Add(addr, baseunit);
             log.Debug("Added base unit to baseunitsSource");
         }
         
@@ -283,11 +298,14 @@ namespace HidLib.Bth
             log.Debug("Clear baseunitsSource");
             // Copied because RemoveBaseunit changes the dictionary while we iterate. Connected
             // units are kept so a live link survives a rescan.
-            var deviceList = new List<BthDevice>(baseunitsSource.Values);
-            foreach (var device in deviceList)
+            lock (lockSource)
             {
-                if (!device.Connected)
-                    RemoveBaseunit(device);
+                var deviceList = new List<BthDevice>(baseunitsSource.Values);
+                foreach (var device in deviceList)
+                {
+                    if (!device.Connected)
+                        RemoveBaseunit(device);
+                }
             }
         }
 
@@ -316,11 +334,14 @@ namespace HidLib.Bth
 
         private void CleanDisposedDevices()
         {
-            var deviceList = new List<BthDevice>(baseunitsSource.Values);
-            foreach (var device in deviceList)
+            lock (lockSource)
             {
-                if (device.IsDisposed)
-                    RemoveBaseunit(device);
+                var deviceList = new List<BthDevice>(baseunitsSource.Values);
+                foreach (var device in deviceList)
+                {
+                    if (device.IsDisposed)
+                        RemoveBaseunit(device);
+                }
             }
         }
 
@@ -512,12 +533,17 @@ namespace HidLib.Bth
             if (macAddr == null) return null;
             // Lookup uses the caller's string as given. An unknown address gets a new device,
             // which is registered before it is returned.
-            if (Baseunits.ContainsKey(macAddr))
+            lock (lockSource)
             {
-                return Baseunits[macAddr];
+                if (Baseunits.ContainsKey(macAddr))
+                {
+                    return Baseunits[macAddr];
+                }
             }
 
-            var btMacAddr = BluetoothAddress.Parse(macAddr);
+            // A string that is no address (e.g. a unit's name) finds no device.
+            BluetoothAddress btMacAddr;
+            if (!BluetoothAddress.TryParse(macAddr, out btMacAddr)) return null;
 
             BluetoothDeviceInfo info = null;
             try
@@ -580,11 +606,14 @@ namespace HidLib.Bth
         public void Dispose()
         {
             Stop();
-            foreach (var baseunit in Baseunits.Values)
+            lock (lockSource)
             {
-                baseunit.Dispose();
+                foreach (var baseunit in Baseunits.Values)
+                {
+                    baseunit.Dispose();
+                }
+                baseunitsSource.Clear();
             }
-            baseunitsSource.Clear();
             log.Debug("Cleared baseunitsSource");
         }
 

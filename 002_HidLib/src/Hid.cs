@@ -551,7 +551,7 @@ namespace HidLib
             {
                 try
                 {
-                    success = HidD_GetInputReport(hidHandle, inputReportBuffer, inputReportBuffer.Length + 1);
+                    success = HidD_GetInputReport(hidHandle, inputReportBuffer, inputReportBuffer.Length);
                 }
                 catch (Exception exception)
                 {
@@ -641,15 +641,17 @@ namespace HidLib
                         switch (result)
                         {
                             case FileIO.WAIT_OBJECT_0:
-                                // Fills numberOfBytesRead for the completed read. It passes false
-                                // for waiting because the event has already fired.
-                                FileIO.GetOverlappedResult(readHandle, (IntPtr)overlapped, ref numberOfBytesRead, false);
-                                success = true;
+                                // Fills numberOfBytesRead for the completed read and tells whether
+                                // it succeeded. It passes false for waiting because the event has
+                                // already fired.
+                                success = FileIO.GetOverlappedResult(readHandle, (IntPtr)overlapped, ref numberOfBytesRead, false);
                                 break;
                             case FileIO.WAIT_TIMEOUT:
-                                // Cancelled on timeout. The handles stay open, so a later Read can
-                                // retry.
+                                // Cancelled on timeout, and waited for until the cancelled read has
+                                // let go of the buffer and the overlapped structure. The handles stay
+                                // open, so a later Read can retry.
                                 FileIO.CancelIo(readHandle);
+                                FileIO.GetOverlappedResult(readHandle, (IntPtr)overlapped, ref numberOfBytesRead, true);
                                 success = false;
                                 Debug.WriteLine("HID Connection: ReadFile: WaitForSingleObject: WAIT_TIMEOUT");
                                 break;
@@ -735,7 +737,7 @@ namespace HidLib
             {
                 try
                 {
-                    var success = HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length + 1);
+                    var success = HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length);
                     return success;
                 }
                 catch (Exception exception)
@@ -790,9 +792,10 @@ namespace HidLib
                                 success = true;
                                 break;
                             case FileIO.WAIT_TIMEOUT:
-                                // The pending write is cancelled and false is returned. The
-                                // handles stay open for later writes.
+                                // The pending write is cancelled, waited for, and false is returned.
+                                // The handles stay open for later writes.
                                 FileIO.CancelIo(writeHandle);
+                                FileIO.GetOverlappedResult(writeHandle, (IntPtr)overlapped, ref numberOfBytesWritten, true);
                                 Debug.WriteLine("HID Connection: WriteFile: WaitForSingleObject: WAIT_TIMEOUT");
                                 break;
                             default:

@@ -44,6 +44,18 @@ namespace InTheHand.Net
             return new BluetoothAddress(value);
         }
 
+        /// <summary>
+        /// As Parse, but false (and a null result) for a null string or one that is no address.
+        /// </summary>
+        public static bool TryParse(string bluetoothString, out BluetoothAddress result)
+        {
+            var hex = bluetoothString == null ? "" : bluetoothString.Replace(":", "").Replace("-", "");
+            long value;
+            result = hex.Length == 12 && long.TryParse(hex, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out value)
+                ? new BluetoothAddress(value) : null;
+            return result != null;
+        }
+
         public override string ToString()
         {
             return value.ToString("X12", CultureInfo.InvariantCulture);
@@ -170,6 +182,18 @@ namespace InTheHand.Net.Sockets
         }
 
         /// <summary>
+        /// The connection's socket, null while not connected.
+        /// </summary>
+        public Socket Client
+        {
+            get
+            {
+                var open = stream as RecordStream;
+                return open == null ? null : open.Client;
+            }
+        }
+
+        /// <summary>
         /// Devices in range that answered an inquiry, at most maxDevices: the base unit while its
         /// frame socket accepts, none without a radio.
         /// </summary>
@@ -271,6 +295,11 @@ namespace InTheHand.Net.Sockets
             {
                 this.tcp = tcp;
                 net = tcp.GetStream();
+            }
+
+            public Socket Client
+            {
+                get { return tcp.Client; }
             }
 
             public override void Write(byte[] buffer, int offset, int count)

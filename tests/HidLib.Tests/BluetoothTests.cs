@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using HidLib.Bth;
 using X2Sdk.Tests;
@@ -80,6 +81,32 @@ namespace HidLib.Tests
             Assert.True(device.Read(5000));
             Assert.Equal(1025, device.InputReportBuffer.Length);
             Assert.Equal(new byte[] { 0x03, 0x04 }, device.InputReportBuffer.Skip(5).Take(2)); // DeviceReady (772)
+        }
+
+        [Fact]
+        public void ReadTimesOutWhileBaseUnitIsSilent()
+        {
+            BthDevice device = Connect();
+            Task<bool> read = Task.Run(() => device.Read(500));
+            Assert.True(read.Wait(5000), "Read ignored its timeout");
+            Assert.False(read.Result);
+            Assert.True(device.Write(new byte[] { 0, 0, 0, 2, 0x02, 0x09 })); // HostReady
+            Assert.True(device.Read(5000));
+            Assert.Equal(new byte[] { 0x03, 0x04 }, device.InputReportBuffer.Skip(5).Take(2));
+        }
+
+        [Fact]
+        public void UnitsAreListedWhileConnectsAddThem()
+        {
+            manager.Start();
+            var canceled = new CountdownEvent(50);
+            manager.ConnectionCanceled += (s, e) => canceled.Signal();
+            for (int i = 0; i < 50; i++)
+                manager.ConnectAddr("0000000000" + i.ToString("X2"), false);
+            Task listing = Task.Run(() => { while (!canceled.IsSet) manager.BaseunitNames.ToList(); });
+            Assert.True(canceled.Wait(20000));
+            listing.Wait();
+            Assert.Equal(50, manager.BaseunitNames.Count);
         }
 
         [Fact]

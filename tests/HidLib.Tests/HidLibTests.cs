@@ -11,10 +11,13 @@ namespace HidLib.Tests
         /// <summary>
         /// The host asks for a base unit by address on a machine without a Bluetooth radio: the
         /// manager makes no attempt and reports the connect as canceled. The frame instrument's
-        /// port gives the simulated radio, so it is unset here.
+        /// port gives the simulated radio, so it is unset here. A unit's name instead of its address
+        /// is canceled the same way.
         /// </summary>
-        [Fact]
-        public void ConnectAddrWithoutRadioIsCanceled()
+        [Theory]
+        [InlineData("00:11:22:AA:BB:CC")]
+        [InlineData("X2 Base Unit")]
+        public void ConnectAddrWithoutRadioIsCanceled(string address)
         {
             string port = Environment.GetEnvironmentVariable("INSTRUMENT_FRAME_PORT");
             Environment.SetEnvironmentVariable("INSTRUMENT_FRAME_PORT", null);
@@ -25,7 +28,7 @@ namespace HidLib.Tests
             try
             {
                 Assert.False(manager.Capable);
-                manager.ConnectAddr("00:11:22:AA:BB:CC", false);
+                manager.ConnectAddr(address, false);
                 Assert.True(canceled.Wait(5000));
                 Assert.False(manager.Connected);
             }

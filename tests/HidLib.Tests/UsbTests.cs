@@ -70,5 +70,21 @@ namespace HidLib.Tests
                 Assert.Equal(new byte[] { 0, 0, 0, 0, 2, 0x03, 0x04, 0 }, device.InputReportBuffer.Take(8));
             }
         }
+
+        [Fact]
+        public void ReadFailsWhenUnitDropsLink()
+        {
+            using (var manager = new HidDeviceManager(Vid, Pids))
+            {
+                HidDevice device = Start(manager);
+                // SetAck (538) every 1 s, then HostReady: DeviceReady asks for an ack, and the unit
+                // drops the link when none answers within 1 s.
+                Assert.True(device.Write(new byte[] { 0, 0, 0, 4, 0x02, 0x1A, 0, 1 }));
+                Assert.True(device.Read(2000));
+                Assert.True(device.Write(new byte[] { 0, 0, 0, 2, 0x02, 0x09 }));
+                Assert.True(device.Read(2000));
+                Assert.False(device.Read(5000));
+            }
+        }
     }
 }
