@@ -20,15 +20,22 @@ namespace HidLib.Bth
             get { return capable; }
             private set
             {
-                bool oldCapable = capable;
-                capable = value;
-                // Reports a change, and also the first result after Start even if unchanged, so
-                // the manager always learns the initial state.
-                if (startedNewCheck || capable != oldCapable)
+                bool notify;
+                // Timer callbacks, Start and Stop set it from different threads; the change is
+                // decided under the lock and reported outside it.
+                lock (capabilityLock)
+                {
+                    bool oldCapable = capable;
+                    capable = value;
+                    // Reports a change, and also the first result after Start even if unchanged, so
+                    // the manager always learns the initial state.
+                    notify = startedNewCheck || capable != oldCapable;
+                    startedNewCheck = false;
+                }
+                if (notify)
                 {
                     NotifyCapabilityChanged();
                 }
-                startedNewCheck = false;
             }
         }
 
