@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -129,6 +130,53 @@ namespace EquipmentHub.Tests
             finally
             {
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void OlderHubPostsEveryNewScreenshotOfOnePoll()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "faults-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var names = new[] { 1, 2, 3, 4, 5 }.Select(d => "screen_2024_04_0" + d + " 10_00_00.png").ToArray();
+            foreach (var name in names) Screenshot(Path.Combine(dir, name), false);
+            try
+            {
+                using (var platform = new Platform())
+                using (var hub = new Hub("EquipmentHub003", platform))
+                {
+                    platform.WaitFor("ehVersion");
+                    platform.Send("TurnOnFaultCapture", Watch(7, dir, "", platform.Url + "/fault-capture", "key-7", "ui-on"));
+                    // one poll lists all five, in the folder's own order: each is posted once
+                    foreach (var name in names)
+                        platform.WaitForLine(l => (string)l["http"] == "POST /fault-capture" && (string)l["body"]["name"] == name, 45, "fault capture of " + name);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void OlderHubAppendsEachFolderErrorToItsLog()
+        {
+            using (var platform = new Platform())
+            using (var hub = new Hub("EquipmentHub003", platform))
+            {
+                platform.WaitFor("ehVersion");
+                string log = Path.Combine(hub.Folder, "log.txt");
+                foreach (var socket in new[] { "ui-1", "ui-2" })
+                {
+                    platform.Send("CheckFaultCaptureFolder", new { socket, folder = "/missing-" + socket, wildcard = "*.png", machine = 4, listFiles = false });
+                    platform.WaitFor("appError", m => (string)m["socket"] == socket);
+                }
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (!(File.Exists(log) && File.ReadAllText(log).Contains("/missing-ui-2")) && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(100);
+                string text = File.ReadAllText(log);
+                Assert.Contains("Websocket service started", text);
+                Assert.Contains("(/missing-ui-1) does not exist", text);
+                Assert.Contains("(/missing-ui-2) does not exist", text);
             }
         }
     }

@@ -185,7 +185,7 @@ namespace EquipmentHub.FaultCapture
                 string now = "[" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] ";
 
                 sb.AppendLine(now + msg + "." + exception);
-                System.IO.File.WriteAllText(ProjectFilePath + "log.txt", sb.ToString());
+                System.IO.File.AppendAllText(ProjectFilePath + "log.txt", sb.ToString());
                 sb.Clear();
             }
             catch (Exception er)

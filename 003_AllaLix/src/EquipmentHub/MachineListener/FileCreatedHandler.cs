@@ -47,7 +47,14 @@ namespace EquipmentHub.MachineListener
             {
                 while (GlobalQueue.Queue.TryDequeue(out var queued))
                 {
-                    queued.handler.processFile(queued.path);
+                    try
+                    {
+                        queued.handler.processFile(queued.path);
+                    }
+                    catch (Exception ex)
+                    {
+                        SocketConsoleLog.Log("machineId: " + queued.handler.machineId.ToString(), "Failed to process fault image " + queued.path + ": " + ex.Message);
+                    }
                 }
             }
             finally
@@ -282,10 +289,9 @@ namespace EquipmentHub.MachineListener
         private static Image Base64ToImage(string base64String)
         {
             byte[] bytes = Convert.FromBase64String(base64String);
-            using (var stream = new MemoryStream(bytes))
-            {
-                return Image.FromStream(stream);
-            }
+            // GDI+ reads from the stream for the image's whole lifetime, so it stays open.
+            var stream = new MemoryStream(bytes);
+            return Image.FromStream(stream);
         }
 
         /// <summary>

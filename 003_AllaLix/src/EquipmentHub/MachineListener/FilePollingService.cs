@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using EquipmentHub.FaultCapture;
@@ -29,8 +30,9 @@ namespace EquipmentHub.MachineListener
                 _handler = handler;
                 _lastChecked = lastChecked;
                 _cancellationTokenSource = new CancellationTokenSource();
+                var token = _cancellationTokenSource.Token;
 
-                _ = Task.Run(() => PollFolder(_cancellationTokenSource.Token));
+                _ = Task.Run(() => PollFolder(token));
             }
             else
             {
@@ -51,9 +53,9 @@ namespace EquipmentHub.MachineListener
 
                         // A file is queued only when its name date is later than _lastChecked.
                         // Names without a date parse to the epoch and are never queued once
-                        // _lastChecked is later. _lastChecked advances inside this loop, and
-                        // GetFiles gives no guaranteed order, so results depend on listing order.
-                        var files = dirInfo.GetFiles(_wildcard);
+                        // _lastChecked is later. _lastChecked advances inside this loop, so the
+                        // files are taken in name-date order, earliest first.
+                        var files = dirInfo.GetFiles(_wildcard).OrderBy(f => ExtractDate.GetDate(f.Name));
                         foreach (var file in files)
                         {
 

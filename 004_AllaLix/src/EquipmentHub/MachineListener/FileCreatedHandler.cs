@@ -354,13 +354,11 @@ namespace EquipmentHub.MachineListener
         // Convert Base64 string to an Image
         private static Image Base64ToImage(string base64String)
         {
-            // Image.FromStream is used inside a using block on the stream; the returned image is
-            // drawn right away by the caller.
+            // GDI+ reads from the stream for the image's whole lifetime, so the stream is left
+            // open; it holds only the decoded bytes.
             byte[] imageBytes = Convert.FromBase64String(base64String);
-            using (MemoryStream ms = new MemoryStream(imageBytes))
-            {
-                return Image.FromStream(ms);
-            }
+            MemoryStream ms = new MemoryStream(imageBytes);
+            return Image.FromStream(ms);
         }
 
         /// <summary>

@@ -43,9 +43,10 @@ namespace EquipmentHub.MachineListener
 
                 // Create a new CancellationTokenSource for the polling loop
                 _cancellationTokenSource = new CancellationTokenSource();
+                var token = _cancellationTokenSource.Token;
 
                 // Start the polling task
-                Task.Run(() => PollFolder(_cancellationTokenSource.Token));
+                Task.Run(() => PollFolder(token));
             }
             else
             {
