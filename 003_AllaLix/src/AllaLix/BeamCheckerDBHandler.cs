@@ -79,9 +79,8 @@ namespace AllaLix
                 return;
             }
 
-            // Add throws if "results" already exists, so this method works only while no earlier
-            // call on this instance has set "results". The other methods use the indexer.
-            jsonAnswer.Add("results", JsonConvert.SerializeObject(jsonResponse));
+            jsonAnswer.Remove("error");
+            jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
             WebSocket.EmitAsync("EhDownloadBeamChecker", jsonAnswer);
         }
 
@@ -112,6 +111,7 @@ namespace AllaLix
 
             // The response is serialized to a JSON string and nested inside the payload, so the
             // receiver must parse it a second time.
+            jsonAnswer.Remove("error");
             jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
             WebSocket.EmitAsync("EhDownloadDynamicQABC", jsonAnswer);
         }
@@ -143,6 +143,7 @@ namespace AllaLix
                 return;
             }
 
+            jsonAnswer.Remove("error");
             jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
             WebSocket.EmitAsync("EhListRoomsAndEnergies", jsonAnswer);
         }
@@ -173,6 +174,7 @@ namespace AllaLix
                 return;
             }
 
+            jsonAnswer.Remove("error");
             jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
             WebSocket.EmitAsync("EhGetDynamicQABCDelivery", jsonAnswer);
         }

@@ -11,7 +11,8 @@ namespace AllaLix
 {
     /// <summary>
     /// One handler serves one socket client. Every reply reuses the same jsonAnswer, so keys set by
-    /// an earlier call ("variable", "error", "results") are still present in later emits.
+    /// an earlier call ("variable", "results") are still present in later emits; a successful reply
+    /// drops an earlier "error".
     /// </summary>
     internal class BeamCheckerDBHandler
     {
@@ -78,7 +79,8 @@ namespace AllaLix
             }
             else
             {
-                jsonAnswer.Add("results", JsonConvert.SerializeObject(jsonResponse));
+                jsonAnswer.Remove("error");
+                jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
                 WebSocket.EmitAsync("EhDownloadBeamChecker", jsonAnswer);
             }
         }
@@ -107,6 +109,7 @@ namespace AllaLix
             }
             else
             {
+                jsonAnswer.Remove("error");
                 jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
                 WebSocket.EmitAsync("EhDownloadDynamicQABC", jsonAnswer);
             }
@@ -146,6 +149,7 @@ namespace AllaLix
             }
             else
             {
+                jsonAnswer.Remove("error");
                 jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
 
                 WebSocket.EmitAsync("EhListRoomsAndEnergies", jsonAnswer);
@@ -187,6 +191,7 @@ namespace AllaLix
             }
             else
             {
+                jsonAnswer.Remove("error");
                 jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
 
                 WebSocket.EmitAsync("EhGetDynamicQABCDelivery", jsonAnswer);

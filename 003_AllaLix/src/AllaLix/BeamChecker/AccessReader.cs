@@ -294,6 +294,7 @@ namespace AllaLix.BeamChecker
                 {
                     double.TryParse(reader.GetValue(0).ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out version);
                 }
+                reader.Close();
             }
             catch (Exception ex)
             {
