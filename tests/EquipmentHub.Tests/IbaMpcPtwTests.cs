@@ -186,5 +186,19 @@ namespace EquipmentHub.Tests
             platform.Send("DownloadPTWQuickcheck", new { socket = "ui-nofolder", databasePath = "*.qcw", server = Path.Combine(dir, "absent"), roomLabel = "Linac1", date = Day });
             Assert.StartsWith("Error while looking up trend data for PTW Quickcheck.", (string)Reply(platform, "appError", "ui-nofolder")["error"]);
         });
+
+        [Theory]
+        [InlineData("EquipmentHub004")]
+        [InlineData("EquipmentHub003")]
+        public void PtwQuickcheckListsAUnitWhoseModalityIsNeitherPhotonsNorElectrons(string program) => Run(program, (platform, dir) =>
+        {
+            File.WriteAllText(Path.Combine(dir, "p.qcw"), "<QuickCheck><TrendDataList>" +
+                Trend("2024-01-15T08:00:00", "Proton1", "Daily P", "Protons", 200) +
+                Trend("2024-01-16T08:00:00", "Proton1", "Daily P", "Protons", 200) + "</TrendDataList></QuickCheck>");
+
+            platform.Send("GetAllTreatmentUnitsPTWQuickcheck", new { socket = "ui-protons", databasePath = "*.qcw", server = dir, variable = "v1" });
+            var rooms = JObject.Parse((string)Reply(platform, "EhGetAllTreatmentUnitsPTWQuickcheck", "ui-protons")["results"])["rooms"];
+            Assert.Equal(200, (int)Assert.Single(Assert.Single(rooms)["energies"])["energy"]);
+        });
     }
 }

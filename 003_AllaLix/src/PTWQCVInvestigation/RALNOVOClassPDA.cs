@@ -140,7 +140,7 @@ namespace PTWQCVInvestigation
         }
 
         /// <summary>
-        /// Type and WorklistName must be non-null on this instance; the other side's may be null.
+        /// Type and WorklistName may be null on either side.
         /// Floats are compared exactly, so 6 and 6.0001 differ.
         /// </summary>
         public bool Equals(EnergyProfile other)
@@ -149,10 +149,10 @@ namespace PTWQCVInvestigation
 
             if (ReferenceEquals(this, other)) return true;
 
-            return (Type.Equals(other.Type)
+            return (string.Equals(Type, other.Type)
                 && Energy.Equals(other.Energy)
                 && Wedge.Equals(other.Wedge)
-                && WorklistName.Equals(other.WorklistName));
+                && string.Equals(WorklistName, other.WorklistName));
         }
 
         /// <summary>
