@@ -9,6 +9,7 @@ namespace AllaLix
     class FlukeHandler
     {
         string RxString = "", RxTemp = "";
+        int awaitedReplies = 0;
         SerialPort portSerial = null;
         Dictionary<string, object> jsonAnswer = new Dictionary<string, object>();
         public string SerialPort { get; set; }
@@ -25,8 +26,12 @@ namespace AllaLix
 
         private bool connect()
         {
+            if (portSerial != null)
+                close();
             portSerial = new SerialPort();
             portSerial.BaudRate = 9600;
+            // Commands such as "Ä" are single bytes beyond ASCII.
+            portSerial.Encoding = Encoding.GetEncoding("ISO-8859-1");
             portSerial.Handshake = Handshake.XOnXOff;
             portSerial.DataReceived += new SerialDataReceivedEventHandler(portSerial_DataReceived);
             portSerial.PortName = SerialPort;
@@ -35,7 +40,7 @@ namespace AllaLix
                 sendLog("Trying to open serial port");
                 portSerial.Open();
             }
-            catch(System.IO.IOException e)
+            catch(Exception e)
             {
                 sendError("Error opening serial port " + e.Message, e.Message);
                 return false;
@@ -83,15 +88,17 @@ namespace AllaLix
 
 			RxTemp += RxString;
 			this.sendLog(RxTemp);
-            if (RxString.Contains("\r"))
+            while (RxTemp.Contains("\r"))
             {
-                Console.WriteLine("Measurement data received from Tracker: " + RxTemp);
-				jsonAnswer["results"] = RxTemp;
+                string reply = RxTemp.Substring(0, RxTemp.IndexOf('\r') + 1);
+                Console.WriteLine("Measurement data received from Tracker: " + reply);
+				jsonAnswer["results"] = reply;
                 WebSocket.EmitAsync("EhDownloadFluke", jsonAnswer);
 
-                RxTemp = "";
+                RxTemp = RxTemp.Substring(reply.Length);
 
-                close();
+                if (--awaitedReplies <= 0)
+                    close();
             }
         }
 
@@ -114,6 +121,7 @@ namespace AllaLix
             {
                 jsonAnswer["results"] = "Error while communicating with Fluke";
                 WebSocket.EmitAsync("appError", jsonAnswer);
+                close();
                 return false;
             }
             return true;
@@ -131,6 +139,7 @@ namespace AllaLix
 
         private void DownloadFluke()
         {
+            awaitedReplies = 1;
             if (!SendMessage("R169\r", "Read displayed measurem."))
                 return; //measurem. value
 
@@ -176,6 +185,7 @@ namespace AllaLix
 
         private void InstrumentInfo()
         {
+            awaitedReplies = 5;
             if (!SendMessage("R1\r", "Firmw. Revision Date"))
                 return;
             

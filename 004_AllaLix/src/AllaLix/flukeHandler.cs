@@ -14,6 +14,7 @@ namespace AllaLix
 
         private string RxString = "";
         private string RxTemp = "";
+        private int awaitedReplies = 0;
         private SerialPort portSerial = null;
         private Dictionary<string, object> jsonAnswer = new Dictionary<string, object>();
         private SocketIO WebSocket = null;
@@ -32,10 +33,14 @@ namespace AllaLix
         private bool connect()
         {
             //Initialize SerialPort
+            if (portSerial != null)
+                close();
             portSerial = new SerialPort();
 
             // Port Configuration Settings
             portSerial.BaudRate = 9600;
+            // Commands such as "Ä" are single bytes beyond ASCII.
+            portSerial.Encoding = Encoding.GetEncoding("ISO-8859-1");
             // XOn/XOff flow control must match the device; the note warns against adding a DTR
             // setting.
             portSerial.Handshake = Handshake.XOnXOff; //don't add SoftDTR konfiguration
@@ -44,14 +49,13 @@ namespace AllaLix
 
             // Try to open portSerial COM_port
             portSerial.PortName = SerialPort;
-            // Only IOException is caught here; other open failures, such as a port already in use
-            // or a bad name, reach the caller.
+            // Every open failure, such as a port already in use or a bad name, is reported here.
             try
             {
                 sendLog("Trying to open serial port");
                 portSerial.Open();
             }
-            catch (System.IO.IOException exc)
+            catch (Exception exc)
             {
                 sendError("Error opening serial port " + exc.Message, exc.Message);
                 return false;
@@ -104,26 +108,27 @@ namespace AllaLix
             RxTemp += RxString;
             sendLog("" + RxTemp);
 
-            // The check looks at the latest chunk only; a reply whose "\r" lands in its own chunk
-            // still ends here.
-            if (RxString.Contains("\r"))
+            // A chunk may end one reply and begin the next, or hold several replies.
+            while (RxTemp.Contains("\r"))
             {
-                Console.WriteLine("Measurement data received from Tracker: " + RxTemp);
+                string reply = RxTemp.Substring(0, RxTemp.IndexOf('\r') + 1);
+                Console.WriteLine("Measurement data received from Tracker: " + reply);
 
-                // The whole reply, terminator included, is sent back, and then the port is closed,
-                // which ends the read started by DownloadFluke.
-                jsonAnswer["results"] = RxTemp;
+                // Each reply, terminator included, is sent back on its own. The port is closed after
+                // the last reply awaited, which ends the read started by DownloadFluke or Info.
+                jsonAnswer["results"] = reply;
                 WebSocket.EmitAsync("EhDownloadFluke", jsonAnswer);
 
                 //Flush rxtemp
-                RxTemp = "";
-                close();
+                RxTemp = RxTemp.Substring(reply.Length);
+                if (--awaitedReplies <= 0)
+                    close();
             }
         }
 
         /// <summary>
-        /// Returns false after reporting "appError" if the write throws; callers stop at the first
-        /// failure.
+        /// Returns false after reporting "appError" and closing the port if the write throws;
+        /// callers stop at the first failure.
         /// </summary>
         private bool SendMessage(string message, string instrName)
         {
@@ -147,6 +152,7 @@ namespace AllaLix
             {
                 jsonAnswer["results"] = "Error while communicating with Fluke";
                 WebSocket.EmitAsync("appError", jsonAnswer);
+                close();
                 return false;
             }
 
@@ -170,6 +176,7 @@ namespace AllaLix
         {
             
             // The reply is not read here; portSerial_DataReceived sends it on and closes the port.
+            awaitedReplies = 1;
             if (SendMessage("R169\r", "Read displayed measurem.") == false)
             {
                 return;
@@ -215,11 +222,12 @@ namespace AllaLix
         
 
         /// <summary>
-        /// Sends five read commands in a row without waiting between them, so their replies can
-        /// reach the handler merged into one RxTemp string.
+        /// Sends five read commands in a row without waiting between them. Each reply is sent back
+        /// on its own, and the port stays open until the fifth.
         /// </summary>
         private void InstrumentInfo()
         {           
+            awaitedReplies = 5;
 
             if (SendMessage("R1\r", "Firmw. Revision Date") == false)
             {
