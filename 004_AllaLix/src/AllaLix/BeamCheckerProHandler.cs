@@ -147,7 +147,7 @@ namespace AllaLix
                 // The window runs from midnight, days before lastDay, up to the end of lastDay.
                 // For endDate 2020-03-10 and days 7, that is 2020-03-03T00:00:00 to
                 // 2020-03-10T23:59:59.
-                body = DownloadAsync(serial, lastDay.AddDays(-days).ToString("yyyy-MM-ddTHH:mm:ss"), lastDay.ToString("yyyy-MM-dd") + "T23:59:59")
+                body = DownloadAsync(serial, lastDay.AddDays(-days).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), lastDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T23:59:59")
                     .GetAwaiter().GetResult();
             }
             catch (Exception ex)
