@@ -143,6 +143,12 @@ namespace AllaLix
                 return;
             }
 
+            if (jsonResponse.rooms == null)
+            {
+                this.sendError("Unable to get data from QA BeamChecker Plus (" + reader.Error + ")", "");
+                return;
+            }
+
             jsonAnswer.Remove("error");
             jsonAnswer["results"] = JsonConvert.SerializeObject(jsonResponse);
             WebSocket.EmitAsync("EhListRoomsAndEnergies", jsonAnswer);
@@ -171,6 +177,12 @@ namespace AllaLix
 
                 jsonResponse.errorCode = "Unable to retrieve list of rooms and energies from Beamchecker";
                 this.sendError("Unable to get data from QA BeamChecker Plus (" + reader.Error + ")", ex.ToString());
+                return;
+            }
+
+            if (jsonResponse.rooms == null)
+            {
+                this.sendError("Unable to get data from QA BeamChecker Plus (" + reader.Error + ")", "");
                 return;
             }
 
