@@ -200,5 +200,19 @@ namespace EquipmentHub.Tests
             var rooms = JObject.Parse((string)Reply(platform, "EhGetAllTreatmentUnitsPTWQuickcheck", "ui-protons")["results"])["rooms"];
             Assert.Equal(200, (int)Assert.Single(Assert.Single(rooms)["energies"])["energy"]);
         });
+
+        [Fact]
+        public void PtwQuickcheckTakesFractionalMillisecondsAndReportsAMissingSettingsFolder() => Run("EquipmentHub004", (platform, dir) =>
+        {
+            File.WriteAllText(Path.Combine(dir, "a.qcw"), "<QuickCheck><TrendDataList>" +
+                Trend("2024-01-15T08:00:00", "Linac1", "Daily 6X", "Photons", 6) + "</TrendDataList></QuickCheck>");
+
+            // JavaScript milliseconds as documented, e.g. "1615460937341.41"
+            platform.Send("DownloadPTWQuickcheck", new { socket = "ui-fraction", databasePath = "*.qcw", server = dir, roomLabel = "Linac1", date = Day + ".41" });
+            Assert.Contains("T08:00", (string)Reply(platform, "EhDownloadPTWQuickcheck", "ui-fraction")["results"]);
+
+            platform.Send("GetAllTreatmentUnitsPTWQuickcheck", new { socket = "ui-nofolder", databasePath = "*.qcw", server = Path.Combine(dir, "absent"), variable = "v1" });
+            Assert.StartsWith("Error while looking up units or energies for PTW Quickcheck.", (string)Reply(platform, "appError", "ui-nofolder")["error"]);
+        });
     }
 }

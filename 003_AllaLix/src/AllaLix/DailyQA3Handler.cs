@@ -47,7 +47,7 @@ namespace AllaLix
             jsonAnswer["socket"] = socketId;
 
             // Only empty strings are replaced by the defaults below. A null argument is kept as it
-            // is and ends up in the connection string.
+            // is and its key is left out of the connection string.
             if (Database == "")
             {
                 Database = "SNCData";
@@ -63,9 +63,8 @@ namespace AllaLix
                 ServerType = "0";
             }
             
-            // The values are joined without quoting, so a ';' inside any of them would split the
-            // connection string.
-            connectionString = "User=" + DBUser + ";Password=" + DBPassword + ";Database=" + Database + ";DataSource=" + DataSource + ";ServerType=" + ServerType;
+            // The builder quotes the values, so a ';' inside any of them stays part of that value.
+            connectionString = new FbConnectionStringBuilder { UserID = DBUser, Password = DBPassword, Database = Database, DataSource = DataSource, ["ServerType"] = ServerType }.ConnectionString;
         }
 
         public bool connect()
@@ -129,9 +128,10 @@ namespace AllaLix
                 DateTime start = origin.AddMilliseconds(long.Parse(requestDateFilter));
 
                 // Only the calendar day of the request is kept. The query below matches rows from
-                // 00:00:01 to 23:59:59 of that day, written in dd.MM.yyyy form.
+                // 00:00:00 of that day up to, not including, 00:00:00 of the next, written in
+                // dd.MM.yyyy form.
                 DateTime reqDateStart = new System.DateTime(start.Year, start.Month, start.Day, 0, 0, 0);
-                DateTime reqDateEnd = new System.DateTime(start.Year, start.Month, start.Day, 23, 59, 59);
+                DateTime reqDateEnd = reqDateStart.AddDays(1);
 
                 string templateKey = "";
 
@@ -204,7 +204,7 @@ namespace AllaLix
                         " dqat.AB_YSHIFT + (-1 * dqat.YSHIFT), dqatpl.CADOSE_LIM, dqatpl.QAFLAT_LIM, dqatpl.AXSYM_LIM, dqatpl.TRSYM_LIM, dqatpl.ENERGY_LIM, dqatpl.PENERGY_LIM, " +
                         " dqatpl.FSIZE_LIM, dqatpl.FSHIFT_LIM " +
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON (dqat.DATA_KEY = dqad.DATA_KEY) " +
-                        " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY) WHERE dqat.DATETIME <= '" + reqDateEnd.ToString("dd.MM.yyyy") + " 23:59:59' AND dqat.DATETIME >= '" + reqDateStart.ToString("dd.MM.yyyy") + " 00:00:01' " +
+                        " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY) WHERE dqat.DATETIME < '" + reqDateEnd.ToString("dd.MM.yyyy") + " 00:00:00' AND dqat.DATETIME >= '" + reqDateStart.ToString("dd.MM.yyyy") + " 00:00:00' " +
                         " ORDER BY dqat.DATETIME DESC;");
                 }
                 else if (dbVersion == "01.04.03.00" || dbVersion == "01.04.04.00")
@@ -228,7 +228,7 @@ namespace AllaLix
                         " dqat.ABS_BASELINE_EENERGY, dqat.ABS_BASELINE_XENERGY, dqat.ABS_BASELINE_XSIZE, dqat.ABS_BASELINE_XSHIFT, " +
                         " dqat.ABS_BASELINE_YSIZE, dqat.ABS_BASELINE_YSHIFT " +
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON (dqat.DATA_KEY = dqad.DATA_KEY) " +
-                        " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY) WHERE dqat.DATETIME <= '" + reqDateEnd.ToString("dd.MM.yyyy") + " 23:59:59' AND dqat.DATETIME >= '" + reqDateStart.ToString("dd.MM.yyyy") + " 00:00:01' " +
+                        " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY) WHERE dqat.DATETIME < '" + reqDateEnd.ToString("dd.MM.yyyy") + " 00:00:00' AND dqat.DATETIME >= '" + reqDateStart.ToString("dd.MM.yyyy") + " 00:00:00' " +
                         " AND dqat.FLAGS != 9 " +
                         " ORDER BY dqat.DATETIME DESC;");
                 }
@@ -491,7 +491,7 @@ namespace AllaLix
                 DateTime start = origin.AddMilliseconds(long.Parse(requestDateFilter));
 
                 DateTime reqDateStart = new System.DateTime(start.Year, start.Month, start.Day, 0, 0, 0);
-                DateTime reqDateEnd = new System.DateTime(start.Year, start.Month, start.Day, 23, 59, 59);
+                DateTime reqDateEnd = reqDateStart.AddDays(1);
 
                 string templateKey = "";
 
@@ -548,7 +548,7 @@ namespace AllaLix
                         " dqad.L1_COUNTS, dqad.L2_COUNTS, dqad.L3_COUNTS, dqad.T1_COUNTS, dqad.T2_COUNTS, dqad.T3_COUNTS, " +
                         " dqad.B1_COUNTS, dqad.B2_COUNTS, dqad.B3_COUNTS " +
                         " FROM DQA3_TREND dqat INNER JOIN DQA3_DATA dqad ON (dqat.DATA_KEY = dqad.DATA_KEY) " +
-                        " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY) WHERE dqat.DATETIME <= '" + reqDateEnd.ToString("dd.MM.yyyy") + " 23:59:59' AND dqat.DATETIME >= '" + reqDateStart.ToString("dd.MM.yyyy") + " 00:00:01' " +
+                        " INNER JOIN DQA3_TEMPLATE dqatpl ON (dqat.SET_KEY = dqatpl.SET_KEY) WHERE dqat.DATETIME < '" + reqDateEnd.ToString("dd.MM.yyyy") + " 00:00:00' AND dqat.DATETIME >= '" + reqDateStart.ToString("dd.MM.yyyy") + " 00:00:00' " +
                         " AND dqat.FLAGS != 9 " +
                         " ORDER BY dqat.DATETIME DESC;");
                 }else

@@ -142,14 +142,14 @@ namespace AllaLix
         }
         public void getResults(string date)
         {
-            DateTime epoch_time = new DateTime(1970, 1, 1, 0, 0, 0);
-            DateTime recovery_date = epoch_time.AddMilliseconds(long.Parse(date));
-            DateTime filterStart = new DateTime(recovery_date.Year, recovery_date.Month, recovery_date.Day, 0, 0, 0);
-            DateTime filterEnd = new DateTime(recovery_date.Year, recovery_date.Month, recovery_date.Day, 23, 59, 59);
-
             Dictionary<int, object> result = new Dictionary<int, object>();
             try
             {
+                DateTime epoch_time = new DateTime(1970, 1, 1, 0, 0, 0);
+                DateTime recovery_date = epoch_time.AddMilliseconds(long.Parse(date));
+                DateTime filterStart = new DateTime(recovery_date.Year, recovery_date.Month, recovery_date.Day, 0, 0, 0);
+                DateTime filterEnd = filterStart.AddDays(1);
+
                 if (!File.Exists(this.DataSource))
                 {
                     sendError(this.DataSource + " was not found or the Equipment Hub doesn't have access to  the database file.", this.DataSource + " was not found or Equipment Hub doesn't have access to database file");
@@ -174,8 +174,8 @@ namespace AllaLix
                         " LEFT JOIN EnergyConstancyTestResults on EnergyConstancyTestResults.BeamResult_Id = BeamResults.Id " +
                         " LEFT JOIN AnalysisParameterResults on AnalysisParameterResults.ProfileConstancyTestResult_Id = ProfileConstancyTestResults.Id " +
                         " LEFT JOIN Beams on Beams.Id = BeamResults.Beam_Id " +
-                        " WHERE BeamResults.Executed >= @filterStart AND BeamResults.Executed <= @filterEnd";
-                    SQLiteCommand command = new SQLiteCommand(sql2, connection);
+                        " WHERE BeamResults.Executed >= @filterStart AND BeamResults.Executed < @filterEnd";
+                    using SQLiteCommand command = new SQLiteCommand(sql2, connection);
                     command.Parameters.AddWithValue("@filterStart", filterStart);
                     command.Parameters.AddWithValue("@filterEnd", filterEnd);
                     using (SQLiteDataReader reader = command.ExecuteReader())

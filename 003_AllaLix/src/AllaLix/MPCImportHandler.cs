@@ -55,7 +55,7 @@ namespace AllaLix
                 var searchOption = (recurse) ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
 
                 // Look for directories with SN within the provided folder.
-                foreach (var SN_folder in searchFolder.EnumerateDirectories("*SN*", searchOption))
+                foreach (var SN_folder in EnumerateReadableDirectories(searchFolder, "*SN*", searchOption))
                 {
                     try {
                         if (ParseDirectoryNameForDate(SN_folder.Name).Date == recoveryDate.Date) // Compared dates without time
@@ -78,7 +78,7 @@ namespace AllaLix
                         }
                     }
 
-                    catch (Exception) { }
+                    catch (Exception e) { SocketConsoleLog.Log("MPC", "Skipped MPC result folder " + SN_folder.Name + ": " + e.Message); }
                 }
                 if (counter > 0)
                 {
@@ -98,6 +98,22 @@ namespace AllaLix
                 sendError("Error while looking up MPC Import files.",e.Message.ToString());
                 return "";
             }
+}
+
+// Like DirectoryInfo.EnumerateDirectories, but a subfolder that cannot be read is skipped
+// instead of ending the whole search.
+private static List<DirectoryInfo> EnumerateReadableDirectories(DirectoryInfo folder, string pattern, SearchOption searchOption)
+{
+    var found = new List<DirectoryInfo>(folder.GetDirectories(pattern));
+    if (searchOption == SearchOption.AllDirectories)
+    {
+        foreach (var subFolder in folder.GetDirectories())
+        {
+            try { found.AddRange(EnumerateReadableDirectories(subFolder, pattern, searchOption)); }
+            catch (UnauthorizedAccessException e) { SocketConsoleLog.Log("MPC", "Skipped folder " + subFolder.FullName + ": " + e.Message); }
+        }
+    }
+    return found;
 }
 
 private static string GetParentFolderName(FileInfo f)

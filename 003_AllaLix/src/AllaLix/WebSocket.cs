@@ -733,6 +733,7 @@ namespace AllaLix
         private void sendError(SocketIO socket, string socketId, String message)
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
+            parameters["socket"] = socketId;
             parameters["error"] = message;
             socket.EmitAsync("appError", parameters);
         }

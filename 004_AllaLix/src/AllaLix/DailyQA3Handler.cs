@@ -50,15 +50,14 @@ namespace AllaLix
 
             jsonAnswer["socket"] = socketId;
 
-            // An empty string is replaced by a default here. A null argument is not, and it goes
-            // into the connection string as an empty value.
+            // An empty string is replaced by a default here. A null argument is not, and its key is
+            // left out of the connection string.
             if (this.Database == "") { this.Database = "SNCData"; }
             if (this.DataSource == "") { this.DataSource = "localhost"; }
             if (this.ServerType == "") { this.ServerType = "0"; }
 
-            // The values are concatenated as they are, so any ';' inside one of them would start a
-            // new key in the connection string.
-            this.connectionString = "User=" + DBUser + ";Password=" + DBPassword + ";Database=" + Database + ";DataSource=" + DataSource + ";ServerType=" + ServerType;
+            // The builder quotes the values, so a ';' inside one of them stays part of that value.
+            this.connectionString = new FbConnectionStringBuilder { UserID = DBUser, Password = DBPassword, Database = Database, DataSource = DataSource, ["ServerType"] = ServerType }.ConnectionString;
         }
 
         /// <summary>
@@ -844,6 +843,7 @@ namespace AllaLix
             {
                 sendError("Error while fetching data from Daily QA3 database", ex.ToString());
                 this.WriteToLog("Error while fetching data from Daily QA3 database", ex.ToString());
+                this.close();
                 return;
             }
 

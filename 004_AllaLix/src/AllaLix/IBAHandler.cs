@@ -155,18 +155,17 @@ namespace AllaLix
             // The date is Unix milliseconds, taken as a day with no time zone; rows from midnight
             // up to, not including, the next midnight match. Example: 86400000 gives from
             // 1970-01-02 00:00 to 1970-01-03 00:00.
-            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
-            // long.Parse runs before the try, so a non-numeric date throws to the caller and is
-            // not reported on the socket.
-            DateTime dt = epoch.AddMilliseconds(long.Parse(date));
-            DateTime floorDateTime = new DateTime(dt.Year, dt.Month, dt.Day, 0, 0, 0);
-            DateTime ceilingDateTimePlusOne = floorDateTime.AddDays(1);
-
             Dictionary<Int32, Object> machineResults = new Dictionary<Int32, Object>();
 
 
             try
             {
+                DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
+                // A non-numeric date throws into the catch below and is reported on the socket.
+                DateTime dt = epoch.AddMilliseconds(long.Parse(date));
+                DateTime floorDateTime = new DateTime(dt.Year, dt.Month, dt.Day, 0, 0, 0);
+                DateTime ceilingDateTimePlusOne = floorDateTime.AddDays(1);
+
                 if (File.Exists(DataSource) == false)
                 {
                     sendError(DataSource + " was not found or the Equipment Hub doesn't have access to  the database file.", DataSource + " was not found or Equipment Hub doesn't have access to database file");
@@ -193,8 +192,7 @@ namespace AllaLix
                         " LEFT JOIN Beams on Beams.Id = BeamResults.Beam_Id " +
                         " WHERE BeamResults.Executed >= @filterStart AND BeamResults.Executed < @filterEnd";
 
-                    // This command is not in a using block, unlike in the other queries.
-                    SQLiteCommand command = new SQLiteCommand(sql, conn);
+                    using SQLiteCommand command = new SQLiteCommand(sql, conn);
                     command.Parameters.AddWithValue("@filterStart", floorDateTime);
                     command.Parameters.AddWithValue("@filterEnd", ceilingDateTimePlusOne);
                     using (SQLiteDataReader reader = command.ExecuteReader())

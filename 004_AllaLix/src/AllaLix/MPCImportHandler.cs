@@ -68,7 +68,7 @@ namespace AllaLix
 
                 //Results folders are named according to the following pattern: [SN#####]-YYYYMMDDHHmmss, where SN##### is the serial number and YYYY-MM-DD-HH-mm-ss is the date+time the test was run.
                 //Pattern check
-                var directories = d.EnumerateDirectories("*SN*", so);
+                var directories = EnumerateReadableDirectories(d, "*SN*", so);
 
                 foreach (DirectoryInfo f in directories)
                 {
@@ -130,6 +130,28 @@ namespace AllaLix
                 sendError("Error while looking up MPC Import files.", exc.Message.ToString());
                 return null;
             }
+        }
+
+        // Like DirectoryInfo.EnumerateDirectories, but a subfolder that cannot be read is skipped
+        // instead of ending the whole search.
+        private static List<DirectoryInfo> EnumerateReadableDirectories(DirectoryInfo folder, string pattern, SearchOption so)
+        {
+            List<DirectoryInfo> found = new List<DirectoryInfo>(folder.GetDirectories(pattern));
+            if (so == SearchOption.AllDirectories)
+            {
+                foreach (DirectoryInfo subFolder in folder.GetDirectories())
+                {
+                    try
+                    {
+                        found.AddRange(EnumerateReadableDirectories(subFolder, pattern, so));
+                    }
+                    catch (UnauthorizedAccessException exc)
+                    {
+                        SocketConsoleLog.Log("MPC", "Skipped folder " + subFolder.FullName + ": " + exc.Message);
+                    }
+                }
+            }
+            return found;
         }
 
         private static string GetParentFolderName(FileInfo f)

@@ -39,16 +39,16 @@ namespace AllaLix
         {
             jsonAnswer["variable"] = variable;
             
-            var dirInfo = new System.IO.DirectoryInfo(quickcheckFolder);
-            DirectoryInfo actual_dir = new DirectoryInfo(dirInfo.FullName);
-            IEnumerable<FileInfo> trendFiles = actual_dir.EnumerateFiles(fileWildcard, SearchOption.TopDirectoryOnly);
-
             List<String> allUnits = new List<String>();
             List<Room> allRooms = new List<Room>();
 
 
             try
             {
+                var dirInfo = new System.IO.DirectoryInfo(quickcheckFolder);
+                DirectoryInfo actual_dir = new DirectoryInfo(dirInfo.FullName);
+                IEnumerable<FileInfo> trendFiles = actual_dir.EnumerateFiles(fileWildcard, SearchOption.TopDirectoryOnly);
+
                 //Iterate through all quickcheck files
                 foreach (var trendFile in trendFiles)
                 {
@@ -110,11 +110,10 @@ namespace AllaLix
             try
             {
                 // The epoch is built with DateTimeKind.Unspecified and then compared by Date
-                // against local record dates, so the day boundary is UTC midnight. long.Parse
-                // throws on a value with a fraction such as "1615460937341.41", and the catch
-                // below turns that into a client error.
+                // against local record dates, so the day boundary is UTC midnight. A value with a
+                // fraction such as "1615460937341.41" is read as it is.
                 DateTime UnixEpoch = new System.DateTime(1970, 1, 1, 0, 0, 0);
-                DateTime trendDate = UnixEpoch.AddMilliseconds(long.Parse(dateString));
+                DateTime trendDate = UnixEpoch.AddMilliseconds(double.Parse(dateString, CultureInfo.InvariantCulture));
                 var dirInfo = new System.IO.DirectoryInfo(quickcheckFolder);
                 DirectoryInfo actual_dir = new DirectoryInfo(dirInfo.FullName);
                 IEnumerable<FileInfo> trendFiles = actual_dir.EnumerateFiles(fileWildcard, SearchOption.TopDirectoryOnly);

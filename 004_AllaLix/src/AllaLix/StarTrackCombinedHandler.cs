@@ -32,8 +32,8 @@ namespace AllaLix
         private string TestConnectionParam { get; set; }
 
         /// <summary>
-        /// This one dictionary is reused for every reply of the instance. An "error" key set by
-        /// sendError stays in later successful replies and results events.
+        /// This one dictionary is reused for every reply of the instance. sendError puts its
+        /// "error" key on a copy, so later replies do not carry it.
         /// </summary>
         Dictionary<string, object> jsonAnswer = new Dictionary<string, object>();
         SocketIOClient.SocketIO WebSocket = null;
@@ -990,8 +990,9 @@ namespace AllaLix
 
         private void sendError(string msg, string exception)
         {
-            jsonAnswer["error"] = msg;
-            WebSocket.EmitAsync("appError", jsonAnswer);
+            var errorAnswer = new Dictionary<string, object>(jsonAnswer);
+            errorAnswer["error"] = msg;
+            WebSocket.EmitAsync("appError", errorAnswer);
             SocketConsoleLog.Log("StarTrack", msg + ". " + exception);
             WriteToLog(msg, exception);
         }

@@ -37,10 +37,10 @@ namespace AllaLix.DailyQA3
             jsonAnswer["socket"] = socketId;
             if(dbUser != "" || dbPassword != "")
             {
-                ConnectionParam = String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", dbURI, dbName, dbUser, dbPassword);
+                ConnectionParam = new SqlConnectionStringBuilder { DataSource = dbURI, InitialCatalog = dbName, UserID = dbUser, Password = dbPassword }.ConnectionString + ";";
             } else
             {
-                ConnectionParam = String.Format("Data Source={0};Initial Catalog={1};", dbURI, dbName);
+                ConnectionParam = new SqlConnectionStringBuilder { DataSource = dbURI, InitialCatalog = dbName }.ConnectionString + ";";
             }
 
             // The value of trustedConnection is put into the string as given, for example "True"
@@ -134,9 +134,8 @@ namespace AllaLix.DailyQA3
         }
 
         /// <summary>
-        /// Runs the same template query as GetAvailableRooms. After an error, the catch does not
-        /// return, so an "appError" is followed by "EhGetAvailableTemplates" carrying whatever
-        /// templates were read before the failure.
+        /// Runs the same template query as GetAvailableRooms. After an error only "appError" is
+        /// sent.
         /// </summary>
         public void GetMeasurements()
         {
@@ -180,6 +179,7 @@ namespace AllaLix.DailyQA3
             catch (Exception ex)
             {
                 sendError("Error while fetching data from SQL Server", ex.ToString());
+                return;
             }
             jsonAnswer["results"] = JsonConvert.SerializeObject(json);
             WebSocket.EmitAsync("EhGetAvailableTemplates", jsonAnswer);
