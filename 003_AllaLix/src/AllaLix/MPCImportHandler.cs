@@ -27,7 +27,13 @@ namespace AllaLix
             DirectoryInfo inputDirectory = new DirectoryInfo(mpcDirectory);
 
             DateTime epoch_time = new DateTime(1970, 1, 1, 0, 0, 0);
-            DateTime recovery_date = epoch_time.AddMilliseconds(long.Parse(dateString));
+            DateTime recovery_date;
+            try { recovery_date = epoch_time.AddMilliseconds(long.Parse(dateString)); }
+            catch (Exception e)
+            {
+                sendError("Error while looking up MPC Import files.", e.Message.ToString());
+                return;
+            }
 
             string serialized = SerializeMPCFilesByDirectory(
                 inputDirectory,

@@ -29,9 +29,18 @@ namespace AllaLix
 
             DirectoryInfo dir = new DirectoryInfo(mpcDirectory);
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
-            // Unix milliseconds as in the IBA handler; a bad string throws before the try in the
-            // serializer.
-            DateTime dt = epoch.AddMilliseconds(long.Parse(dateString));
+            // Unix milliseconds as in the IBA handler; a bad string is reported like a failed
+            // lookup.
+            DateTime dt;
+            try
+            {
+                dt = epoch.AddMilliseconds(long.Parse(dateString));
+            }
+            catch (Exception exc)
+            {
+                sendError("Error while looking up MPC Import files.", exc.Message.ToString());
+                return;
+            }
             string serializedFile = SerializeMPCFilesByDirectory(dir, fileName, dt, serialNumber, recursiveSearch);
 
             // null means the error was already reported by sendError, so nothing more is sent.
