@@ -201,8 +201,10 @@ namespace EquipmentHub.Tests
             Assert.Equal(200, (int)Assert.Single(Assert.Single(rooms)["energies"])["energy"]);
         });
 
-        [Fact]
-        public void PtwQuickcheckTakesFractionalMillisecondsAndReportsAMissingSettingsFolder() => Run("EquipmentHub004", (platform, dir) =>
+        [Theory]
+        [InlineData("EquipmentHub004")]
+        [InlineData("EquipmentHub003")]
+        public void PtwQuickcheckTakesFractionalMillisecondsAndReportsAMissingSettingsFolder(string program) => Run(program, (platform, dir) =>
         {
             File.WriteAllText(Path.Combine(dir, "a.qcw"), "<QuickCheck><TrendDataList>" +
                 Trend("2024-01-15T08:00:00", "Linac1", "Daily 6X", "Photons", 6) + "</TrendDataList></QuickCheck>");

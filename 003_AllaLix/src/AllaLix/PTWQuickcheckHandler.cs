@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -33,14 +34,14 @@ namespace AllaLix
         public void GetSettings(string fileWildcard, string quickcheckFolder, string variable)
         {
             jsonAnswer["variable"] = variable;
-            DirectoryInfo di = new DirectoryInfo(quickcheckFolder);
-            DirectoryInfo directoryInfoFolder = new DirectoryInfo(di.FullName);
-            IEnumerable<FileInfo> directoryInfoFolderEnumerable = directoryInfoFolder.EnumerateFiles(fileWildcard, SearchOption.TopDirectoryOnly);
             List<string> allUnits = new List<string>();
             List<Room> allRooms = new List<Room>();
 
             try
             {
+                DirectoryInfo di = new DirectoryInfo(quickcheckFolder);
+                DirectoryInfo directoryInfoFolder = new DirectoryInfo(di.FullName);
+                IEnumerable<FileInfo> directoryInfoFolderEnumerable = directoryInfoFolder.EnumerateFiles(fileWildcard, SearchOption.TopDirectoryOnly);
                 foreach (FileInfo f in directoryInfoFolderEnumerable)
                 {
                     XDocument xDoc = XDocument.Load(f.FullName);
@@ -85,7 +86,7 @@ namespace AllaLix
             try
             {
                 DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
-                DateTime date = epoch.AddMilliseconds(long.Parse(dateString));
+                DateTime date = epoch.AddMilliseconds(double.Parse(dateString, CultureInfo.InvariantCulture));
 
 
 
