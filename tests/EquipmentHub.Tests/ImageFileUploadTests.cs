@@ -230,5 +230,93 @@ namespace EquipmentHub.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Theory]
+        [InlineData("EquipmentHub004")]
+        [InlineData("EquipmentHub003")]
+        public void UploadsUpperCaseExtensionsAndHtmlReportsWithAttributesWithoutTheirScripts(string program)
+        {
+            string dir = NewDir();
+            var sent = new Dictionary<string, byte[]>();
+            Write(dir, "CT1.DCM", Dicom("CT", "1.2.826.9.8", "1.2.826.9.8.1"), QaDay, sent);
+            Write(dir, "REPORT.PDF", Encoding.ASCII.GetBytes("%PDF-1.4 QA report"), QaDay, sent);
+            Write(dir, "lang.html", Encoding.UTF8.GetBytes("<!DOCTYPE html>\n<html lang=\"en\"><body><p>QA done</p></body></html>"), QaDay, sent);
+            Write(dir, "scripted.html", Encoding.UTF8.GetBytes("<html><head><script>alert(1)</script></head><body><p>QA ok</p></body></html>"), QaDay);
+            var modality = new[] { new { group = "0008", element = "0060", value = "CT", operation = "0" } };
+            var filters = new object[] { Filter(dir, 7, 0, new { settings = modality }), Filter(dir, 8, 0, new { fileType = "pdf" }), Filter(dir, 9, 0, new { fileType = "html" }) };
+            try
+            {
+                using (var platform = new Platform())
+                using (var hub = new Hub(program, platform))
+                {
+                    platform.WaitFor("ehVersion");
+                    platform.Send("ImageFileUpload", Command(platform, filters, new { uploadButtonId = "btn-4" }));
+                    var files = platform.WaitFor("EhImageFileUploadSendTagsForAllFiles", null, 60)["file"].ToDictionary(f => (string)f["fileName"]);
+                    Assert.Equal(new[] { "CT1.DCM", "REPORT.PDF", "lang.html", "scripted.html" }, files.Keys.OrderBy(n => n, StringComparer.Ordinal));
+                    Assert.Equal("CT", (string)files["CT1.DCM"]["tags"]["x00080060"]["value"]);
+                    platform.WaitFor("EhImageFileUploadStartProcessing");
+                    string Uploaded(string name) => Path.Combine(platform.UploadDir, Bucket, (string)files[name]["seriesGuid"], name);
+                    foreach (var name in sent.Keys)
+                        Assert.Equal(sent[name], File.ReadAllBytes(Uploaded(name)));
+                    var html = File.ReadAllText(Uploaded("scripted.html"));
+                    Assert.Contains("<p>QA ok</p>", html);
+                    Assert.DoesNotContain("script", html);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Theory]
+        [InlineData("EquipmentHub004")]
+        [InlineData("EquipmentHub003")]
+        public void FailedUploadIsReportedAndItsSeriesIsNotProcessed(string program)
+        {
+            string dir = NewDir();
+            Write(dir, "a1.dcm", Dicom("CT", "1.2.826.9.9", "1.2.826.9.9.1"), QaDay);
+            try
+            {
+                using (var platform = new Platform())
+                using (var hub = new Hub(program, platform))
+                {
+                    platform.WaitFor("ehVersion");
+                    platform.Send("ImageFileUpload", Command(platform, new object[] { Filter(dir, 5, 2) }, new { uploadButtonId = "btn-5", presignedS3Url = platform.Url + "/gone" }));
+                    platform.WaitFor("appError", e => ((string)e["error"]).Contains(Path.Combine(dir, "a1.dcm")), 60);
+                    Assert.Throws<TimeoutException>(() => platform.WaitFor("EhImageFileUploadStartProcessing", null, 5));
+                    Assert.Empty(Lines(platform, "EhImageFileUploadSendUploaded"));
+                    Assert.True(File.Exists(Path.Combine(dir, "a1.dcm")));
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Theory]
+        [InlineData("EquipmentHub004")]
+        [InlineData("EquipmentHub003")]
+        public void RequestWithoutUploadButtonIdLeavesTheHubRunning(string program)
+        {
+            string dir = NewDir();
+            try
+            {
+                using (var platform = new Platform())
+                using (var hub = new Hub(program, platform))
+                {
+                    platform.WaitFor("ehVersion");
+                    platform.Send("ImageFileUpload", Command(platform, new object[] { Filter(dir, 5) }, null));
+                    System.Threading.Thread.Sleep(2000);
+                    platform.Send("ImageFileUpload", Command(platform, new object[] { Filter(dir, 5) }, new { uploadButtonId = "btn-6" }));
+                    Assert.Equal("btn-6", (string)platform.WaitFor("EhImageFileUploadMessage", null, 60)["uploadButtonId"]);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }

@@ -170,7 +170,7 @@ namespace AllaLix
 
                 bool filterMatchOK = true;
 
-                if (filter.fileType == "dicom" && (Path.GetExtension(filteredFile) == ".dcm" || Path.GetExtension(filteredFile) == ""))
+                if (filter.fileType == "dicom" && (Path.GetExtension(filteredFile).ToLowerInvariant() == ".dcm" || Path.GetExtension(filteredFile) == ""))
                 {
 
                     DICOMObject dcm;
@@ -250,7 +250,7 @@ namespace AllaLix
                     {
                         filterMatchOK = false;
                     }
-                    if (Path.GetExtension(filteredFile) == ".dlg")
+                    if (Path.GetExtension(filteredFile).ToLowerInvariant() == ".dlg")
                     {
                         // Norm files should start with either 'A' or 'B'
                         string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filteredFile);
@@ -271,7 +271,7 @@ namespace AllaLix
                             // we ensure data integrity and consistency.
                             char otherPrefix = (filePrefix == 'A') ? 'B' : 'A';
                             string[] counterpartFiles = Array.FindAll(files_string, x =>
-                                Path.GetExtension(x) == ".dlg" &&
+                                Path.GetExtension(x).ToLowerInvariant() == ".dlg" &&
                                 Path.GetFileNameWithoutExtension(x).StartsWith(otherPrefix.ToString(), StringComparison.OrdinalIgnoreCase) &&
                                 Path.GetFileNameWithoutExtension(x).Substring(1).Equals(fileNameWithoutExtension.Substring(1), StringComparison.OrdinalIgnoreCase)
                 );
@@ -454,15 +454,16 @@ namespace AllaLix
                         return false;
                     }
 
-                    // PUT file with streaming
+                    // PUT file with streaming; an HTML file goes up as sanitized in SerializeFile
                     const int BufferSize = 64 * 1024; // 64KB buffer
                     using (var fs = new FileStream(file.fullFilePath, FileMode.Open, FileAccess.Read,
                                                    FileShare.Read, BufferSize,
                                                    FileOptions.Asynchronous | FileOptions.SequentialScan))
                     using (var putReq = new HttpRequestMessage(HttpMethod.Put, signedUrl))
                     {
-                        putReq.Content = new StreamContent(fs);
-                        putReq.Content.Headers.ContentLength = fs.Length; // avoid chunked encoding
+                        Stream body = Path.GetExtension(file.fullFilePath).ToLower() == ".html" ? new MemoryStream(Convert.FromBase64String(file.filedata)) : (Stream)fs;
+                        putReq.Content = new StreamContent(body);
+                        putReq.Content.Headers.ContentLength = body.Length; // avoid chunked encoding
 
                         using (var putRes = await Http.SendAsync(putReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
                         {
@@ -822,7 +823,7 @@ namespace AllaLix
 
 
 
-        public async void getFiles(JObject jsonData, string s3Bucket, string lambdaKey, string presignedS3Url, string startProcessingSNC)
+        public async Task getFiles(JObject jsonData, string s3Bucket, string lambdaKey, string presignedS3Url, string startProcessingSNC)
         {
 
             List<SerializedFileWithTags> SerializedFiles = new List<SerializedFileWithTags>();
@@ -916,6 +917,9 @@ namespace AllaLix
 
             List<Dictionary<string, Object>> fileList = new List<Dictionary<string, Object>>();
 
+            // Series with a file that could not be uploaded: not processed, their other files left in place
+            HashSet<string> failedSeriesGuids = new HashSet<string>();
+
             foreach (SerializedFileWithTags file in SerializedFiles)
             {
 
@@ -959,6 +963,11 @@ namespace AllaLix
 
                     accumulatedSeriesSize += file.fileSize;
 
+                    if (failedSeriesGuids.Contains(file.seriesGuid))
+                    {
+                        continue;
+                    }
+
                     bool startProcessing = false;
 
                     if (file.fileNoInSeries == file.totalNoOfFilesInSeries && isAPI)
@@ -969,7 +978,12 @@ namespace AllaLix
                     }
 
 
-                    SendFileToS3(lambdaKey, s3Bucket, presignedS3Url, file, accumulatedSeriesSize);
+                    if (!SendFileToS3(lambdaKey, s3Bucket, presignedS3Url, file, accumulatedSeriesSize))
+                    {
+                        failedSeriesGuids.Add(file.seriesGuid);
+                        sendError($"Upload or archive/delete failed for " + file.fullFilePath + ". Series " + file.seriesGuid + " will not be processed", "");
+                        continue;
+                    }
 
                     if (startProcessing)
                     {
@@ -1004,6 +1018,17 @@ namespace AllaLix
                 sendError($"Unable to read found files. " + e.Message, e.ToString());
                 return;
             }
+
+            // Only series whose files were all uploaded are processed
+            for (int i = seriesGuids.Count - 1; i >= 0; i--)
+            {
+                if (failedSeriesGuids.Contains(seriesGuids[i]))
+                {
+                    seriesGuids.RemoveAt(i);
+                    equipmentIds.RemoveAt(i);
+                }
+            }
+            seriesFileCount.RemoveAll(s => failedSeriesGuids.Contains(s.seriesGuid));
 
             // Start processing
             if (seriesGuids.Count > 0)
@@ -1097,7 +1122,7 @@ namespace AllaLix
 
 
             // Check file extension
-            string fileNameExtension = Path.GetExtension(fileName);
+            string fileNameExtension = Path.GetExtension(fileName).ToLowerInvariant();
 
             if (fileNameExtension == ".prs")
             {
@@ -1143,7 +1168,7 @@ namespace AllaLix
             if (htmlTag != null && htmlTag.NodeType == HtmlAgilityPack.HtmlNodeType.Element)
             {
                 // Check if the <html> tag has an opening and closing tag
-                return Regex.IsMatch(input, @"<\s*html\s*>", RegexOptions.IgnoreCase) && Regex.IsMatch(input, @"<\s*/\s*html\s*>", RegexOptions.IgnoreCase);
+                return Regex.IsMatch(input, @"<\s*html(\s[^>]*)?>", RegexOptions.IgnoreCase) && Regex.IsMatch(input, @"<\s*/\s*html\s*>", RegexOptions.IgnoreCase);
             }
 
             return false;

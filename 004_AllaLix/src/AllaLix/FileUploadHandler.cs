@@ -163,7 +163,7 @@ namespace AllaLix
             foreach (string file in files)
             {
                 bool filePassedFilter = true;
-                if (filter.fileType == "dicom" && (Path.GetExtension(file) == ".dcm" || Path.GetExtension(file) == ""))
+                if (filter.fileType == "dicom" && (Path.GetExtension(file).ToLowerInvariant() == ".dcm" || Path.GetExtension(file) == ""))
                 {
                     DICOMObject dcm = null;
                     try
@@ -236,7 +236,7 @@ namespace AllaLix
                     {
                         filePassedFilter = false;
                     }
-                    if (Path.GetExtension(file) == ".dlg")
+                    if (Path.GetExtension(file).ToLowerInvariant() == ".dlg")
                     {
                         string fileNoExt = Path.GetFileNameWithoutExtension(file);
                         char prefix = fileNoExt[0];
@@ -248,7 +248,7 @@ namespace AllaLix
                         {
                             char otherPrefix = prefix == 'A' ? 'B' : 'A';
                             var files2 = Array.FindAll(files, x =>
-                                Path.GetExtension(x) == ".dlg" &&
+                                Path.GetExtension(x).ToLowerInvariant() == ".dlg" &&
                                 Path.GetFileNameWithoutExtension(x).StartsWith(otherPrefix.ToString(), StringComparison.OrdinalIgnoreCase) &&
                                 Path.GetFileNameWithoutExtension(x).Substring(1).Equals(fileNoExt.Substring(1), StringComparison.OrdinalIgnoreCase));
                             if (files2.Length != 1)
@@ -517,12 +517,14 @@ namespace AllaLix
                         throw new InvalidOperationException("The server did not return an upload URL");
                     }
 
-                    // Stream the file: never load the whole thing into a byte[].
+                    // Stream the file: never load the whole thing into a byte[]. An HTML report is
+                    // the exception: it goes up sanitized, without its script elements.
                     using (var fs = new FileStream(file.fullFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.Asynchronous | FileOptions.SequentialScan))
                     using (var putReq = new HttpRequestMessage(HttpMethod.Put, signedUrl))
                     {
-                        putReq.Content = new StreamContent(fs);
-                        putReq.Content.Headers.ContentLength = fs.Length;
+                        Stream body = Path.GetExtension(file.fullFilePath).ToLower() == ".html" ? new MemoryStream(Encoding.UTF8.GetBytes(cleanHtmlContentWithHtmlAgilityPack(File.ReadAllText(file.fullFilePath)))) : (Stream)fs;
+                        putReq.Content = new StreamContent(body);
+                        putReq.Content.Headers.ContentLength = body.Length;
                         using (var putRes = await Http.SendAsync(putReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
                         {
                             putRes.EnsureSuccessStatusCode();
@@ -938,7 +940,7 @@ namespace AllaLix
                 extension = ".html";
             }
             
-            string ext2 = Path.GetExtension(fileName);
+            string ext2 = Path.GetExtension(fileName).ToLowerInvariant();
             if (ext2 == ".prs")
             {
                 ext2 = ".prm";
@@ -968,7 +970,7 @@ namespace AllaLix
             var doc = new HtmlDocument();
             doc.LoadHtml(input);
             var htmlNode = doc.DocumentNode.SelectSingleNode("//html");
-            return htmlNode != null && htmlNode.NodeType == HtmlNodeType.Element && Regex.IsMatch(input, @"<\s*html\s*>", RegexOptions.IgnoreCase) && Regex.IsMatch(input, @"<\s*/\s*html\s*>", RegexOptions.IgnoreCase);
+            return htmlNode != null && htmlNode.NodeType == HtmlNodeType.Element && Regex.IsMatch(input, @"<\s*html(\s[^>]*)?>", RegexOptions.IgnoreCase) && Regex.IsMatch(input, @"<\s*/\s*html\s*>", RegexOptions.IgnoreCase);
         }
     }
 
