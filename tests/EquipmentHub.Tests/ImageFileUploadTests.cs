@@ -239,6 +239,7 @@ namespace EquipmentHub.Tests
             string dir = NewDir();
             var sent = new Dictionary<string, byte[]>();
             Write(dir, "CT1.DCM", Dicom("CT", "1.2.826.9.8", "1.2.826.9.8.1"), QaDay, sent);
+            Write(dir, "RT1.DCM", Dicom("RTIMAGE", "1.2.826.9.8", "1.2.826.9.8.2"), QaDay); // modality filtered out
             Write(dir, "REPORT.PDF", Encoding.ASCII.GetBytes("%PDF-1.4 QA report"), QaDay, sent);
             Write(dir, "lang.html", Encoding.UTF8.GetBytes("<!DOCTYPE html>\n<html lang=\"en\"><body><p>QA done</p></body></html>"), QaDay, sent);
             Write(dir, "scripted.html", Encoding.UTF8.GetBytes("<html><head><script>alert(1)</script></head><body><p>QA ok</p></body></html>"), QaDay);
