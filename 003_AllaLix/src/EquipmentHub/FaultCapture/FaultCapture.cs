@@ -191,6 +191,7 @@ namespace EquipmentHub.FaultCapture
             catch (Exception er)
             {
                 Console.WriteLine("Error while appending to log file. " + er.ToString());
+                sb.Clear();
             }
         }
 

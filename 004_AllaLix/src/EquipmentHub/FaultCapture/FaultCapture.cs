@@ -139,7 +139,7 @@ namespace EquipmentHub.FaultCapture
             try
             {
                 string timestamp = "[" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] "; //timestamp UTC
-                // sb is cleared after each append, so every log entry holds exactly one line.
+                // sb is cleared after each append, failed or not, so every log entry holds exactly one line.
                 sb.AppendLine(timestamp + msg + "." + exception);
                 LocalLog.Append(sb.ToString());
                 sb.Clear();
@@ -147,6 +147,7 @@ namespace EquipmentHub.FaultCapture
             catch (Exception e)
             {
                 Console.WriteLine("Error while appending to log file. " + e.ToString());
+                sb.Clear();
                 return;
             }
         }
