@@ -981,7 +981,7 @@ namespace AllaLix
                     if (!SendFileToS3(lambdaKey, s3Bucket, presignedS3Url, file, accumulatedSeriesSize))
                     {
                         failedSeriesGuids.Add(file.seriesGuid);
-                        sendError($"Upload or archive/delete failed for " + file.fullFilePath + ". Series " + file.seriesGuid + " will not be processed", "");
+                        sendError("Upload or archive/delete failed for " + file.fullFilePath + ". Series " + file.seriesGuid + " will not be processed", "");
                         continue;
                     }
 
