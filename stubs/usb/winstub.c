@@ -1,5 +1,5 @@
 /* Stands in for Windows hid.dll, setupapi.dll, kernel32.dll and user32.dll for HidLib under Mono
- * (002_HidLib/HidLib.dll.config maps those names to this library; real Windows keeps its DLLs).
+ * (HidLib/HidLib.dll.config maps those names to this library; real Windows keeps its DLLs).
  * It presents one HID device, VID 0x24D9, PID 0x09CE, 65-byte input and output reports, while the
  * instrument stand-in's frame socket (stubs/instrument/frame_front.py; 127.0.0.1, port in env
  * INSTRUMENT_FRAME_PORT) accepts connections. Opening the device path connects one link to that
