@@ -24,7 +24,7 @@ namespace EquipmentHub.Tests
             try
             {
                 using (var platform = new Platform())
-                using (var hub = new Hub("EquipmentHub004", platform))
+                using (var hub = new Hub("EquipmentHub", platform))
                 {
                     platform.WaitFor("ehVersion");
                     for (var deadline = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(100))

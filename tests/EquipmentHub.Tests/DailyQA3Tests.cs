@@ -302,8 +302,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void FirebirdDatabasesOfBothVersionsAnswerEveryDailyQA3Command(string program)
         {
             using (var oldDb = new FirebirdDatabase())
@@ -334,8 +334,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void SqlServerVersion311AnswersEveryDailyQA3Command(string program)
         {
             using (var server = new SqlServerStandIn("DQA3"))

@@ -52,8 +52,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void WatchesFoldersCropsAndPostsFaultsUntilTurnedOff(string program)
         {
             var dir = Path.Combine(Path.GetTempPath(), "faults-" + Guid.NewGuid().ToString("N"));
@@ -74,7 +74,7 @@ namespace EquipmentHub.Tests
 
                     platform.Send("TurnOnFaultCapture", new { socket = "ui-id" }); // no id
                     var noId = platform.WaitFor("appError", m => (string)m["error"] == "Machine Id is missing");
-                    if (program == "EquipmentHub004") Assert.Equal("ui-id", (string)noId["socket"]); // 003's appError carries no socket
+                    if (program == "EquipmentHub") Assert.Equal("ui-id", (string)noId["socket"]); // the older program's appError carries no socket
 
                     // The first poll runs at once: the screenshot with a name date after "date" is posted.
                     // Machine 2 starts first, so its next poll would come before machine 1's.
@@ -113,7 +113,7 @@ namespace EquipmentHub.Tests
                     platform.Send("TurnOffFaultCapture", new { socket = "ui-off", id = 2 });
                     var off = reply("ui-off");
                     Assert.Equal("Equipment Hub has stopped listening for new files in folder", (string)off["message"]);
-                    if (program == "EquipmentHub004") // 003 does not answer for an id that is not polled
+                    if (program == "EquipmentHub") // the older program does not answer for an id that is not polled
                     {
                         platform.Send("TurnOffFaultCapture", new { socket = "ui-off-again", id = 2 });
                         Assert.Equal("Equipment Hub was not listening for new files in folder", (string)reply("ui-off-again")["message"]);
@@ -143,7 +143,7 @@ namespace EquipmentHub.Tests
             try
             {
                 using (var platform = new Platform())
-                using (var hub = new Hub("EquipmentHub003", platform))
+                using (var hub = new Hub("EquipmentHub.Older", platform))
                 {
                     platform.WaitFor("ehVersion");
                     platform.Send("TurnOnFaultCapture", Watch(7, dir, "", platform.Url + "/fault-capture", "key-7", "ui-on"));
@@ -162,7 +162,7 @@ namespace EquipmentHub.Tests
         public void OlderHubAppendsEachFolderErrorToItsLog()
         {
             using (var platform = new Platform())
-            using (var hub = new Hub("EquipmentHub003", platform))
+            using (var hub = new Hub("EquipmentHub.Older", platform))
             {
                 platform.WaitFor("ehVersion");
                 string log = Path.Combine(hub.Folder, "log.txt");

@@ -12,8 +12,8 @@ namespace EquipmentHub.Tests
     public class FlukeTests
     {
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void HubOpensTheFlukePortAndResetsTheMeter(string program)
         {
             var shim = new Dictionary<string, string> { ["LD_PRELOAD"] = Path.Combine(Repo.Root, "stubs", "serial", "ptyshim.so") };

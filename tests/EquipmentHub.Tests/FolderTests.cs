@@ -9,8 +9,8 @@ namespace EquipmentHub.Tests
     public class FolderTests
     {
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void ChecksFaultCaptureAndAuditFolders(string program)
         {
             var dir = Path.Combine(Path.GetTempPath(), "folders-" + Guid.NewGuid().ToString("N"));
@@ -63,7 +63,7 @@ namespace EquipmentHub.Tests
             try
             {
                 using (var platform = new Platform())
-                using (var hub = new Hub("EquipmentHub004", platform))
+                using (var hub = new Hub("EquipmentHub", platform))
                 {
                     platform.WaitFor("ehVersion");
                     Func<string, string, JToken> reply = (eventName, requestId) => platform.WaitFor(eventName, m => (string)m["requestId"] == requestId);

@@ -8,7 +8,7 @@ namespace EquipmentHub.Tests
         public void OlderHubConnectsIntroducesItselfAndAnswersAlive()
         {
             using (var platform = new Platform())
-            using (var hub = new Hub("EquipmentHub003", platform))
+            using (var hub = new Hub("EquipmentHub.Older", platform))
             {
                 Assert.Equal(hub.Uid, (string)platform.WaitFor("hi"));
                 Assert.Equal(hub.Uid, (string)platform.WaitFor("ehVersion")["guid"]);

@@ -8,7 +8,7 @@ namespace EquipmentHub.Tests
         public void HubConnectsIntroducesItselfAndAnswersAliveAndLogRequest()
         {
             using (var platform = new Platform())
-            using (var hub = new Hub("EquipmentHub004", platform))
+            using (var hub = new Hub("EquipmentHub", platform))
             {
                 Assert.Equal(hub.Uid, (string)platform.WaitFor("hi"));
                 Assert.Equal(hub.Uid, (string)platform.WaitFor("ehVersion")["guid"]);

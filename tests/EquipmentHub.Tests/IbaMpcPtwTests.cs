@@ -80,8 +80,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void IbaMyQAChecksListsEnergiesAndReadsOneDaysResults(string program) => Run(program, (platform, dir) =>
         {
             var db = Path.Combine(dir, "myQA.db");
@@ -110,8 +110,8 @@ namespace EquipmentHub.Tests
         });
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void MpcImportSendsTheDaysResultFilesOfTheSerial(string program) => Run(program, (platform, dir) =>
         {
             void Result(string folder, string file = "Results.csv")
@@ -148,8 +148,8 @@ namespace EquipmentHub.Tests
             "<MeasData><CAX>" + (100 + energy) + "</CAX></MeasData></TrendData>";
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void PtwQuickcheckListsRoomsAndUnitsAndSendsTheDaysTrendsOfARoom(string program) => Run(program, (platform, dir) =>
         {
             File.WriteAllText(Path.Combine(dir, "a.qcw"), "<QuickCheck><TrendDataList>" +
@@ -188,8 +188,8 @@ namespace EquipmentHub.Tests
         });
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void PtwQuickcheckListsAUnitWhoseModalityIsNeitherPhotonsNorElectrons(string program) => Run(program, (platform, dir) =>
         {
             File.WriteAllText(Path.Combine(dir, "p.qcw"), "<QuickCheck><TrendDataList>" +
@@ -202,8 +202,8 @@ namespace EquipmentHub.Tests
         });
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void PtwQuickcheckTakesFractionalMillisecondsAndReportsAMissingSettingsFolder(string program) => Run(program, (platform, dir) =>
         {
             File.WriteAllText(Path.Combine(dir, "a.qcw"), "<QuickCheck><TrendDataList>" +

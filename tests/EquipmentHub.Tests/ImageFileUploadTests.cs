@@ -82,8 +82,8 @@ namespace EquipmentHub.Tests
             platform.Lines(l => ((string)l["event"] ?? (string)l["http"]).StartsWith(what, StringComparison.Ordinal));
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void UploadsFilteredFilesThroughPresignedUrlsThenArchivesOrDeletesThem(string program)
         {
             string dir = NewDir(), archive = NewDir();
@@ -157,8 +157,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void ApiModeListsTheFilesAndStartsProcessingEachSeries(string program)
         {
             string dir = NewDir();
@@ -211,7 +211,7 @@ namespace EquipmentHub.Tests
             try
             {
                 using (var platform = new Platform())
-                using (var hub = new Hub("EquipmentHub004", platform, new Dictionary<string, object> { ["fileUploadMaxTotalMB"] = 1 }))
+                using (var hub = new Hub("EquipmentHub", platform, new Dictionary<string, object> { ["fileUploadMaxTotalMB"] = 1 }))
                 {
                     platform.WaitFor("ehVersion");
                     platform.Send("ImageFileUpload", Command(platform, new object[] { Filter(dir, 5, 2) }, new { uploadButtonId = "btn-1" }));
@@ -232,8 +232,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void UploadsUpperCaseExtensionsAndHtmlReportsWithAttributesWithoutTheirScripts(string program)
         {
             string dir = NewDir();
@@ -271,8 +271,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void FailedUploadIsReportedAndItsSeriesIsNotProcessed(string program)
         {
             string dir = NewDir();
@@ -297,8 +297,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void RequestWithoutUploadButtonIdLeavesTheHubRunning(string program)
         {
             string dir = NewDir();

@@ -47,8 +47,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void AnswersMachineListDownloadAndConnectionCheck(string program)
         {
             using (var server = new SqlServerStandIn("SISoftware"))

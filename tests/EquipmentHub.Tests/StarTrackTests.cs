@@ -91,7 +91,7 @@ namespace EquipmentHub.Tests
                     measurementPassword = SqlServerStandIn.Password, measurementServerType = "",
                     testServer = server.Server, testDatabaseName = Tests, testUser = SqlServerStandIn.User, testPassword = SqlServerStandIn.Password, testServerType = ""
                 }, TestTables.Row(more ?? new object()));
-                TestTables.WithHub("EquipmentHub004", platform =>
+                TestTables.WithHub("EquipmentHub", platform =>
                 {
                     TestTables.Ask(platform, "CheckStarTrackConnection", "EhCheckStarTrackConnection", Single(Tests));
                     var error = TestTables.Ask(platform, "CheckStarTrackConnection", "appError", Single(Tests, "wrong"));

@@ -81,8 +81,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void StartX2ForwardsMeasurementsToTheLatestSocket(string program)
         {
             WithUnit(program, (platform, instrument) =>
@@ -95,8 +95,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void DownloadX2ReturnsTheDaysSessions(string program)
         {
             WithUnit(program, (platform, instrument) =>
@@ -113,8 +113,8 @@ namespace EquipmentHub.Tests
         }
 
         [Theory]
-        [InlineData("EquipmentHub004")]
-        [InlineData("EquipmentHub003")]
+        [InlineData("EquipmentHub")]
+        [InlineData("EquipmentHub.Older")]
         public void WithoutBaseUnitX2GivesAppError(string program)
         {
             var unplugged = new Dictionary<string, string> { ["INSTRUMENT_FRAME_PORT"] = Repo.FreePort().ToString() };
