@@ -355,8 +355,7 @@ namespace HidLib.Bth
                 return;
             }
 
-            var args = new EventArgsConnectFailure(Baseunit.DeviceName, exception);
-            ConnectionFailed(this, args);
+            ConnectionFailed(this, new EventArgsConnectFailure(Baseunit.DeviceName, exception));
         }
 
         #endregion notify listeners
@@ -378,8 +377,7 @@ namespace HidLib.Bth
                 return false;
             }
 
-            bool result = Equals((Bth)other);
-            return result;
+            return Equals((Bth)other);
         }
 
 

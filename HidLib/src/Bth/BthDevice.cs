@@ -183,8 +183,7 @@ namespace HidLib.Bth
 
             // Two devices are equal when their Bth links share an equal base unit, whatever their
             // Ids.
-            bool result = Equals((BthDevice) other);
-            return result;
+            return Equals((BthDevice) other);
         }
 
         private bool Equals(BthDevice other)

@@ -96,8 +96,7 @@ namespace HidLib.Bth
                 // A copy, so callers can enumerate it while other threads add or remove units.
                 lock (lockSource)
                 {
-                    IEnumerable<BthDevice> result = Baseunits != null ? Baseunits.Values.ToList() : null;
-                    return result;
+                    return Baseunits != null ? Baseunits.Values.ToList() : null;
                 }
             }
         }
@@ -598,9 +597,8 @@ namespace HidLib.Bth
             }
             // This flag is what WaitAndStartDiscovery polls before it starts a scan.
             connecting = isConnecting;
-            string name = baseunit.Info.DeviceName;
 
-            OnConnectingChanged(name);
+            OnConnectingChanged(baseunit.Info.DeviceName);
         }
 
         public void Dispose()
@@ -701,8 +699,7 @@ namespace HidLib.Bth
             Baseunit = null;
             if (DeviceDisconnected == null)
                 return;
-            EventArgsLinkConnectivity args = new EventArgsLinkConnectivity(device);
-            DeviceDisconnected(this, args);
+            DeviceDisconnected(this, new EventArgsLinkConnectivity(device));
         }
 
         private void BthDeviceConnectionFailed(object sender, EventArgsConnectFailure args)
