@@ -116,8 +116,7 @@ namespace HidLib
             // HidD_FlushQueue result.
             try
             {
-                var flushStatus = HidD_FlushQueue(hidHandle);
-                return (flushStatus);
+                return HidD_FlushQueue(hidHandle);
             }
             catch (Exception exception)
             {
@@ -240,8 +239,7 @@ namespace HidLib
                 Version win98Version = new Version(4, 10, 2183);
                 // Any reported version below 4.10.2183 counts. NT-based Windows reports 5.0 or
                 // higher, so this is false there.
-                bool returnValue = osInfo.Version < win98Version;
-                return returnValue;
+                return osInfo.Version < win98Version;
             }
             catch (Exception exception)
             {
@@ -720,8 +718,7 @@ namespace HidLib
             {
                 try
                 {
-                    var success = HidD_SetFeature(hidHandle, outFeatureReportBuffer, outFeatureReportBuffer.Length);
-                    return success;
+                    return HidD_SetFeature(hidHandle, outFeatureReportBuffer, outFeatureReportBuffer.Length);
                 }
                 catch (Exception exception)
                 {
@@ -737,8 +734,7 @@ namespace HidLib
             {
                 try
                 {
-                    var success = HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length);
-                    return success;
+                    return HidD_SetOutputReport(hidHandle, outputReportBuffer, outputReportBuffer.Length);
                 }
                 catch (Exception exception)
                 {

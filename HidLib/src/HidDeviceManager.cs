@@ -92,8 +92,7 @@ namespace HidLib
             // Room for 128 paths. The loop stops at the first null entry or at the end of the
             // array.
             var deviceCollection = new string[128];
-            var haveConnection = deviceManagement.FindDeviceFromGuid(hidGuid, ref deviceCollection);
-            if (!haveConnection)
+            if (!deviceManagement.FindDeviceFromGuid(hidGuid, ref deviceCollection))
             {
                 return;
             }
