@@ -106,7 +106,7 @@ namespace HidLib
         #endregion
 
         /// <summary>
-        ///  Sets the buffer size in the HID class device driver
+        ///  Flushes the input report queue of the HID class device driver
         /// </summary>
         /// 
         /// <param name="hidHandle"> a handle to a HID device</param>
