@@ -2,7 +2,7 @@
 
 Starts `socat pty,raw,echo=0,link=DIR/COM<n> pty,raw,echo=0,link=DIR/fluke` and plays the meter on
 the "fluke" end; the program opens DIR/COM<n> (run it with DIR as working folder and
-LD_PRELOAD=ptyshim.so). Prints every command it receives. Commands, as flukeHandler writes them:
+LD_PRELOAD=ptyshim.so). Prints every command it receives. Commands, as FlukeHandler writes them:
   R<reg>\\r      read a register: answers its value and "\\r". Register 169 is the displayed
                  reading: the next value of readings[<register 167>] from the data file.
   W<reg> <v>\\r  write a register (167 = measurement mode: 1 constancy, 2 percent of center).
