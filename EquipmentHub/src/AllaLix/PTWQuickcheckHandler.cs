@@ -341,9 +341,9 @@ namespace AllaLix
 
         static string SerializeRoomList(IEnumerable<Room> roomList)
         {
-            var test = new j<IEnumerable<Room>>(roomList);
+            var wrapper = new RoomsWrapper<IEnumerable<Room>>(roomList);
 
-            string roomJSON = JsonConvert.SerializeObject(test, Newtonsoft.Json.Formatting.Indented);
+            string roomJSON = JsonConvert.SerializeObject(wrapper, Newtonsoft.Json.Formatting.Indented);
             return roomJSON;
 
         }

@@ -4,11 +4,11 @@ namespace AllaLix
     /// Wraps the room list so it is serialized as an object, {"rooms": [...]}, since the JSON
     /// answer must be an object holding the enumerable.
     /// </summary>
-    class j<T>
+    class RoomsWrapper<T>
     {
         public T rooms;
 
-        public j(T rooms)
+        public RoomsWrapper(T rooms)
         {
             this.rooms = rooms;
         }
