@@ -586,9 +586,9 @@ namespace AllaLix
         }
 
         // returns for each series in file list, the number of files in that series
-        public List<seriesFileCount> countFilesPerSeries(List<SerializedFileWithTags> fileList)
+        public List<SeriesFileCount> countFilesPerSeries(List<SerializedFileWithTags> fileList)
         {
-            var counts = new List<seriesFileCount>();
+            var counts = new List<SeriesFileCount>();
             var timeStamp = "";
 
             var seriesGroups = fileList.GroupBy(x => x.seriesGuid);
@@ -600,7 +600,7 @@ namespace AllaLix
                 {
                    aggregateSeriesFileSize += sfile.fileSize;
                 }
-                var fileCount = new seriesFileCount();
+                var fileCount = new SeriesFileCount();
                 fileCount.seriesGuid = thisSeries.Key;
                 fileCount.fileCount = thisSeries.Count();
                 fileCount.seriesSize = aggregateSeriesFileSize;

@@ -29,7 +29,7 @@ namespace AllaLix
     /// <summary>
     /// Running per-series totals of file count and size.
     /// </summary>
-    public class seriesFileCount
+    public class SeriesFileCount
     {
         public string seriesGuid;
         public int fileCount;
