@@ -116,9 +116,9 @@ namespace AllaLix
 
         public static string[] getListOfFilesFromPath(string directory, string wildcard, bool recursiveSearch,string DateString,bool matchOnQADate, int daysBefore, int daysAfter,int dateMatchOption)
         {
-            DateTime culture = DateTime.Parse(DateString, CultureInfo.CreateSpecificCulture("en-US"));
-            DateTime endDate = culture.AddDays(daysAfter);
-            DateTime startDate = culture.AddDays(-daysBefore);
+            DateTime QADate = DateTime.Parse(DateString, CultureInfo.CreateSpecificCulture("en-US"));
+            DateTime endDate = QADate.AddDays(daysAfter);
+            DateTime startDate = QADate.AddDays(-daysBefore);
             var searchOption = new SearchOption();
             if (recursiveSearch)
             {
@@ -211,23 +211,23 @@ namespace AllaLix
                         }
                         
                     }
-                    string imageType = getDicomValueOrEmptyString(dcm, "00080060").ToUpper().Trim();
-                    string seriesUID = getDicomValueOrEmptyString(dcm, "0020000e").Trim();
-                    string frameOfRefUID = getDicomValueOrEmptyString(dcm, "00200011").Trim();
-                    string gString = seriesUID + "_" + frameOfRefUID;
-                    if (string.Equals(imageType, "RTIMAGE", StringComparison.OrdinalIgnoreCase) || string.Equals(imageType, "CR", StringComparison.OrdinalIgnoreCase))
+                    string modality = getDicomValueOrEmptyString(dcm, "00080060").ToUpper().Trim();
+                    string seriesInstanceUid = getDicomValueOrEmptyString(dcm, "0020000e").Trim();
+                    string seriesNumber = getDicomValueOrEmptyString(dcm, "00200011").Trim();
+                    string seriesUid = seriesInstanceUid + "_" + seriesNumber;
+                    if (string.Equals(modality, "RTIMAGE", StringComparison.OrdinalIgnoreCase) || string.Equals(modality, "CR", StringComparison.OrdinalIgnoreCase))
                     {
-                        gString = "rtimages";
+                        seriesUid = "rtimages";
                     }
-                    if (filesToSend.ContainsKey(gString))
+                    if (filesToSend.ContainsKey(seriesUid))
                     {
-                        filesToSend[gString].Add(file);
+                        filesToSend[seriesUid].Add(file);
                     }
                     else
                     {
                         List<string> paths = new List<string>();
                         paths.Add(file);
-                        filesToSend.Add(gString, paths);
+                        filesToSend.Add(seriesUid, paths);
                     }
                 }
                 else 
@@ -360,7 +360,7 @@ namespace AllaLix
             }
         }
 
-        private static SerializedFileWithTags SerializeFile(string filePath, string gString, Dictionary<string, FileTag> fileTags, Filter filter,int currFileNo,int totalNoOfFilesInSeries)
+        private static SerializedFileWithTags SerializeFile(string filePath, string seriesGuid, Dictionary<string, FileTag> fileTags, Filter filter,int currFileNo,int totalNoOfFilesInSeries)
         {
             long lastModified = new DateTimeOffset(
                 new FileInfo(filePath).LastWriteTime
@@ -368,7 +368,7 @@ namespace AllaLix
             SerializedFileWithTags file = new SerializedFileWithTags
             {
                 filename = filePath,
-                seriesGuid = gString,
+                seriesGuid = seriesGuid,
                 fileTags = fileTags,
                 fileSize = new FileInfo(filePath).Length,
                 filter = filter,
@@ -381,8 +381,7 @@ namespace AllaLix
         }
         private static List<SerializedFileWithTags> SerializeFileList(List<string> filteredFileList, Filter filter)
         {
-            Guid g = Guid.NewGuid();
-            string gString = g.ToString();
+            string seriesGuid = Guid.NewGuid().ToString();
             int currFileNo = 0;
             int totalNoOfFilesInSeries = filteredFileList.Count();
             List<SerializedFileWithTags> fileList = new List<SerializedFileWithTags>();
@@ -390,8 +389,7 @@ namespace AllaLix
             {
                 if (filter.fileType != "dicom" && filter.fileType != "prm/prs" && filter.fileType != "his" && filter.fileType != "dlg")
                 {
-                    g = Guid.NewGuid();
-                    gString = g.ToString();
+                    seriesGuid = Guid.NewGuid().ToString();
                     totalNoOfFilesInSeries = 1;
                     currFileNo = 1;
                 }
@@ -402,7 +400,7 @@ namespace AllaLix
                 try
                 {
                     Dictionary<string, FileTag> fileTags = getFileTags(file, filter);
-                    fileList.Add(SerializeFile(file, gString, fileTags,filter, currFileNo,totalNoOfFilesInSeries));
+                    fileList.Add(SerializeFile(file, seriesGuid, fileTags,filter, currFileNo,totalNoOfFilesInSeries));
                 }
                 catch (Exception ex)
                 {
