@@ -381,11 +381,11 @@ namespace AllaLix
             try
             {
 
-                string _logMessageAddition = "[" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] ";
+                string timestamp = "[" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "] ";
 
                 // The shared builder is cleared after every write, so each log entry is exactly
                 // one timestamped line.
-                sb.AppendLine(_logMessageAddition + msg + "." + exception);
+                sb.AppendLine(timestamp + msg + "." + exception);
                 LocalLog.Append(sb.ToString());
                 sb.Clear();
             }

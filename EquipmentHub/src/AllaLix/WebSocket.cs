@@ -68,7 +68,7 @@ namespace AllaLix
                     try
                     {
                         // Prepare the data as a dictionary
-                        var data2 = new Dictionary<string, object>
+                        var information = new Dictionary<string, object>
                         {
                             ["version"] = GetAssemblyVersion(),
                             ["hostname"] = GetHostName(),
@@ -82,7 +82,7 @@ namespace AllaLix
                         };
 
                         // Serialize the dictionary to an indented JSON string
-                        string jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(data2, Newtonsoft.Json.Formatting.Indented);
+                        string jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(information, Newtonsoft.Json.Formatting.Indented);
 
                         // Print the JSON string
                         SocketConsoleLog.Log("Server Information", jsonString);

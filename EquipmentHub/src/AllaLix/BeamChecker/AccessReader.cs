@@ -629,11 +629,10 @@ namespace AllaLix.BeamChecker
         /// </summary>
         public List<Room> getRoomsAndEnergies(string device)
         {
-            StringBuilder fields = new StringBuilder();
             List<Room> rooms = new List<Room>();
-            String fields1 = " BeamChecker.ID,  BeamChecker.QABC_ID,  Room.ID,  Room.ROOM_ID,  Room.ROOM_NAME,  Energies.ID,  Energies.ROOM_ID,  Energies.BEAMTYPE,  Energies.BEAMENERGY ";
+            String fields = " BeamChecker.ID,  BeamChecker.QABC_ID,  Room.ID,  Room.ROOM_ID,  Room.ROOM_NAME,  Energies.ID,  Energies.ROOM_ID,  Energies.BEAMTYPE,  Energies.BEAMENERGY ";
 
-            string query = "SELECT " + fields1 + " FROM Energies INNER JOIN (Room INNER JOIN BeamChecker ON Room.QABC_ID = BeamChecker.QABC_ID) ON Energies.ROOM_ID = Room.ROOM_ID " +
+            string query = "SELECT " + fields + " FROM Energies INNER JOIN (Room INNER JOIN BeamChecker ON Room.QABC_ID = BeamChecker.QABC_ID) ON Energies.ROOM_ID = Room.ROOM_ID " +
                            "" +" WHERE BeamChecker.QABC_ID = ? " +
                            " ORDER BY Room.ROOM_ID, Energies.ID ";
 
@@ -726,11 +725,10 @@ namespace AllaLix.BeamChecker
         /// </summary>
         public List<Room> getDynamicDeliveryRooms(string device)
         {
-            StringBuilder fields = new StringBuilder();
             List<Room> rooms = new List<Room>();
-            String fields1 = " BeamChecker.ID,  BeamChecker.QABC_ID,  Room.ID,  Room.ROOM_ID,  Room.ROOM_NAME,  Energies.ID,  Energies.ROOM_ID,  Energies.BEAMTYPE,  Energies.BEAMENERGY,  BaseLines.DESCRIPTION ";
+            String fields = " BeamChecker.ID,  BeamChecker.QABC_ID,  Room.ID,  Room.ROOM_ID,  Room.ROOM_NAME,  Energies.ID,  Energies.ROOM_ID,  Energies.BEAMTYPE,  Energies.BEAMENERGY,  BaseLines.DESCRIPTION ";
 
-            string query = "SELECT " + fields1 + " FROM ((Energies  INNER JOIN Room ON Energies.ROOM_ID = Room.ROOM_ID)  INNER JOIN BeamChecker ON Room.QABC_ID = BeamChecker.QABC_ID)  INNER JOIN BaseLines ON BaseLines.ENERGY_ID = Energies.ID" +
+            string query = "SELECT " + fields + " FROM ((Energies  INNER JOIN Room ON Energies.ROOM_ID = Room.ROOM_ID)  INNER JOIN BeamChecker ON Room.QABC_ID = BeamChecker.QABC_ID)  INNER JOIN BaseLines ON BaseLines.ENERGY_ID = Energies.ID" +
                            " WHERE BeamChecker.QABC_ID = ? " +
                            " AND Energies.BEAMENERGY >= 200 " +
                            " AND BaseLines.ID in (SELECT TOP 1 BaseLines.ID FROM BaseLines WHERE Baselines.ENERGY_ID = Energies.ID order by BaseLines.BASELINE_ID DESC ) ORDER BY Room.ROOM_ID, Energies.ID ";

@@ -216,7 +216,7 @@ namespace AllaLix.DailyQA3
                 DateTime dateTimeConverted = dtDateTime1970.AddMilliseconds(long.Parse(requestDateFilter));
                 DateTime selectedDateFilterStart = new DateTime(dateTimeConverted.Year, dateTimeConverted.Month, dateTimeConverted.Day, 0, 0, 0);
                 DateTime selectedDateFilterEnd = selectedDateFilterStart.AddDays(1);
-                string errorMessage = "";
+                string statusMessage = "";
 
                 using (SqlConnection connection = new SqlConnection(ConnectionParam))
                 {
@@ -238,7 +238,7 @@ namespace AllaLix.DailyQA3
                             if (beamType == radiationType || (beamType == "fff" && radiationType == "photon"))
                             {
                                 currentEnergy = beamType + "_" + beamEnergy;
-                                errorMessage += "(Found active energy template: " + currentEnergy + ", Template key: " + templateKey + ", Label: " + templateLabel + ") ";
+                                statusMessage += "(Found active energy template: " + currentEnergy + ", Template key: " + templateKey + ", Label: " + templateLabel + ") ";
                                 // A key that appears twice is added once, which avoids the
                                 // exception Dictionary.Add would throw.
                                 if (!activeTemplatesKeys.ContainsKey(templateKey))
@@ -248,13 +248,13 @@ namespace AllaLix.DailyQA3
                             }
                         }
                     }
-                    if (errorMessage == "")
+                    if (statusMessage == "")
                     {
                         SocketConsoleLog.Log("DQA3-SQL", "No active energy templates found");
                     }
                     else
                     {
-                        SocketConsoleLog.Log("DQA3-SQL", errorMessage);
+                        SocketConsoleLog.Log("DQA3-SQL", statusMessage);
                     }
 
                     // Every reader index below depends on this column order: 0 date, 1-12 results
@@ -292,7 +292,7 @@ namespace AllaLix.DailyQA3
                     using (SqlDataReader reader = command.ExecuteReader())
                     {
                         bool foundMatches = false;
-                        errorMessage = "";
+                        statusMessage = "";
                         while (reader.Read())
                         {
                             Double? measurementDose = ConvertValueToDoubleOrNull(reader[1].ToString());
@@ -328,7 +328,7 @@ namespace AllaLix.DailyQA3
                                     continue;
                                 }
                                 foundMatches = true;
-                                errorMessage += "(Measurement found for: " + beamType + ", " + beamEnergy + ". Date: " + reader[0].ToString() + ", Template: " + templateKey + ") ";
+                                statusMessage += "(Measurement found for: " + beamType + ", " + beamEnergy + ". Date: " + reader[0].ToString() + ", Template: " + templateKey + ") ";
                                 TemplateObject templateObject = new TemplateObject();
                                 templateObject.dose = ConvertValueToDoubleOrNull(reader[1].ToString());
                                 templateObject.symmetry_axial = ConvertValueToDoubleOrNull(reader[2].ToString());
@@ -475,7 +475,7 @@ namespace AllaLix.DailyQA3
                         }
                         else
                         {
-                            SocketConsoleLog.Log("DQA3-SQL", errorMessage);
+                            SocketConsoleLog.Log("DQA3-SQL", statusMessage);
                         }
                     }
                 }
