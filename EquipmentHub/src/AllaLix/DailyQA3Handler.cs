@@ -518,7 +518,6 @@ namespace AllaLix
                 string energyName = "";
                 string energyType = "";
                 string energyValue = "";
-                string statusMessage = "";
 
                 // Convert request date to DateTime object
                 DateTime requestDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0).AddMilliseconds(long.Parse(requestDateFilter));

@@ -148,8 +148,7 @@ namespace AllaLix
                 if (isWithin || !matchOnQADate)
                     fileList.Add(file.FullName);
             }
-            string[] matchingFiles = fileList.ToArray();
-            return matchingFiles;
+            return fileList.ToArray();
         }
 
         public static Dictionary<string, List<string>> getFilteredFiles(Filter filter, string DateString, bool matchOnQADate, List<string> unreadableFileReasons)
@@ -304,8 +303,7 @@ namespace AllaLix
 
         public static FilterContainer convertJsonToFilterObject(string jsonInput)
         {
-            var config = JsonConvert.DeserializeObject<FilterContainer>(jsonInput);
-            return config;
+            return JsonConvert.DeserializeObject<FilterContainer>(jsonInput);
         }
 
         public static bool IsWithinFilter(DICOMObject dcm, string hecadecimalTag, string filterValue, string operation)
@@ -335,8 +333,7 @@ namespace AllaLix
             {
                 return "";
             }
-            var dcmMediaStoredSOPInstanceUIDValue = concatenateDicomArrayTag(dcmMediaStoredSOPInstanceUID);
-            return dcmMediaStoredSOPInstanceUIDValue;
+            return concatenateDicomArrayTag(dcmMediaStoredSOPInstanceUID);
         }
 
         public static string getDicomValueOrEmptyString(DICOMObject dcm, string dicomKey)
@@ -560,7 +557,7 @@ namespace AllaLix
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Error in StartSeriesProcessing: " + ex?.ToString());
+                Console.WriteLine("Error in StartSeriesProcessing: " + ex.ToString());
                 return false;
             }
         }
@@ -570,14 +567,12 @@ namespace AllaLix
             // archive files after they have been processed
             if (file.filter.disposition == 1)
             {
-                var old_path = file.fullFilePath;
                 var archivePath = Path.Combine(file.filter.archive, file.seriesGuid + "_" + Path.GetFileName(file.filename));
-                File.Move(old_path, archivePath);
+                File.Move(file.fullFilePath, archivePath);
             }
             if (file.filter.disposition == 2)
             {
-                var file_path = file.fullFilePath;
-                File.Delete(file_path);
+                File.Delete(file.fullFilePath);
                 return true;
             }
             return true;
@@ -587,7 +582,6 @@ namespace AllaLix
         public List<SeriesFileCount> countFilesPerSeries(List<SerializedFileWithTags> fileList)
         {
             var counts = new List<SeriesFileCount>();
-            var timeStamp = "";
 
             var seriesGroups = fileList.GroupBy(x => x.seriesGuid);
 
@@ -878,7 +872,7 @@ namespace AllaLix
                 jsonAnswerStartProcessing["seriesFileCount"] = JsonConvert.SerializeObject(seriesFileCount, Newtonsoft.Json.Formatting.Indented);
                 System.Threading.Thread.Sleep(2000);
 
-                await this.WebSocket.EmitAsync("EhImageFileUploadStartProcessing", jsonAnswerStartProcessing); ;
+                await this.WebSocket.EmitAsync("EhImageFileUploadStartProcessing", jsonAnswerStartProcessing);
             }
             // everything that can fail is uploaded; only now archive/delete the files
             disposeFiles(filesToDispose);

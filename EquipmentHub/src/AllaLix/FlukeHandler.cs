@@ -106,7 +106,7 @@ namespace AllaLix
             //Read and builad rxtemp string
             RxString = portSerial.ReadExisting();
             RxTemp += RxString;
-            sendLog("" + RxTemp);
+            sendLog(RxTemp);
 
             // A chunk may end one reply and begin the next, or hold several replies.
             while (RxTemp.Contains("\r"))

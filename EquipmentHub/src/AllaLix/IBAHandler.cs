@@ -5,7 +5,6 @@ using System.Text;
 using SocketIOClient;
 using System.IO;
 using System.Globalization;
-using FirebirdSql.Data.FirebirdClient;
 
 namespace AllaLix
 {
@@ -17,7 +16,6 @@ namespace AllaLix
         public string DataSource { get; set; }
         public string ServerType { get; set; }
 
-        private FbConnection dbConnection = null;
         private Dictionary<string, object> jsonAnswer = new Dictionary<string, object>();
         private SocketIO WebSocket = null;
         private StringBuilder sb = new StringBuilder();

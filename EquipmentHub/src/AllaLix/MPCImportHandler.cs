@@ -38,7 +38,7 @@ namespace AllaLix
             }
             catch (Exception exc)
             {
-                sendError("Error while looking up MPC Import files.", exc.Message.ToString());
+                sendError("Error while looking up MPC Import files.", exc.Message);
                 return;
             }
             string serializedFile = SerializeMPCFilesByDirectory(dir, fileName, dt, serialNumber, recursiveSearch);
@@ -131,12 +131,11 @@ namespace AllaLix
                     SocketConsoleLog.Log("MPC", "No " + resultFileName + " files found for date " + recoveryDate.ToString("yyyy-MM-dd") + " with serial number: " + serialNumber.ToString());
                 }
 
-                string resultsString = Newtonsoft.Json.JsonConvert.SerializeObject(serializedFiles, Newtonsoft.Json.Formatting.Indented);
-                return resultsString;
+                return Newtonsoft.Json.JsonConvert.SerializeObject(serializedFiles, Newtonsoft.Json.Formatting.Indented);
             }
             catch(Exception exc)
             {
-                sendError("Error while looking up MPC Import files.", exc.Message.ToString());
+                sendError("Error while looking up MPC Import files.", exc.Message);
                 return null;
             }
         }

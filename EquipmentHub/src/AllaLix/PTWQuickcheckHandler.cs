@@ -89,7 +89,7 @@ namespace AllaLix
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                sendError("Error while looking up units or energies for PTW Quickcheck.", e.Message.ToString());
+                sendError("Error while looking up units or energies for PTW Quickcheck.", e.Message);
 
             }
 
@@ -174,7 +174,7 @@ namespace AllaLix
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                sendError("Error while looking up trend data for PTW Quickcheck.", e.Message.ToString());
+                sendError("Error while looking up trend data for PTW Quickcheck.", e.Message);
             }
         }
 
@@ -343,8 +343,7 @@ namespace AllaLix
         {
             var wrapper = new RoomsWrapper<IEnumerable<Room>>(roomList);
 
-            string roomJSON = JsonConvert.SerializeObject(wrapper, Newtonsoft.Json.Formatting.Indented);
-            return roomJSON;
+            return JsonConvert.SerializeObject(wrapper, Newtonsoft.Json.Formatting.Indented);
 
         }
 

@@ -15,12 +15,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using SocketIOClient;
 using Newtonsoft.Json.Linq;
-using System.Net.NetworkInformation;
-using System.Diagnostics;
-using System.Linq;
-using System.Net;
 using Newtonsoft.Json;
-using System.Runtime.InteropServices;
 
 
 namespace AllaLix

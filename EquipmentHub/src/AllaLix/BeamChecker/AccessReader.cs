@@ -81,7 +81,7 @@ namespace AllaLix.BeamChecker
             {
                 OleDbDataReader reader = null;
 
-                OleDbCommand cmd = new OleDbCommand(string.Format(query), connection);
+                OleDbCommand cmd = new OleDbCommand(query, connection);
                 reader = cmd.ExecuteReader();
 
                 while (reader.Read())
@@ -807,7 +807,7 @@ namespace AllaLix.BeamChecker
             } //end try
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message.ToString());
+                Console.WriteLine(ex.Message);
                 Error = ex.Message;
             }
 

@@ -68,7 +68,7 @@ namespace EquipmentHub.FaultCapture
                 this.WebSocket.EmitAsync("EhCheckFaultCaptureFolder", new Object[] { jsonAnswer });
 
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
                 sendError("The service does not have permission to access the directory, " + this.Folder, "");
             }
@@ -97,7 +97,7 @@ namespace EquipmentHub.FaultCapture
                         this.WebSocket.EmitAsync("EhCheckFaultCaptureAuditFolder", new Object[] { jsonAnswer });
 
                     }
-                    catch (UnauthorizedAccessException ex)
+                    catch (UnauthorizedAccessException)
                     {
                         sendError("The service does not have permission to create files in the directory, " + this.Folder, "");
                     }
@@ -112,7 +112,7 @@ namespace EquipmentHub.FaultCapture
                     return;
                 }
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
                 sendError("The service does not have permission to access the directory, " + this.Folder, "");
             }

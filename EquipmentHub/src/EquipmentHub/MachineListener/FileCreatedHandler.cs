@@ -203,9 +203,7 @@ namespace EquipmentHub.MachineListener
             {
                 using (var image = Image.FromFile(imagePath))
                 {
-                    var width = image.Width;
-                    var height = image.Height;
-                    return new Rectangle(0, 0, width, height);
+                    return new Rectangle(0, 0, image.Width, image.Height);
                 }
             }
             catch (Exception e)
