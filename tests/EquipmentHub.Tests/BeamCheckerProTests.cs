@@ -14,7 +14,7 @@ namespace EquipmentHub.Tests
         const string Key = "pro-key-1";
 
         [Fact]
-        public void Hub004ChecksDownloadsAndListsBaselinesFromBeamCheckerPro()
+        public void HubChecksDownloadsAndListsBaselinesFromBeamCheckerPro()
         {
             int port = Repo.FreePort();
             var errors = new StringBuilder();

@@ -203,7 +203,7 @@ namespace EquipmentHub.Tests
         }
 
         [Fact]
-        public void Hub004ReportsUnreadableFileAndRefusesUploadOverItsSettingsLimit()
+        public void HubReportsUnreadableFileAndRefusesUploadOverItsSettingsLimit()
         {
             string dir = NewDir();
             Write(dir, "big.dcm", Dicom("CT", "1.2.826.9.7", "1.2.826.9.7.1", 1200000), QaDay);

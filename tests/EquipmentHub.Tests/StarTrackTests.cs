@@ -6,7 +6,7 @@ using Xunit;
 namespace EquipmentHub.Tests
 {
     /// <summary>
-    /// StarTrack (004 only): a measurement database (schemas measurement, equipment) and a test
+    /// StarTrack (the current program only): a measurement database (schemas measurement, equipment) and a test
     /// database (schema startrack) on the SQL Server stand-in.
     /// </summary>
     public class StarTrackTests
@@ -76,7 +76,7 @@ namespace EquipmentHub.Tests
         static string Id(Guid id) => id.ToString();
 
         [Fact]
-        public void Hub004AnswersEveryStarTrackCommand()
+        public void HubAnswersEveryStarTrackCommand()
         {
             using (var server = new SqlServerStandIn(Measurement, Measurement + ".measurement", Measurement + ".equipment", Tests, Tests + ".startrack"))
             {

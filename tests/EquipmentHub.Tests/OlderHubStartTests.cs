@@ -2,7 +2,7 @@ using Xunit;
 
 namespace EquipmentHub.Tests
 {
-    public class Hub003StartTests
+    public class OlderHubStartTests
     {
         [Fact]
         public void OlderHubConnectsIntroducesItselfAndAnswersAlive()
