@@ -13,8 +13,8 @@ namespace X2Sdk.Connections
 {
 	public class BtConnectionManager
 	{
-		private const int WsaEauth = 10060;
-		private const int ConAborted = 10064;
+		private const int WsaETimedOut = 10060;
+		private const int WsaEHostDown = 10064;
 		private readonly BthDeviceManager btDeviceManager = new BthDeviceManager();
 		private readonly Dispatcher dispatcher;
 		private readonly object isStartingConnectionLock = new object();
@@ -192,9 +192,9 @@ namespace X2Sdk.Connections
 		{
 			switch (errorCode)
 			{
-				case WsaEauth:
+				case WsaETimedOut:
 					return ConnectionError.BaseunitDistantOrAdapterNotAttached;
-				case ConAborted:
+				case WsaEHostDown:
 					return ConnectionError.BaseunitConnectedOtherPcBth;
 				default:
 					return ConnectionError.Unknown;

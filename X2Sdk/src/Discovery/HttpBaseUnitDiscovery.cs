@@ -174,10 +174,10 @@ namespace X2Sdk.Discovery
 
             foreach (uint address in hostAddresses)
             {
-                uint subnetReversed = address | ~GetSubnetMask(address);
+                uint broadcastAddress = address | ~GetSubnetMask(address);
 
                 var hostAdr = new IPAddress(address);
-                var subnetAdr = new IPAddress(subnetReversed);
+                var subnetAdr = new IPAddress(broadcastAddress);
 
                 log.Debug("Discovering base units on network {0} (IP {1}).", subnetAdr, hostAdr);
 

@@ -97,8 +97,8 @@ namespace X2Sdk.Models
         /// </summary>
         private static double RoundToResolution(double value, double resolution)
         {
-            var shiftRight = (int)Math.Round(value / resolution);
-            return shiftRight * resolution;
+            var steps = (int)Math.Round(value / resolution);
+            return steps * resolution;
         }
     }
 }

@@ -48,12 +48,12 @@ namespace X2Sdk.Models
             // With floats, 1e-9 means practically exact equality.
             const float eps = 1E-9F;
 
-            bool misEq = Math.Abs(other.StartOffset - StartOffset) < eps;
-            bool maxEq = Math.Abs(other.StopOffset - StopOffset) < eps;
+            bool startEq = Math.Abs(other.StartOffset - StartOffset) < eps;
+            bool stopEq = Math.Abs(other.StopOffset - StopOffset) < eps;
             bool resEq = Math.Abs(other.Resolution - Resolution) < eps;
             bool digEq = other.Digits == Digits;
 
-            return misEq && maxEq && resEq && digEq;
+            return startEq && stopEq && resEq && digEq;
         }
 
         public override int GetHashCode()

@@ -47,13 +47,13 @@ namespace X2Sdk.Translators
             DateTime start = DateTime.Parse(root.Attributes["startDate"].Value, CultureInfo.InvariantCulture);
             DateTime stop = DateTime.Parse(root.Attributes["stopDate"].Value, CultureInfo.InvariantCulture);
 
-            var sensors = new Collection<string>();
+            var measurements = new Collection<string>();
             // The path is relative to root, so only direct Measurement children are read. Order
             // and duplicates are kept.
             foreach (XmlNode node in root.SelectNodes("Measurement"))
-                sensors.Add(node.InnerText);
+                measurements.Add(node.InnerText);
 
-            return new MeasurementSession(id, pk, pn, start, stop, sensors);
+            return new MeasurementSession(id, pk, pn, start, stop, measurements);
         }
 
         public override string Write(MeasurementSession obj)

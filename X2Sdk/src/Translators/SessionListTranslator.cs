@@ -29,14 +29,14 @@ namespace X2Sdk.Translators
         /// </summary>
         public override SessionList Read(string xml)
         {
-            var result = new XmlDocument();
+            var doc = new XmlDocument();
             // A null resolver stops any external DTD or entity from being fetched while loading.
-            result.XmlResolver = null;
-            result.LoadXml(xml);
+            doc.XmlResolver = null;
+            doc.LoadXml(xml);
 
             var col = new Collection<KeyValuePair<string, DateTime>>();
 
-            foreach (XmlNode node in result.SelectNodes("/Sessions/Session"))
+            foreach (XmlNode node in doc.SelectNodes("/Sessions/Session"))
             {
                 // A missing attribute makes the indexer return null, so this throws
                 // NullReferenceException.

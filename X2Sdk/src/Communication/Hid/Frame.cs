@@ -81,8 +81,8 @@ namespace X2Sdk.Communication.Hid
         public static bool AckIsRequested(byte[] frameData)
         {
             // Bit 6 set (0x40) requests an ack; e.g. info byte 0x4F gives 1.
-            byte frameType = (byte)((frameData[FrameInfoIndex] & AckRequestMask) >> AckRequestBitIndex);
-            return frameType == 1;
+            byte ackRequest = (byte)((frameData[FrameInfoIndex] & AckRequestMask) >> AckRequestBitIndex);
+            return ackRequest == 1;
         }
 
         /// <summary>

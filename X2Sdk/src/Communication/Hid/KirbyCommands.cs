@@ -51,8 +51,8 @@ namespace X2Sdk.Communication.Hid
         private KirbyResponseMessage GetResponseMessage(ushort commandId, ICommandParameters commandParameters,
                                                         long timeout)
         {
-            var kirbyCommandMessageGeneral = CreateCommandMessage(commandId, commandParameters, timeout);
-            Message response = CommandQueue.GetCommandResponse(kirbyCommandMessageGeneral);
+            var commandMessage = CreateCommandMessage(commandId, commandParameters, timeout);
+            Message response = CommandQueue.GetCommandResponse(commandMessage);
 
             var responseMessage = new KirbyResponseMessage(response);
             if (responseMessage.ErrorCode != errorCodeNoError)

@@ -24,11 +24,11 @@ namespace X2Sdk.Communication.Utils
 			}
 		}
 
-		public EndianBinaryWriter(BinaryWriter binarýWriter, bool usesLittleEndian)
+		public EndianBinaryWriter(BinaryWriter binaryWriter, bool usesLittleEndian)
 		{
 			this.usesLittleEndian = usesLittleEndian;
 
-			binaryWriter = binarýWriter;
+			this.binaryWriter = binaryWriter;
 		}
 
 		/// <summary>
