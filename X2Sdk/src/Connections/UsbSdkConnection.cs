@@ -87,7 +87,7 @@ namespace X2Sdk.Connections
             myDispatcher = dispatcher;
             // The socket, command queue, event handler and commands are rebuilt on each Open, so
             // nothing from a previous session is reused.
-            messageSocket = new MessageSocket(Device, (ushort)541);
+            messageSocket = new MessageSocket(Device, 541);
             var commandQueue = new CommandQueue(messageSocket);
             
             eventHandler = new BuEventHandler(commandQueue);

@@ -92,8 +92,7 @@ namespace X2Sdk.Communication.Hid
         public static string GetDataAsString(byte[] frameData)
         {
             // Each carriage return in the payload is expanded to a carriage return and line feed.
-            var message = System.Text.Encoding.ASCII.GetString(frameData, Frame.DataIndex, frameData.Length - Frame.DataIndex).Replace("\r", "\r\n");
-            return message;
+            return System.Text.Encoding.ASCII.GetString(frameData, Frame.DataIndex, frameData.Length - Frame.DataIndex).Replace("\r", "\r\n");
         }
     }
 }

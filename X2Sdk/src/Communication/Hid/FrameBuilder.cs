@@ -22,10 +22,9 @@ namespace X2Sdk.Communication.Hid
 			// Data longer than 65535 bytes wraps silently in this cast, so the length field would
 			// understate the payload.
 			ushort dataLength = (ushort)message.Data.Length;
-			byte frameCounterByte = this.frameCounter;
 			byte dataLengthMsb = (byte)((dataLength >> sizeof(byte) * 8) & 0x00FF);
 			byte dataLengthLsb = (byte)(dataLength & 0x00FF);
-			binaryWriter.Write(frameCounterByte);
+			binaryWriter.Write(this.frameCounter);
 			binaryWriter.Write(reserved);
 			binaryWriter.Write(dataLengthMsb);
 			binaryWriter.Write(dataLengthLsb);
@@ -44,8 +43,7 @@ namespace X2Sdk.Communication.Hid
 			// command code with the high byte first.
 			byte[] frameData = new byte[6];
 
-			byte frameCounter = this.frameCounter;
-		    frameData[0] = frameCounter;
+		    frameData[0] = this.frameCounter;
 			frameData[1] = reserved;
             frameData[2] = 0;
             frameData[3] = 0x02;

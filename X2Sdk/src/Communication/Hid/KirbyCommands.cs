@@ -82,8 +82,7 @@ namespace X2Sdk.Communication.Hid
                 commandParameters.Serialize(writer);
             }
 
-            var commandMessageGeneral = new KirbyCommandMessage(ms.ToArray(), timeout);
-            return commandMessageGeneral;
+            return new KirbyCommandMessage(ms.ToArray(), timeout);
         }
     }
 }

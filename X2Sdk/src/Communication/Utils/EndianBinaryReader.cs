@@ -60,8 +60,7 @@ namespace X2Sdk.Communication.Utils
 		/// <returns>The next byte.</returns>
 		public byte ReadByte()
 		{
-			byte value = this.binaryReader.ReadByte();
-			return value;
+			return this.binaryReader.ReadByte();
 		}
 
 		/// <summary>
@@ -72,8 +71,7 @@ namespace X2Sdk.Communication.Utils
 		/// <returns>The bytes.</returns>
 		public byte[] ReadBytes(int count)
 		{
-			byte[] values = this.binaryReader.ReadBytes(count);
-			return values;
+			return this.binaryReader.ReadBytes(count);
 		}
 
 		/// <summary>
@@ -83,8 +81,7 @@ namespace X2Sdk.Communication.Utils
 		/// <returns>The next byte.</returns>
 		public sbyte ReadSByte()
 		{
-			sbyte value = this.binaryReader.ReadSByte();
-			return value;
+			return this.binaryReader.ReadSByte();
 		}
 
 		/// <summary>
@@ -170,9 +167,7 @@ namespace X2Sdk.Communication.Utils
 			int nullIndex = Array.IndexOf(bytes, (byte)0);
 
 			// Cut trailing 0x00's
-			string s = encoding.GetString(bytes, 0, nullIndex < 0 ? length : nullIndex);
-
-			return s;
+			return encoding.GetString(bytes, 0, nullIndex < 0 ? length : nullIndex);
 		}
 	}
 }
