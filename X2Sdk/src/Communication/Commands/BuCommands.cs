@@ -47,12 +47,12 @@ namespace X2Sdk.Communication.Commands
 
         public void OpenWrite(OpenWriteParameters openWriteParameters, long openFileTimeout = defaultTimeout)
         {
-            SendSyncedCommand(518, openWriteParameters, openFileTimeout);
+            SendSyncedCommand((ushort)BuCommandIds.OpenWrite, openWriteParameters, openFileTimeout);
         }
 
         public void WriteNext(WriteNextParameters writeNextParameters)
         {
-            SendAsyncCommand(519, writeNextParameters);
+            SendAsyncCommand((ushort)BuCommandIds.WriteNext, writeNextParameters);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace X2Sdk.Communication.Commands
         /// </summary>
         public void CloseFile(CloseFileParameters closeFileParameters, long closeFileTimeout = 180000)
         {
-            SendSyncedCommand(520, closeFileParameters, closeFileTimeout);
+            SendSyncedCommand((ushort)BuCommandIds.CloseFile, closeFileParameters, closeFileTimeout);
         }
 
         public void SetAck(SetAckParameters setAckParameters)
@@ -80,7 +80,7 @@ namespace X2Sdk.Communication.Commands
 
         public void HostReady()
         {
-            SendAsyncCommand(521, null);
+            SendAsyncCommand((ushort)BuCommandIds.HostReady, null);
         }
 
         public void ProbeMode(ProbeModeParameters parameters)
@@ -109,7 +109,7 @@ namespace X2Sdk.Communication.Commands
                 // Exceptions thrown inside this handler, including rethrows and retry failures,
                 // are not caught by the catch below. They reach the caller without the IOException
                 // wrapper.
-                if (ex.KirbyResponseMessage.ErrorCode == 3)
+                if (ex.KirbyResponseMessage.ErrorCode == (byte)BuErrorCodes.Busy)
                 {
                     try
                     {

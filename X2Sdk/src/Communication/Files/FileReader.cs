@@ -59,7 +59,7 @@ namespace X2Sdk.Communication.Files
                     {
                         // Error code 5 yields an empty array instead of an exception, so callers
                         // cannot tell a missing file from an empty one.
-                        if (ex.KirbyResponseMessage.ErrorCode == 5)
+                        if (ex.KirbyResponseMessage.ErrorCode == (byte)BuErrorCodes.FileNotFound)
                         {
                             // If file was not found on the device (error code 5) and empty file will be returned.
                             return new byte[0];

@@ -52,7 +52,7 @@ namespace X2Sdk.Communication.Hid
 			byte[] data = new byte[length];
 			// The data starts at offset 5, one byte later than in FrameBuilder's layout, because
 			// incoming reports start with the report ID byte.
-			Array.Copy(frameData, 5, data, 0, length);
+			Array.Copy(frameData, Frame.DataIndex, data, 0, length);
 
 			return this.kirbyFrameParser.ParseFrame(data);
 		}

@@ -149,14 +149,14 @@ namespace X2Sdk.Communication.Hid {
 					if (rxFrameCounter.HasValue)
 					{
 						rxFrameCounter = (byte)((rxFrameCounter + 1) % 16);
-						if (rxFrameCounter != (frameData[1] & 0x0F))
+						if (rxFrameCounter != (frameData[Frame.FrameInfoIndex] & Frame.FrameCounterMask))
 						{
 							log.Warn("********** FrameCounter mismatch. (framecounter) {0} != {1} (frameData[1] & 0x0F)",
-								rxFrameCounter, frameData[1] & 0x0F);
+								rxFrameCounter, frameData[Frame.FrameInfoIndex] & Frame.FrameCounterMask);
 						}
 					}
 
-					rxFrameCounter = (byte)(frameData[1] & 0x0F);
+					rxFrameCounter = (byte)(frameData[Frame.FrameInfoIndex] & Frame.FrameCounterMask);
 	            }
 	            catch (Exception exception)
 	            {
