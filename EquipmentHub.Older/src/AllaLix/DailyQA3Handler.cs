@@ -332,22 +332,22 @@ namespace AllaLix
                             bl.yshift = ConvertValueToDoubleOrNull(reader_output1.GetString(29));
 
                             string bm = baselineMode;
-                            string batch_approved = "";
+                            string baselineModeFromTemplate = "";
                             if (dbVersion == "01.03.00.00")
                             {
                                 bm = "1";
                             }
                             else
                             {
-                                batch_approved = reader_output1.GetString(46);
+                                baselineModeFromTemplate = reader_output1.GetString(46);
                             }
                             // Mode "2" resolves per row from BASELINE_MODE: "A" gives "1", "R"
                             // gives "0", and any other value leaves "2" in the output.
                             if (baselineMode == "2")
                             {
-                                if (batch_approved == "A")
+                                if (baselineModeFromTemplate == "A")
                                     bm = "1";
-                                else if (batch_approved == "R")
+                                else if (baselineModeFromTemplate == "R")
                                     bm = "0";
                             }
                             

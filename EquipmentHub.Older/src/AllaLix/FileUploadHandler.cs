@@ -220,13 +220,13 @@ namespace AllaLix
 
 
                     // Put array list into seriesUid key
-                    string imageType = getDicomValueOrEmptyString(dcm, "00080060").ToUpper().Trim();
+                    string modality = getDicomValueOrEmptyString(dcm, "00080060").ToUpper().Trim();
                     string seriesInstanceUid = getDicomValueOrEmptyString(dcm, "0020000e").Trim();
-                    string frameOfReferenceUid = getDicomValueOrEmptyString(dcm, "00200011").Trim();
+                    string seriesNumber = getDicomValueOrEmptyString(dcm, "00200011").Trim();
 
-                    string seriesUid = seriesInstanceUid + "_" + frameOfReferenceUid;
-                    if (string.Equals(imageType, "RTIMAGE", StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(imageType, "CR", StringComparison.OrdinalIgnoreCase))
+                    string seriesUid = seriesInstanceUid + "_" + seriesNumber;
+                    if (string.Equals(modality, "RTIMAGE", StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(modality, "CR", StringComparison.OrdinalIgnoreCase))
                     {
                         seriesUid = "rtimages";
                     }
@@ -560,9 +560,9 @@ namespace AllaLix
         }
 
 
-        public List<seriesFileCount> countFilesPerSeries(List<SerializedFileWithTags> fileList)
+        public List<SeriesFileCount> countFilesPerSeries(List<SerializedFileWithTags> fileList)
         {
-            List<seriesFileCount> seriesFileCounts = new List<seriesFileCount>();
+            List<SeriesFileCount> seriesFileCounts = new List<SeriesFileCount>();
 
             var distinctGuids = fileList.GroupBy(x => x.seriesGuid);
 
@@ -574,7 +574,7 @@ namespace AllaLix
                     accumulatedSeriesSize += file.fileSize;
                 }
 
-                seriesFileCount seriesFileCount = new seriesFileCount();
+                SeriesFileCount seriesFileCount = new SeriesFileCount();
 
                 seriesFileCount.seriesGuid = item.Key;
                 seriesFileCount.fileCount = item.Count();
@@ -1086,35 +1086,35 @@ namespace AllaLix
         private static bool fileExtensionMatchesFilter(Filter filter, string fileName)
         {
 
-            string yourString = "";
+            string extension = "";
 
             if (filter.fileType == "dicom")
             {
-                yourString = ".dcm";
+                extension = ".dcm";
             }
             if (filter.fileType == "pdf")
             {
-                yourString = ".pdf";
+                extension = ".pdf";
             }
             if (filter.fileType == "prm/prs")
             {
-                yourString = ".prm";
+                extension = ".prm";
             }
             if (filter.fileType == "tiff")
             {
-                yourString = ".tif";
+                extension = ".tif";
             }
             if (filter.fileType == "his")
             {
-                yourString = ".his";
+                extension = ".his";
             }
             if (filter.fileType == "dlg")
             {
-                yourString = ".dlg";
+                extension = ".dlg";
             }
             if (filter.fileType == "html")
             {
-                yourString = ".html";
+                extension = ".html";
             }
 
 
@@ -1130,7 +1130,7 @@ namespace AllaLix
             }
 
             // extension matches returnentry, return true
-            if (fileNameExtension == yourString || ((fileNameExtension == "") && yourString == ".dcm"))
+            if (fileNameExtension == extension || ((fileNameExtension == "") && extension == ".dcm"))
             {
                 return true;
             }

@@ -60,8 +60,8 @@ namespace AllaLix
                         sendError("Error while connecting to IBA myQA Daily. " + e.ToString(), e.ToString());
                         return;
                     }
-                    string sql2 = "SELECT * FROM BEAMS ";
-                    using (SQLiteCommand command = new SQLiteCommand(sql2, connection))
+                    string sql = "SELECT * FROM BEAMS ";
+                    using (SQLiteCommand command = new SQLiteCommand(sql, connection))
                     {
                         using (SQLiteDataReader reader = command.ExecuteReader())
                         {
@@ -104,9 +104,9 @@ namespace AllaLix
                         sendError("Error while connecting to IBA myQA Daily. " + e.ToString(), e.ToString());
                         return;
                     }
-                    string sql2 = "SELECT * FROM BEAMS  LEFT JOIN MACHINES on MACHINES.Id = BEAMS.Machine_Id";
+                    string sql = "SELECT * FROM BEAMS  LEFT JOIN MACHINES on MACHINES.Id = BEAMS.Machine_Id";
                     
-                    using (SQLiteCommand command = new SQLiteCommand(sql2, connection))
+                    using (SQLiteCommand command = new SQLiteCommand(sql, connection))
                     {
                         
                         using (SQLiteDataReader reader = command.ExecuteReader())
@@ -168,14 +168,14 @@ namespace AllaLix
                         return;
                     }
                     // Select only results with executed date (of the treatment that results are observed on) for retrieving the recovery date
-                    string sql2 = "SELECT * FROM BeamResults " +
+                    string sql = "SELECT * FROM BeamResults " +
                         " LEFT JOIN DoseOutputConstancyTestResults on DoseOutputConstancyTestResults.BeamResult_Id = BeamResults.Id " +
                         " LEFT JOIN ProfileConstancyTestResults on ProfileConstancyTestResults.BeamResult_Id = BeamResults.Id " +
                         " LEFT JOIN EnergyConstancyTestResults on EnergyConstancyTestResults.BeamResult_Id = BeamResults.Id " +
                         " LEFT JOIN AnalysisParameterResults on AnalysisParameterResults.ProfileConstancyTestResult_Id = ProfileConstancyTestResults.Id " +
                         " LEFT JOIN Beams on Beams.Id = BeamResults.Beam_Id " +
                         " WHERE BeamResults.Executed >= @filterStart AND BeamResults.Executed < @filterEnd";
-                    using SQLiteCommand command = new SQLiteCommand(sql2, connection);
+                    using SQLiteCommand command = new SQLiteCommand(sql, connection);
                     command.Parameters.AddWithValue("@filterStart", filterStart);
                     command.Parameters.AddWithValue("@filterEnd", filterEnd);
                     using (SQLiteDataReader reader = command.ExecuteReader())

@@ -269,10 +269,10 @@ namespace AllaLix
                 List<EnergyProfile> energyProfileList = new List<EnergyProfile>();
                 foreach (var trendData in queryTU)
                 {
-                    XElement x = trendData.XPathSelectElement(adminValueXPath);
-                    XElement n = trendData.XPathSelectElement("./ Worklist/Name");
+                    XElement adminVals = trendData.XPathSelectElement(adminValueXPath);
+                    XElement name = trendData.XPathSelectElement("./ Worklist/Name");
 
-                    energyProfileList.Add(new EnergyProfile(x, n.Value));
+                    energyProfileList.Add(new EnergyProfile(adminVals, name.Value));
 
                 }
                 energyProfileList = energyProfileList.Distinct().ToList();

@@ -22,7 +22,7 @@ namespace AllaLix
         public long lastModified;
     }
 
-    public class seriesFileCount
+    public class SeriesFileCount
     {
         public string seriesGuid;
         public int fileCount;

@@ -683,12 +683,12 @@ namespace AllaLix
                 JArray datAr = JArray.Parse(data.ToString());
                 JObject jsonData = (JObject)datAr[0];
                 String socketId = jsonData.GetValue("socket").ToString();
-                System.Threading.Thread demoThread = new System.Threading.Thread(() =>
+                System.Threading.Thread x2Thread = new System.Threading.Thread(() =>
                 {
                     X2Handler X2Handler = new X2Handler(socket, socketId);
                     X2Handler.SetSocketId(socketId);
                 });
-                demoThread.Start();
+                x2Thread.Start();
 
             });
         }

@@ -635,9 +635,9 @@ namespace AllaLix.BeamChecker
         /// </summary>
         private double ConvertValueToDouble(string data)
         {
-            double yy;
-            double.TryParse(data, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out yy);
-            return yy;
+            double localValue;
+            double.TryParse(data, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out localValue);
+            return localValue;
         }
         /// <summary>
         /// Returns the parsed value divided by the divider. For example, "1234" with 100 gives
@@ -645,9 +645,9 @@ namespace AllaLix.BeamChecker
         /// </summary>
         private double ConvertValueToDoubleDivided(string data, double divider)
         {
-            double yy;
-            double.TryParse(data, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out yy);
-            return yy / divider;
+            double localValue;
+            double.TryParse(data, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out localValue);
+            return localValue / divider;
         }
         /// <summary>
         /// Uses current-culture integer parsing. Decimals, empty strings and null-derived "" all
@@ -655,9 +655,9 @@ namespace AllaLix.BeamChecker
         /// </summary>
         private static int ConvertValueToInt(string data)
         {
-            int yy;
-            int.TryParse(data, out yy);
-            return yy;
+            int localValue;
+            int.TryParse(data, out localValue);
+            return localValue;
         }
                 
         /// <summary>

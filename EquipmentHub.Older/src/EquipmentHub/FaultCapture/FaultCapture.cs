@@ -71,18 +71,18 @@ namespace EquipmentHub.FaultCapture
 
                 // Only the top directory is searched, and Wildcard uses GetFiles pattern rules
                 // such as "*.txt".
-                FileInfo[] TXTFiles = dir.GetFiles(Wildcard);
-                int TXTFilesCount = TXTFiles.Length;
+                FileInfo[] matchingFiles = dir.GetFiles(Wildcard);
+                int fileCount = matchingFiles.Length;
 
-                Console.WriteLine(string.Format("Number of files matching '{0}': {1}", Wildcard, TXTFilesCount));
+                Console.WriteLine(string.Format("Number of files matching '{0}': {1}", Wildcard, fileCount));
                 // The count is sent as a string, not a number.
-                jsonAnswer.Add("fileCount", TXTFilesCount.ToString());
+                jsonAnswer.Add("fileCount", fileCount.ToString());
 
                 if (listFiles)
                 {
                     List<string> files = new List<string>();
 
-                    foreach (FileInfo file in TXTFiles)
+                    foreach (FileInfo file in matchingFiles)
                     {
                         files.Add(file.Name);
                     }
