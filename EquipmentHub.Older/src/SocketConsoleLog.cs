@@ -13,9 +13,8 @@ public static class SocketConsoleLog
         try
         {
             var payload = new Dictionary<string, object>();
-            var newMsg = "[" + identifier + "] " + msg;
             payload.Add("guid", UID);
-            payload.Add("message", newMsg);
+            payload.Add("message", "[" + identifier + "] " + msg);
             // EmitAsync is not awaited, so only exceptions thrown synchronously reach the catch,
             // such as a null WebSocket before connect.
             WebSocket.EmitAsync("LogError", payload);

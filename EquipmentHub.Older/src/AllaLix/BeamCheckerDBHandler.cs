@@ -131,8 +131,7 @@ namespace AllaLix
 
             try
             {
-                List<Room> rooms = reader.getRoomsAndEnergies(serial);
-                jsonResponse.rooms = rooms;
+                jsonResponse.rooms = reader.getRoomsAndEnergies(serial);
             }
             catch (Exception ex)
             {
@@ -169,8 +168,7 @@ namespace AllaLix
 
             try
             {
-                List<Room> rooms = reader.getDynamicDeliveryRooms(serial);
-                jsonResponse.rooms = rooms;
+                jsonResponse.rooms = reader.getDynamicDeliveryRooms(serial);
             }
             catch (Exception ex)
             {

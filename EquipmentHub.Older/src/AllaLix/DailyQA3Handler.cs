@@ -796,9 +796,7 @@ namespace AllaLix
 
             // The version is read after the templates while the connection is still open. On any
             // error it is sent as an empty string, and the templates are still sent.
-            string dbVersion = getDatabaseVersion();
-
-            jsonAnswer["databaseVersion"] = dbVersion;
+            jsonAnswer["databaseVersion"] = getDatabaseVersion();
 
             jsonAnswer["results"] = JsonConvert.SerializeObject(data);
 

@@ -135,9 +135,7 @@ namespace AllaLix
                     validPaths.Add(file.FullName);
             }
 
-            string[] paths = validPaths.ToArray();
-
-            return paths;
+            return validPaths.ToArray();
 
         }
 
@@ -332,9 +330,7 @@ namespace AllaLix
         public static FilterContainer convertJsonToFilterObject(string jsonInput)
         {
 
-            FilterContainer deserializedFilterContainer = JsonConvert.DeserializeObject<FilterContainer>(jsonInput);
-
-            return deserializedFilterContainer;
+            return JsonConvert.DeserializeObject<FilterContainer>(jsonInput);
 
         }
 
@@ -400,8 +396,7 @@ namespace AllaLix
                 return "";
             }
 
-            string uid = concatenateDicomArrayTag(element);
-            return uid;
+            return concatenateDicomArrayTag(element);
         }
 
         /// <summary>
@@ -653,7 +648,7 @@ namespace AllaLix
             DateTimeOffset lastWritten = new DateTimeOffset((new FileInfo(filePath)).LastWriteTime);
             var lastModified = lastWritten.ToUnixTimeMilliseconds();
 
-            SerializedFileWithTags serializedFile = new SerializedFileWithTags()
+            return new SerializedFileWithTags()
             {
                 filename = filePath,
                 filedata = base64String,
@@ -666,8 +661,6 @@ namespace AllaLix
                 totalNoOfFilesInSeries = totalNoOfFilesInSeries,
                 lastModified = lastModified
             };
-
-            return serializedFile;
         }
 
 
@@ -797,7 +790,7 @@ namespace AllaLix
                             }
 
 
-                            string combinedTag = hour + minute + second + "" + miliSecond;
+                            string combinedTag = hour + minute + second + miliSecond;
 
                             newElement.value = combinedTag;
 
@@ -987,7 +980,7 @@ namespace AllaLix
 
                     if (startProcessing)
                     {
-                        Task<bool> ok = StartSeriesProcessingAsync(lambdaKey, file.seriesGuid, accumulatedSeriesSize, startProcessingSNC);
+                        _ = StartSeriesProcessingAsync(lambdaKey, file.seriesGuid, accumulatedSeriesSize, startProcessingSNC);
                     }
 
                     jsonAnswerTags["socket"] = jsonAnswer["socket"];

@@ -31,7 +31,7 @@ namespace AllaLix
             try { recovery_date = epoch_time.AddMilliseconds(long.Parse(dateString)); }
             catch (Exception e)
             {
-                sendError("Error while looking up MPC Import files.", e.Message.ToString());
+                sendError("Error while looking up MPC Import files.", e.Message);
                 return;
             }
 
@@ -95,13 +95,11 @@ namespace AllaLix
                 }
                  
 
-                var json_res = JsonConvert.SerializeObject(ObjToSerialize, Formatting.Indented);
-
-                return json_res;
+                return JsonConvert.SerializeObject(ObjToSerialize, Formatting.Indented);
             }
             catch (Exception e)
             {
-                sendError("Error while looking up MPC Import files.",e.Message.ToString());
+                sendError("Error while looking up MPC Import files.",e.Message);
                 return "";
             }
 }
@@ -160,12 +158,11 @@ private static SerializedFile SerializeFile(FileInfo f)
     var contents = File.ReadAllBytes(f.FullName);
     var bstr = Convert.ToBase64String(contents);
 
-    var ser = new SerializedFile
+    return new SerializedFile
     {
         filename = filename,
         filedata = bstr
     };
-    return ser;
 }
 
 private void sendError(string msg, string exception)

@@ -75,7 +75,7 @@ namespace AllaLix
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                sendError("Error while looking up units or energies for PTW Quickcheck.", e.Message.ToString());
+                sendError("Error while looking up units or energies for PTW Quickcheck.", e.Message);
             }
 
 
@@ -135,7 +135,7 @@ namespace AllaLix
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
-                        sendError("Error while looking up trend data for PTW Quickcheck.", e.Message.ToString());
+                        sendError("Error while looking up trend data for PTW Quickcheck.", e.Message);
                     }
   
             }
@@ -288,9 +288,7 @@ namespace AllaLix
         {
             //wrapper needed, because JSON requires object contaning the enumerable
             var wrapper = new Dictionary<string, IEnumerable<Room>> { { "rooms", roomList } };
-            var objectJSON = JsonConvert.SerializeObject(wrapper, Newtonsoft.Json.Formatting.Indented);
-
-            return objectJSON;
+            return JsonConvert.SerializeObject(wrapper, Newtonsoft.Json.Formatting.Indented);
         }
 
         /// <summary>

@@ -164,7 +164,7 @@ namespace PTWQCVInvestigation
             int hashType = Type == null ? 0 : Type.GetHashCode();
             int hashEnergy = Energy.GetHashCode();
             int hashWedge = Wedge.GetHashCode();
-            int hashWorkListName = WorklistName == null ? 0 : WorklistName.GetHashCode(); ;
+            int hashWorkListName = WorklistName == null ? 0 : WorklistName.GetHashCode();
 
             return hashType ^ hashEnergy ^ hashWedge ^ hashWorkListName;
         }

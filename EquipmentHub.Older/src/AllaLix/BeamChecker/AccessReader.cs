@@ -61,7 +61,7 @@ namespace AllaLix.BeamChecker
             try
             {
                 OleDbDataReader reader = null;
-                OleDbCommand command = new OleDbCommand(string.Format(query), connection);
+                OleDbCommand command = new OleDbCommand(query, connection);
                 reader = command.ExecuteReader();
                 while (reader.Read())
                 {
@@ -610,7 +610,7 @@ namespace AllaLix.BeamChecker
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message.ToString());
+                Console.WriteLine(ex.Message);
                 Error = ex.Message;
             }
             return roomsAndEnergies;

@@ -45,7 +45,7 @@ namespace AllaLix.DailyQA3
             if (trustedConnection != "")
             {
                 ConnectionParam = string.Format("{0}Integrated Security={1};",
-                    ConnectionParam, trustedConnection); ;
+                    ConnectionParam, trustedConnection);
             }
         }
 

@@ -261,7 +261,7 @@ namespace AllaLix.PIPSpro
                             int angleType = reader.GetInt32(6);
 
                             StarshotResult imgStarshot = new StarshotResult(dateTime, reader.GetString(4),
-                                                                      (double)reader.GetDouble(8), gantryMode, angleType);
+                                                                      reader.GetDouble(8), gantryMode, angleType);
                             imgStarshot.resultID = resultID;
                             imgStarshots.Add(imgStarshot);
                         }

@@ -112,9 +112,7 @@ namespace EquipmentHub.FaultCapture
         {
             try
             {
-                bool exists = System.IO.Directory.Exists(Folder);
-
-                if (exists)
+                if (System.IO.Directory.Exists(Folder))
                 {
                     Console.WriteLine("The folder exists.");
 
@@ -158,7 +156,7 @@ namespace EquipmentHub.FaultCapture
             }
             catch (Exception er)
             {
-                this.sendError("Error while locating given folder, " + Folder, "" + er.Message);
+                this.sendError("Error while locating given folder, " + Folder, er.Message);
             }
         }
 

@@ -141,9 +141,7 @@ namespace EquipmentHub.MachineListener
                 // next open.
                 using (Image img = Image.FromFile(imagePath))
                 {
-                    int width = img.Width;
-                    int height = img.Height;
-                    return new System.Drawing.Rectangle(0, 0, width, height);
+                    return new System.Drawing.Rectangle(0, 0, img.Width, img.Height);
                 }
             }
             catch (Exception ex)
@@ -182,8 +180,7 @@ namespace EquipmentHub.MachineListener
                     ms = new MemoryStream();
                     grayscaleImg.Save(ms, ImageFormat.Png);
 
-                    byte[] imageBytes = ms.ToArray();
-                    return Convert.ToBase64String(imageBytes);
+                    return Convert.ToBase64String(ms.ToArray());
                 }
             }
             finally
