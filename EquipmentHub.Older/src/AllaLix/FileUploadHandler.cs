@@ -678,7 +678,7 @@ namespace AllaLix
 
             // Set first value of new guid
             Guid guid = Guid.NewGuid();
-            var gString = guid.ToString();
+            var seriesGuid = guid.ToString();
             int curFileNoInSeries = 0;
             int totalCount = filteredFileList.Count();
 
@@ -691,7 +691,7 @@ namespace AllaLix
                 if (filter.fileType != "dicom" && filter.fileType != "prm/prs" && filter.fileType != "his" && filter.fileType != "dlg")
                 {
                     guid = Guid.NewGuid();
-                    gString = guid.ToString();
+                    seriesGuid = guid.ToString();
                     totalCount = 1;
                     curFileNoInSeries = 1;
 
@@ -706,7 +706,7 @@ namespace AllaLix
                 // Get filetags
                 Dictionary<string, FileTag> newFileTags = getFileTags(file, filter);
 
-                returnObj.Add(SerializeFile(file, gString, newFileTags, filter, curFileNoInSeries, totalCount));
+                returnObj.Add(SerializeFile(file, seriesGuid, newFileTags, filter, curFileNoInSeries, totalCount));
             }
 
             return returnObj;
