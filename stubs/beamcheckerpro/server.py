@@ -1,4 +1,4 @@
-"""Stand-in for the BeamChecker Pro vendor server that BeamCheckerProHandler (004) calls over HTTP.
+"""Stand-in for the BeamChecker Pro vendor server that BeamCheckerProHandler (the current EquipmentHub) calls over HTTP.
 
 Listens on 127.0.0.1:PORT and answers one URL path (--path, default "/"; the program's
 databasePath is http://127.0.0.1:PORT/PATH). Every request must carry the header

@@ -106,28 +106,28 @@ namespace X2Sdk.Discovery
                 // Adds the handler with a lock-free compare-and-swap loop. If another thread
                 // changes the delegate in between, the loop retries against the new value, so no
                 // subscription is lost.
-                SearchFinishedHandler t1 = this.searchFinished;
-                SearchFinishedHandler t2;
+                SearchFinishedHandler current = this.searchFinished;
+                SearchFinishedHandler previous;
                 do
                 {
-                    t2 = t1;
-                    SearchFinishedHandler value2 = (SearchFinishedHandler)Delegate.Combine(t2, value);
-                    t1 = System.Threading.Interlocked.CompareExchange(ref this.searchFinished, value2, t2);
+                    previous = current;
+                    SearchFinishedHandler updated = (SearchFinishedHandler)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.searchFinished, updated, previous);
                 }
-                while (t1 != t2);
+                while (current != previous);
             }
             remove
             {
                 // Same retry loop as add, so a concurrent add or remove is not overwritten.
-                SearchFinishedHandler t1 = this.searchFinished;
-                SearchFinishedHandler t2;
+                SearchFinishedHandler current = this.searchFinished;
+                SearchFinishedHandler previous;
                 do
                 {
-                    t2 = t1;
-                    SearchFinishedHandler value2 = (SearchFinishedHandler)Delegate.Remove(t2, value);
-                    t1 = System.Threading.Interlocked.CompareExchange(ref this.searchFinished, value2, t2);
+                    previous = current;
+                    SearchFinishedHandler updated = (SearchFinishedHandler)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.searchFinished, updated, previous);
                 }
-                while (t1 != t2);
+                while (current != previous);
             }
         }
 
