@@ -53,12 +53,26 @@ namespace EquipmentHub.Tests
                 }
             };
             foreach (var pair in environment ?? new Dictionary<string, string>()) process.StartInfo.EnvironmentVariables[pair.Key] = pair.Value;
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) onLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (errors) errors.AppendLine(e.Data); };
             process.Start();
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            Read(process.StandardOutput, onLine);
+            Read(process.StandardError, line => { lock (errors) errors.AppendLine(line); });
             return process;
+        }
+
+        /// <summary>Reads on a thread of its own: Mono's BeginOutputReadLine holds a thread-pool thread while the
+        /// program runs, and the pool adds threads only slowly, which stalls every task of the test run.</summary>
+        static void Read(StreamReader reader, Action<string> onLine)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    for (string line; (line = reader.ReadLine()) != null;) onLine(line);
+                }
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+                {
+                }
+            }) { IsBackground = true }.Start();
         }
 
         public static void Stop(Process process)
