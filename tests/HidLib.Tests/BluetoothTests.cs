@@ -42,9 +42,16 @@ namespace HidLib.Tests
             Scan();
             manager.StopDiscovery();
             var connected = new TaskCompletionSource<BthDevice>();
+            var attemptEnded = new TaskCompletionSource<bool>();
             manager.DeviceConnected += (s, e) => connected.TrySetResult((BthDevice)e.LinkDevice);
+            manager.ConnectingChanged += (s, e) => { if (!manager.Connecting) attemptEnded.TrySetResult(true); };
             manager.ConnectAddr(manager.GetMacAddr(Name), false);
-            return Instrument.Wait(connected);
+            BthDevice device = Instrument.Wait(connected);
+            // The connect thread goes on after DeviceConnected. Ended after Dispose, it would register the unit
+            // again, hooked to this manager, in the list that all managers share, and the next test's connect
+            // would report to this one.
+            Instrument.Wait(attemptEnded);
+            return device;
         }
 
         [Fact]
