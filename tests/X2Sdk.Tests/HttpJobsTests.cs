@@ -176,8 +176,20 @@ namespace X2Sdk.Tests
             connection.Open(instrument.Dispatcher);
             var keepAlive = new KeepAlive(connection);
             keepAlive.Start(TimeSpan.FromSeconds(6));
-            System.Threading.Thread.Sleep(700);
-            Assert.Equal("<KeepAlive>6</KeepAlive>", Encoding.UTF8.GetString(connection.ReadFile("/keepalive.xml")));
+            // Written by the keep-alive thread soon after Start (the file is missing until then); a loaded machine
+            // may take longer than a moment.
+            string written = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); written != "<KeepAlive>6</KeepAlive>" && DateTime.UtcNow < deadline; System.Threading.Thread.Sleep(100))
+            {
+                try
+                {
+                    written = Encoding.UTF8.GetString(connection.ReadFile("/keepalive.xml"));
+                }
+                catch (FileException)
+                {
+                }
+            }
+            Assert.Equal("<KeepAlive>6</KeepAlive>", written);
             keepAlive.Stop();
             Assert.Equal("<KeepAlive>-1</KeepAlive>", Encoding.UTF8.GetString(connection.ReadFile("/keepalive.xml")));
             connection.Close();
